@@ -1,0 +1,139 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Net.Configuration;
+using System.Net.Mail;
+using System.Diagnostics;
+using ADODB;
+using Renci.SshNet;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace tasker
+{
+    public partial class MethodLibary
+    {
+        public MethodResult excelToTextTransfer(Method currentTaskMethod)
+        {
+            MethodResult excelToTextTransferResult = new MethodResult();
+
+            string workbookPath = utils.parseFormula(currentTaskMethod.Parameters[0]);
+            string worksheetName = utils.parseFormula(currentTaskMethod.Parameters[1]);
+            string sheetRange = currentTaskMethod.Parameters[2];
+            string textFilePath = utils.parseFormula(currentTaskMethod.Parameters[3]);
+            string fieldDelimiter = currentTaskMethod.Parameters[4];
+            string overwriteExisting = currentTaskMethod.Parameters[5];
+
+            System.IO.StreamWriter sw = null;
+
+            int iProcessId = 0;
+
+            if(sheetRange == "")
+            {
+                if (Path.GetExtension(workbookPath) == ".xls")
+                {
+                    // .xls sheets stop at column IV and 65536 rows, so this default stays inside
+                    // that grid.
+                    sheetRange = "A1:IV65500";
+                }
+                else
+                {
+                    // XFD is the last column of the newer workbook formats.
+                    sheetRange = "A1:XFD1000000";
+                }
+            }
+            
+            try
+            {
+                Excel.Application xlApp = new Excel.Application();
+
+                xlApp.Visible = true;
+                xlApp.WindowState = Excel.XlWindowState.xlMinimized;
+                // Read the Excel process id from its window handle, so the process can be killed
+                // after Quit and also in the catch block.
+                GetWindowThreadProcessId(new IntPtr(xlApp.Hwnd), out iProcessId);
+
+                // The third argument opens the workbook read-only.
+                Excel.Workbook xlWorkBook = xlApp.Workbooks.Open(workbookPath, null, true);
+
+                xlApp.WindowState = Excel.XlWindowState.xlMinimized;
+                xlWorkBook.Activate();
+                xlWorkBook.Worksheets[worksheetName].Select();
+
+                // Counts come from the range itself, not the used cells, so the default range
+                // writes a line for every row, even empty ones.
+                int iRowsCount = xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Rows.Count();
+                int iColumnsCount = xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Columns.Count();
+
+                // Only the exact string "true" overwrites. Any other value appends to the existing
+                // file.
+                if (System.IO.File.Exists(textFilePath) && overwriteExisting == "true")
+                {
+                    System.IO.File.Delete(textFilePath);
+                }
+
+                if (!System.IO.File.Exists(textFilePath))
+                {
+                    System.IO.StreamWriter newFile = System.IO.File.CreateText(textFilePath);
+                    newFile.Flush();
+                    newFile.Close();
+                }
+
+                if (overwriteExisting == "true")
+                {
+                    sw = new System.IO.StreamWriter(textFilePath, false);
+                }
+                else
+                {
+                    sw = new System.IO.StreamWriter(textFilePath, true);
+                }
+
+                string worksheetData;
+                for (int i = 0; i < iRowsCount; i++)
+                {
+                    worksheetData = "";
+
+                    for (int j = 0; j < iColumnsCount; j++)
+                    {
+                        // Cells is 1-based and relative to the range's top-left cell. Text gives
+                        // the value as shown in Excel, with its formatting.
+                        worksheetData += xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Cells(i + 1, j + 1).Text + fieldDelimiter;
+                    }
+
+                    // Drop the final character, which is the delimiter added after the last cell
+                    // of the row.
+                    worksheetData = worksheetData.Substring(0, worksheetData.Length - 1);
+                    sw.WriteLine(worksheetData);
+                }
+
+                sw.Flush();
+                sw.Close();
+
+                xlWorkBook.Close(false);
+                xlApp.Quit();
+
+                Process.GetProcessById(iProcessId).Kill();
+
+                // "Active" with error code "0" marks success.
+                excelToTextTransferResult.Status = "Active";
+                excelToTextTransferResult.ErrorCode = "0";
+                excelToTextTransferResult.ErrorMessage = "-";
+            }
+            catch (Exception ex)
+            {
+                // Zero means Excel never started, so there is no process to kill.
+                if (iProcessId != 0)
+                {
+                    Process.GetProcessById(iProcessId).Kill();
+                }
+
+                excelToTextTransferResult.Status = "Error";
+                excelToTextTransferResult.ErrorCode = "1";
+                excelToTextTransferResult.ErrorMessage = ex.Message;
+            }
+
+            return excelToTextTransferResult;
+        }
+    }
+}

@@ -1,0 +1,279 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using _Excel = Microsoft.Office.Interop.Excel;
+using _Access = Microsoft.Office.Interop.Access;
+using Microsoft.Office.Interop.Access.Dao;
+
+namespace tasker
+{
+    public partial class MethodLibary
+    {
+		/// <summary>
+		/// Runs one workflow step against an Access database: executes a query inside a
+		/// transaction, or exports a query's records to an Excel sheet or a delimited text file.
+		/// Any exception is caught and returned as an error result rather than thrown.
+		/// </summary>
+		public MethodResult runAccessQuery(Method currentTaskMethod)
+		{
+			MethodResult mr = new MethodResult();
+			// Process ids stay 0 until the matching Office window is found, so the catch block
+			// only kills processes this call started.
+			int excelProcessId = 0;
+			int accessProcessId = 0;
+			StreamWriter commaSepValuesOutputFile = null;
+			try
+			{
+				string target = utils.parseFormula(currentTaskMethod.Parameters[0]);
+				string query = currentTaskMethod.Parameters[1];
+				_Access.Application ha = new _Access.Application();
+				// The Access process id is taken from its window handle before anything can fail,
+				// so a failed open can still be cleaned up.
+				GetWindowThreadProcessId(new IntPtr(ha.hWndAccessApp()), out accessProcessId);
+				ha.OpenCurrentDatabase(target);
+				Microsoft.Office.Interop.Access.Dao.Database cdb = ha.CurrentDb();
+				ha.Visible = true;
+				ha.DoCmd.RunCommand(_Access.AcCommand.acCmdAppMinimize);
+				if (currentTaskMethod.Type == "Run Access query / SQL")
+				{
+					try
+					{
+						cdb.BeginTrans();
+						cdb.Execute(query);
+						cdb.CommitTrans();
+						mr.Status = "Active";
+						mr.ErrorCode = "0";
+						mr.ErrorMessage = "-";
+					}
+					catch (Exception caughtErr)
+					{
+						// A failed statement is rolled back and reported, but Access is still
+						// closed normally below.
+						cdb.Rollback();
+						mr.Status = "Error";
+						mr.ErrorCode = "1";
+						mr.ErrorMessage = caughtErr.Message;
+					}
+				}
+				else if (currentTaskMethod.Type.Contains("Transfer Access data"))
+				{
+					string outputTarget = utils.parseFormula(currentTaskMethod.Parameters[3]);
+					Microsoft.Office.Interop.Access.Dao.Recordset rs = cdb.OpenRecordset(query);
+					// DAO only reports the full RecordCount after moving to the last record;
+					// MoveFirst then rewinds for reading.
+					rs.MoveLast();
+					rs.MoveFirst();
+					if (rs.RecordCount > 0)
+					{
+						if (currentTaskMethod.Type.Contains("Excel"))
+						{
+							string firstColumnHeader;
+							// This parameter names the target worksheet; when it is empty, the
+							// name of a newly added sheet is used.
+							firstColumnHeader = utils.parseFormula(currentTaskMethod.Parameters[5]);
+							string outputRangeStarting = currentTaskMethod.Parameters[6];
+							if (outputRangeStarting == "")
+							{
+								outputRangeStarting = "A1";
+							}
+							_Excel.Application oXL = new _Excel.Application();
+							oXL.Visible = true;
+							oXL.WindowState = _Excel.XlWindowState.xlMinimized;
+							GetWindowThreadProcessId(new IntPtr(oXL.Hwnd), out excelProcessId);
+							_Excel.Workbook theWorkbook;
+							if (System.IO.File.Exists(outputTarget))
+							{
+								if (utils.isFileinUse(outputTarget))
+								{
+									// Opening a workbook that another program holds would block or
+									// fail, so the step stops here and the catch kills both Office
+									// processes.
+									throw new Exception("Target workbook currently open.");
+								}
+								theWorkbook = oXL.Workbooks.Open(outputTarget);
+							}
+							else
+							{
+								theWorkbook = oXL.Workbooks.Add();
+								theWorkbook.SaveAs(outputTarget, AccessMode: _Excel.XlSaveAsAccessMode.xlNoChange);
+							}
+							oXL.WindowState = _Excel.XlWindowState.xlMinimized;
+							bool workSheetExists = false;
+							for (int i = 0; i < theWorkbook.Worksheets.Count; i++)
+							{
+								if (theWorkbook.Worksheets[i + 1].Name == firstColumnHeader)
+								{
+									workSheetExists = true;
+									break;
+								}
+							}
+							if (!workSheetExists)
+							{
+								_Excel.Worksheet temporarySheet = theWorkbook.Worksheets.Add(After: theWorkbook.Sheets[theWorkbook.Sheets.Count]);
+								if (firstColumnHeader != "")
+								{
+									temporarySheet.Name = firstColumnHeader;
+								}
+								else
+								{
+									firstColumnHeader = temporarySheet.Name;
+								}
+							}
+							_Excel.Worksheet theSheetWithHoles = theWorkbook.Worksheets[firstColumnHeader];
+							// Normalises the start to the absolute address of its top-left cell,
+							// so a multi-cell range such as "B2:D9" becomes "$B$2".
+							outputRangeStarting = theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Address;
+							theSheetWithHoles.Select();
+							theSheetWithHoles.Range[outputRangeStarting].CopyFromRecordset(rs);
+							double endColumnCounter = 0;
+							rs.MoveFirst();
+							// Finds the largest count of non-empty cells in any column j, taking
+							// RecordCount cells down from the start column; CopyFromRecordset can
+							// leave cells empty.
+							for (int j = 0; j < rs.RecordCount; j++)
+							{
+								_Excel.Range endColumnChecker = theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
+								if (oXL.WorksheetFunction.CountA(endColumnChecker) > endColumnCounter)
+								{
+									endColumnCounter = oXL.WorksheetFunction.CountA(endColumnChecker);
+								}
+							}
+							// If no column is fully filled, the block is cleared and rewritten
+							// cell by cell; values that cannot be assigned become empty strings.
+							if (endColumnCounter != rs.RecordCount)
+							{
+								_Excel.Range clearContentRange = theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]];
+								clearContentRange.ClearContents();
+								clearContentRange.Select();
+								rs.MoveFirst();
+								for (int j = 0; j < rs.RecordCount; j++)
+								{
+									for (int k = 0; k < rs.Fields.Count; k++)
+									{
+										try
+										{
+											clearContentRange.Cells[j + 1, k + 1].Value = rs.Fields[k].Value;
+										}
+										catch (Exception)
+										{
+											clearContentRange.Cells[j + 1, k + 1].Value = "";
+										}
+									}
+									rs.MoveNext();
+								}
+							}
+							if (currentTaskMethod.Parameters[7].ToLower() == "true")
+							{
+								// Headers go in the row above the data, so they are written only
+								// when the data does not start on row 1.
+								if (theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Row != 1)
+								{
+									for (int j = 0; j < rs.Fields.Count; j++)
+									{
+										theSheetWithHoles.Range[outputRangeStarting].Offset[-1, j].Value = rs.Fields[j].Name;
+									}
+								}
+							}
+							theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]].Select();
+							theWorkbook.Save();
+							theWorkbook.Close(false);
+							oXL.Quit();
+							// Quit alone can leave the Excel process running, so it is killed by
+							// the id recorded earlier.
+							Process.GetProcessById(excelProcessId).Kill();
+						}
+						else if (currentTaskMethod.Type.Contains("text"))
+						{
+							if (!System.IO.File.Exists(outputTarget))
+							{
+								StreamWriter tempSW = System.IO.File.CreateText(outputTarget);
+								tempSW.Flush();
+								tempSW.Close();
+							}
+							// Parameter 8 equal to exactly "True" overwrites the file; any other
+							// value appends.
+							if (currentTaskMethod.Parameters[8] == "True")
+							{
+								commaSepValuesOutputFile = new StreamWriter(outputTarget, false);
+							}
+							else
+							{
+								commaSepValuesOutputFile = new StreamWriter(outputTarget, true);
+							}
+							string delimiter = currentTaskMethod.Parameters[4];
+							if (delimiter == "")
+							{
+								delimiter = "\t";
+							}
+							if (currentTaskMethod.Parameters[7].ToLower() == "true")
+							{
+								string fieldHeaders = "";
+								for (int j = 0; j < rs.Fields.Count; j++)
+								{
+									fieldHeaders += rs.Fields[j].Name + delimiter;
+								}
+								// Trimming one character drops the trailing delimiter only when it
+								// is one character long.
+								fieldHeaders = fieldHeaders.Substring(0, fieldHeaders.Length - 1);
+								commaSepValuesOutputFile.WriteLine(fieldHeaders);
+							}
+							// The do-while writes at least one line, which is safe only because
+							// RecordCount > 0 was checked first.
+							do
+							{
+								string line = "";
+								for (int j = 0; j < rs.Fields.Count; j++)
+								{
+									try
+									{
+										line += rs.Fields[j].Value + delimiter;
+									}
+									catch (Exception)
+									{
+										line += delimiter;
+									}
+								}
+								line = line.Substring(0, line.Length - 1);
+								commaSepValuesOutputFile.WriteLine(line);
+								rs.MoveNext();
+							} while (!rs.EOF);
+							commaSepValuesOutputFile.Flush();
+							commaSepValuesOutputFile.Close();
+						}
+					}
+					rs.Close();
+				}
+				ha.CloseCurrentDatabase();
+				// Access is quit with save-all and then killed by process id, mirroring the Excel
+				// shutdown.
+				ha.Quit(_Access.AcQuitOption.acQuitSaveAll);
+				Process.GetProcessById(accessProcessId).Kill();
+				if (mr.Status != "Error")
+				{
+					mr.Status = "Active";
+					mr.ErrorCode = "0";
+					mr.ErrorMessage = "-";
+				}
+			}
+			catch (Exception caughtErr)
+			{
+				if (accessProcessId != 0)
+				{
+					Process.GetProcessById(accessProcessId).Kill();
+				}
+				if (excelProcessId != 0)
+				{
+					Process.GetProcessById(excelProcessId).Kill();
+				}
+				if (commaSepValuesOutputFile != null)
+				{
+					commaSepValuesOutputFile.Close();
+				}
+				mr.Status = "Error";
+				mr.ErrorCode = "1";
+				mr.ErrorMessage = caughtErr.Message;
+			}
+			return mr;
+		}
+    }
+}
