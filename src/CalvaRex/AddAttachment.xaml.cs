@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Ink;
 using Microsoft.Win32;
 using MaterialDesignThemes.Wpf;
+using tasker;
 
 namespace CalvaRex {
     /// <summary>

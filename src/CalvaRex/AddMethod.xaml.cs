@@ -13,6 +13,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Gma.System.MouseKeyHook;
 using System.Drawing.Printing;
+using tasker;
 
 namespace CalvaRex
 {
@@ -1026,7 +1027,7 @@ namespace CalvaRex
             else if (selected == "Copy / move / delete folder")
             {
                 contentMethod.ContentTemplate = this.FindResource("methodFolderTransfer") as DataTemplate;
-                newTaskMethod.Parameters = new ObservableCollection<string> { "Copy", "", "", "true", "Include" };
+                newTaskMethod.Parameters = new ObservableCollection<string> { "Copy", "", "", "true", "Include", "" };
             }
             else if (selected == "Rename file")
             {
@@ -1568,7 +1569,7 @@ namespace CalvaRex
             }
             else if (inputMethod.Type == "Download folder with FTP")
             {
-                contentMethod.ContentTemplate = this.FindResource("methodFTPDownload") as DataTemplate;
+                contentMethod.ContentTemplate = this.FindResource("methodFTPFolderDownload") as DataTemplate;
             }
             else if (inputMethod.Type == "Delete file with FTP")
             {
@@ -1580,7 +1581,7 @@ namespace CalvaRex
             }
             else if (inputMethod.Type == "Upload folder with FTP")
             {
-                contentMethod.ContentTemplate = this.FindResource("methodFTPUpload") as DataTemplate;
+                contentMethod.ContentTemplate = this.FindResource("methodFTPFolderUpload") as DataTemplate;
             }
             else if (inputMethod.Type == "Transfer file from FTP to FTP")
             {

@@ -17,6 +17,8 @@ using Dragablz.Dockablz;
 using Dragablz;
 using System.Windows.Documents;
 using System.Globalization;
+using tasker;
+using Trigger = tasker.Trigger;
 
 namespace CalvaRex
 {

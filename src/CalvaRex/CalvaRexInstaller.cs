@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using WindowsInput;
 using WindowsInput.Native;
 using Microsoft.Win32;
+using tasker;
 
 namespace CalvaRex
 {

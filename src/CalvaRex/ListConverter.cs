@@ -3,6 +3,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows.Data;
+using tasker;
 
 namespace CalvaRex
 {

@@ -42,6 +42,7 @@ using ExcelDataReader;
 using Renci.SshNet;
 using System.Security.Principal;
 using System.Dynamic;
+using tasker;
 
 namespace CalvaRex
 {

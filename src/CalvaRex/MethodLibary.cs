@@ -1,4 +1,4 @@
-namespace CalvaRex
+namespace tasker
 {
     public partial class MethodLibary
     {

@@ -18,6 +18,7 @@ namespace CalvaRex
     using MailKit;
     using MailKit.Security;
     using MailKit.Net.Smtp;
+    using MailKit.Net.Imap;
     using MailKit.Search;
 
     using FluentFTP;
@@ -62,7 +63,8 @@ namespace CalvaRex
     using System.Security.Cryptography.Pkcs;
 
     using ADODB;
-    using Org.Mentalis.Security.Cryptography;
+    using tasker;
+    using Trigger = tasker.Trigger;
 
     internal class TriggerLibrary
     {
@@ -869,6 +871,93 @@ namespace CalvaRex
                 {
                     adoDatabase.Close();
                 }
+            }
+
+            return maximumDateTime;
+        }
+
+        /// <summary>
+        /// Fires when a new e-mail arrives whose subject and sender contain Parameters[2] and [3]
+        /// (empty matches all) in the account Parameters[0], from the activation date
+        /// Parameters[1] on, checking every Parameters[5] minutes. New means arrived since the
+        /// later of the scheduler start and the last check; LastRun holds the last check time.
+        /// Returns now when fired, 9999 when not, 9998 on error (message in Status).
+        /// </summary>
+        public DateTime triggerEmail(Trigger currentTrigger, DateTime schedulerStart, List<EmailAccount> userEmailAccounts)
+        {
+            DateTime maximumDateTime = new DateTime(9999, 12, 31);
+            try
+            {
+                DateTime activeDate = DateTime.Parse(currentTrigger.Parameters[1]);
+                if (DateTime.Today < activeDate)
+                {
+                    return maximumDateTime;
+                }
+
+                string account = currentTrigger.Parameters[0];
+                string subject = currentTrigger.Parameters[2];
+                string sender = currentTrigger.Parameters[3];
+                int frequency = int.Parse(currentTrigger.Parameters[5]);
+
+                DateTime since = schedulerStart;
+                if (currentTrigger.LastRun != null && currentTrigger.LastRun != "-")
+                {
+                    DateTime lastCheckTime = DateTime.Parse(currentTrigger.LastRun);
+                    if ((DateTime.Now - lastCheckTime).TotalMinutes < frequency)
+                    {
+                        return maximumDateTime;
+                    }
+                    if (lastCheckTime > since)
+                    {
+                        since = lastCheckTime;
+                    }
+                }
+                // Arrival times have whole seconds, as LastRun has; a mail in the same second as
+                // the last check may fire twice rather than never.
+                since = since.AddTicks(-(since.Ticks % TimeSpan.TicksPerSecond));
+                DateTime checkTime = DateTime.Now;
+
+                bool found = false;
+                EmailAccount emailAccount = utils.getEmailAccount(account, userEmailAccounts);
+                if (emailAccount.Server == "Outlook")
+                {
+                    Outlook.Application application = new Outlook.Application();
+                    Outlook.NameSpace outlookNamespace = application.GetNamespace("MAPI");
+                    Outlook.MAPIFolder inbox = outlookNamespace.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
+                    Outlook.Items items = inbox.Items.Restrict("[ReceivedTime] >= '" + since.ToString("g") + "'");
+                    foreach (object item in items)
+                    {
+                        Outlook.MailItem mail = item as Outlook.MailItem;
+                        if (mail != null && mail.ReceivedTime >= since
+                            && mail.Subject.ToLower().Contains(subject.ToLower())
+                            && mail.SenderEmailAddress.ToLower().Contains(sender.ToLower()))
+                        {
+                            found = true;
+                        }
+                    }
+                }
+                else
+                {
+                    MethodLibary methods = new MethodLibary();
+                    using (ImapClient client = methods.connectIMAP(emailAccount))
+                    {
+                        client.Inbox.Open(FolderAccess.ReadOnly);
+                        found = methods.searchInbox(client, since, subject, sender).Count > 0;
+                        client.Disconnect(true);
+                    }
+                }
+
+                if (found)
+                {
+                    maximumDateTime = DateTime.Now;
+                }
+                currentTrigger.LastRun = checkTime.ToString();
+                currentTrigger.Status = "";
+            }
+            catch (Exception e)
+            {
+                maximumDateTime = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
+                currentTrigger.Status = e.Message;
             }
 
             return maximumDateTime;

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using MaterialDesignThemes.Wpf;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using tasker;
 
 namespace CalvaRex
 {

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using MaterialDesignThemes.Wpf;
+using tasker;
 
 namespace CalvaRex
 {

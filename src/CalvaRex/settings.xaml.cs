@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using System.Threading.Tasks;
 using MaterialDesignThemes.Wpf;
 using MaterialDesignThemes.Wpf.Transitions;
+using tasker;
 
 namespace CalvaRex
 {

@@ -10,6 +10,7 @@ using System.Drawing.Printing;
 using Dragablz;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Win32;
+using CalvaRex;
 
 namespace tasker
 {

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using MailKit.Net.Pop3;
 using System.Collections.ObjectModel;
+using CalvaRex;
 
 namespace tasker
 {

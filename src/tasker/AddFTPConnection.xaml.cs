@@ -7,6 +7,7 @@ using System.Net;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using System.Collections.ObjectModel;
+using CalvaRex;
 
 namespace tasker
 {

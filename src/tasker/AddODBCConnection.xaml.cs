@@ -7,6 +7,7 @@ using System.Windows.Shapes;
 using Microsoft.Win32;
 using ADODB;
 using MaterialDesignThemes.Wpf;
+using CalvaRex;
 
 namespace tasker
 {

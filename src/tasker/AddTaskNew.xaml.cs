@@ -12,6 +12,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using WF = System.Windows.Forms;
+using CalvaRex;
 
 namespace tasker
 {

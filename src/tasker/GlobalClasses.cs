@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 
@@ -97,16 +98,97 @@ namespace tasker
         public DateTime NextRun { get; set; }
     }
 
-    public class ODBCConnection
-    {
-        public string Name { get; set; }
-        public string ConnectionString { get; set; }
-        public string Encryption { get; set; }
-    }
-
     public class DialogContent
     {
         public string Header { get; set; }
         public string Subheader { get; set; }
+    }
+
+    /// <summary>
+    /// A user task: its triggers, its chain of actions and its run state. Flags are kept as "True"/"False" text.
+    /// </summary>
+    public class TaskConfig
+    {
+        public int ID { get; set; }
+        public int OrderID { get; set; }
+        public string Name { get; set; }
+        public List<Trigger> Triggers { get; set; }
+        public List<Method> Methods { get; set; }
+        public string Status { get; set; }
+        public string StatusMessage { get; set; }
+        public string LastRun { get; set; }
+        public string NextRun { get; set; }
+        public string LastModified { get; set; }
+        public string ExecutionType { get; set; }
+        public string TriggerConditions { get; set; }
+        public string DeactivateOnError { get; set; }
+        public int DelayActionsAfterTriggerFire { get; set; }
+        public string ActivationDateTime { get; set; }
+        public string ExpiryDateTime { get; set; }
+    }
+
+    /// <summary>
+    /// One action of a task: its type, the name the user gave it and its parameters in the order its method reads them.
+    /// </summary>
+    public class Method : INotifyPropertyChanged
+    {
+        public string Name { get; set; }
+        public string Type { get; set; }
+        public string StatusMessage { get; set; }
+
+        string _status;
+        public string Status
+        {
+            set
+            {
+                if (value != _status)
+                {
+                    _status = value;
+                    Notify("Status");
+                }
+            }
+            get { return _status; }
+        }
+
+        // The action editor gives a new list when the action type changes, so its fields bind to the new one.
+        ObservableCollection<string> _parameters;
+        public ObservableCollection<string> Parameters
+        {
+            set
+            {
+                if (value != _parameters)
+                {
+                    _parameters = value;
+                    Notify("Parameters");
+                }
+            }
+            get { return _parameters; }
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        protected void Notify(string propertyName)
+        {
+            if (this.PropertyChanged != null)
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+
+    public class EmailAccount
+    {
+        public string DisplayName { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string Server { get; set; }
+        public ObservableCollection<string> ServerParameters { get; set; }
+    }
+
+    public class FTPConnection
+    {
+        public string Type { get; set; }
+        public string Host { get; set; }
+        public string Port { get; set; }
+        public string Username { get; set; }
+        public string Pwd { get; set; }
+        public string SSL { get; set; }
     }
 }

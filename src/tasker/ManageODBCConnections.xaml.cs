@@ -6,6 +6,7 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using ADODB;
 using MaterialDesignThemes.Wpf;
+using CalvaRex;
 
 namespace tasker
 {

@@ -40,6 +40,7 @@ using Method = tasker.Method;
 using XmlDocument = System.Xml.XmlDocument;
 using System.Security.Permissions;
 using System.IO.Compression;
+using CalvaRex;
 
 namespace tasker
 {
@@ -261,7 +262,7 @@ namespace tasker
                             // Quit alone may leave the process running, so the captured process is
                             // killed as well. xlState is not reset afterwards, so the catch would
                             // try to kill the same id again if a later step threw.
-                            Process.GetProcessById(xlState).Kill();
+                            if (xlState != 0) { Process.GetProcessById(xlState).Kill(); }
                         }
                         else if (currentTaskMethod.Type.Contains("text") == true)
                         {
@@ -274,9 +275,9 @@ namespace tasker
                                 sw.Close();
                             }
 
-                            // Parameter 8 set to "true" overwrites the file. Any other value
-                            // appends, and unlike parameter 7 the match here is case-sensitive.
-                            if (currentTaskMethod.Parameters[8] == "true")
+                            // Parameter 8 set to "true" in any case overwrites the file. Any other
+                            // value appends.
+                            if (currentTaskMethod.Parameters[8].ToLower() == "true")
                             {
                                 submissionText = new StreamWriter(savePath, false);
                             }

@@ -216,7 +216,7 @@ namespace tasker
                 }
 
                 excelApp.Quit();
-                Process.GetProcessById(excelProcessId).Kill();
+                if (excelProcessId != 0) { Process.GetProcessById(excelProcessId).Kill(); }
 
                 // The codes "0" and "1" with "Active"/"Error" are what callers read. A failure
                 // records only the exception message.

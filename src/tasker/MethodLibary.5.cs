@@ -66,9 +66,9 @@ namespace tasker
                 int iRowsCount = xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Rows.Count();
                 int iColumnsCount = xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Columns.Count();
 
-                // Only the exact string "true" overwrites. Any other value appends to the existing
+                // Only "true" in any case overwrites. Any other value appends to the existing
                 // file.
-                if (System.IO.File.Exists(textFilePath) && overwriteExisting == "true")
+                if (System.IO.File.Exists(textFilePath) && overwriteExisting.ToLower() == "true")
                 {
                     System.IO.File.Delete(textFilePath);
                 }
@@ -80,7 +80,7 @@ namespace tasker
                     newFile.Close();
                 }
 
-                if (overwriteExisting == "true")
+                if (overwriteExisting.ToLower() == "true")
                 {
                     sw = new System.IO.StreamWriter(textFilePath, false);
                 }
@@ -113,7 +113,7 @@ namespace tasker
                 xlWorkBook.Close(false);
                 xlApp.Quit();
 
-                Process.GetProcessById(iProcessId).Kill();
+                if (iProcessId != 0) { Process.GetProcessById(iProcessId).Kill(); }
 
                 // "Active" with error code "0" marks success.
                 excelToTextTransferResult.Status = "Active";

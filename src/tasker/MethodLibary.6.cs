@@ -16,7 +16,6 @@ using System.Threading;
 using System.Data.OleDb;
 using Excel = Microsoft.Office.Interop.Excel;
 using Renci.SshNet;
-using ChoPGP;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 namespace tasker
@@ -41,9 +40,9 @@ namespace tasker
             StreamReader csv = null;
             try
             {
-                // Excel is started by its COM class id, which gives a new instance for this step
-                // rather than attaching to one the user has open.
-                Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("00024500-0000-0000-C000-000000000046")));
+                // Excel is started as a new instance for this step rather than attaching to one the
+                // user has open.
+                Excel.Application excel = new Excel.Application();
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
                 // The process id is read from the window handle so that the instance can be killed
@@ -124,7 +123,7 @@ namespace tasker
                 excel.Quit();
                 // Kill runs after Quit; if the process has already exited, GetProcessById throws,
                 // and the catch reports an error even though the workbook was saved.
-                Process.GetProcessById(pid).Kill();
+                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -158,7 +157,7 @@ namespace tasker
                     // still 0 and nothing gets killed.
                     seconds = int.Parse(currentTaskMethod.Parameters[1]);
                 }
-                Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("00024500-0000-0000-C000-000000000046")));
+                Excel.Application excel = new Excel.Application();
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
@@ -175,7 +174,7 @@ namespace tasker
                 Thread.Sleep(seconds * 1000);
                 workbook.Close(true);
                 excel.Quit();
-                Process.GetProcessById(pid).Kill();
+                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -208,7 +207,7 @@ namespace tasker
                     // the wait below stays fixed at 3 seconds.
                     int.Parse(currentTaskMethod.Parameters[1]);
                 }
-                Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("00024500-0000-0000-C000-000000000046")));
+                Excel.Application excel = new Excel.Application();
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
@@ -224,7 +223,7 @@ namespace tasker
                 Thread.Sleep(3000);
                 workbook.Close(true);
                 excel.Quit();
-                Process.GetProcessById(pid).Kill();
+                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -281,7 +280,7 @@ namespace tasker
             int pid = 0;
             try
             {
-                Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("00024500-0000-0000-C000-000000000046")));
+                Excel.Application excel = new Excel.Application();
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
@@ -310,7 +309,7 @@ namespace tasker
                 }
                 workbook.Close(true);
                 excel.Quit();
-                Process.GetProcessById(pid).Kill();
+                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -340,7 +339,7 @@ namespace tasker
             int pid = 0;
             try
             {
-                Excel.Application excel = (Excel.Application)Activator.CreateInstance(Type.GetTypeFromCLSID(Guid.Parse("00024500-0000-0000-C000-000000000046")));
+                Excel.Application excel = new Excel.Application();
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
@@ -376,7 +375,7 @@ namespace tasker
                 }
                 workbook.Close(true);
                 excel.Quit();
-                Process.GetProcessById(pid).Kill();
+                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";

@@ -1,4 +1,3 @@
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Win32;
 using Microsoft.Office.Interop.Excel;
 using MailKit.Net.Pop3;
@@ -33,8 +32,6 @@ using ICSharpCode.SharpZipLib.Core;
 using Renci.SshNet;
 using System.Timers;
 using System.Windows.Controls;
-using IWshRuntimeLibrary;
-using ChoPGP;
 
 namespace tasker
 {

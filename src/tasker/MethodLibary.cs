@@ -18,19 +18,26 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
-using ChoETL;
 using System.Net.Security;
 using System.Collections.Generic;
 using Renci.SshNet.Sftp;
 using Dragablz.Dockablz;
+using CalvaRex;
 
 namespace tasker
 {
     public partial class MethodLibary
     {
         //This method is used to kill a process by ms windows application
-        [DllImport("User32.dll")]
-        static extern uint GetWindowThreadProcessId(IntPtr hWnd, out int lpdwProcessId);
+        [DllImport("User32.dll", EntryPoint = "GetWindowThreadProcessId")]
+        static extern uint GetWindowThreadProcessIdNative(IntPtr hWnd, out int lpdwProcessId);
+
+        // A zero handle is no window and so no process (the stand-ins for the Office programs have no window).
+        static uint GetWindowThreadProcessId(IntPtr hWnd, out int lpdwProcessId)
+        {
+            lpdwProcessId = 0;
+            return hWnd == IntPtr.Zero ? 0 : GetWindowThreadProcessIdNative(hWnd, out lpdwProcessId);
+        }
 
         [DllImport("user32")]
         public static extern bool ExitWindowsEx(uint uFlags, uint dwReason);
@@ -39,6 +46,7 @@ namespace tasker
         public static extern void LockWorkStation();
 
         bool outlookSearchComplete = false;
+        private UtilLibrary utils = new UtilLibrary();
 
         //Excel
         public MethodResult runExcelMacro(Method currentTaskMethod)
@@ -622,9 +630,9 @@ namespace tasker
                         body += "</body></html>";
                     }
                     msg.HTMLBody = body;
-                    // With sendNow set to "True" the mail is sent and the session is logged off.
+                    // With sendNow set to "true" in any case the mail is sent and the session is logged off.
                     // Otherwise the mail is shown as a draft for the user to finish.
-                    if (sendNow == "True")
+                    if (sendNow.ToLower() == "true")
                     {
                         msg.Send();
                         outlookNamespace.Logoff();

@@ -190,9 +190,9 @@ namespace tasker
 								tempSW.Flush();
 								tempSW.Close();
 							}
-							// Parameter 8 equal to exactly "True" overwrites the file; any other
+							// Parameter 8 equal to "true" in any case overwrites the file; any other
 							// value appends.
-							if (currentTaskMethod.Parameters[8] == "True")
+							if (currentTaskMethod.Parameters[8].ToLower() == "true")
 							{
 								commaSepValuesOutputFile = new StreamWriter(outputTarget, false);
 							}

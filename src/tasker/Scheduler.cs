@@ -6,13 +6,14 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using CalvaRex;
 
 namespace tasker
 {
     public class Scheduler
     {
         MethodLibary methods = new MethodLibary();
-        TriggerLibrary triggers = new TriggerLibrary();
+        CalvaRex.TriggerLibrary triggers = new CalvaRex.TriggerLibrary();
         UtilLibrary utils = new UtilLibrary();
         BackgroundWorker worker = new BackgroundWorker();
         public bool schedulerRunning;
@@ -26,6 +27,7 @@ namespace tasker
         public List<EmailAccount> userEmailAccounts = new List<EmailAccount>();
         public List<ODBCConnection> userODBCAccounts = new List<ODBCConnection>();
         public List<FTPConnection> userFTPAccounts = new List<FTPConnection>();
+        public List<DynamicVariable> userDynamicVariables = new List<DynamicVariable>();
         DateTime serviceLastConfigUpdateCheck = DateTime.Now;
         public MainWindow UI;
         public bool serviceRun;
@@ -64,6 +66,16 @@ namespace tasker
                 }
                 unlockRun = true;
             }
+        }
+
+        /// <summary>
+        /// Hands the user's dynamic variables, and the ODBC connections their database sources use, to the
+        /// parameter parsing (utils.parseFormula) of every action run.
+        /// </summary>
+        public void loadUserData()
+        {
+            UtilLibrary.userDynamicVariables = userDynamicVariables;
+            UtilLibrary.userODBCAccounts = userODBCAccounts;
         }
 
         /// <summary>
@@ -168,6 +180,8 @@ namespace tasker
                             userTasks = utils.readConfigs(appSettings, false);
                             userEmailAccounts = utils.readEmailConfigs(appSettings);
                             userODBCAccounts = utils.readODBCConfigs(appSettings);
+                            userDynamicVariables = utils.readDynamicVariableConfigs(appSettings);
+                            loadUserData();
                             utils.writeToLogFile(appSettings, DateTime.Now.ToString() + ": CalvaRexService: New task configuration detected, " + userTasks.Count.ToString() + " tasks found");
                             firstRun = true;
                         }
@@ -462,6 +476,10 @@ namespace tasker
             {
                 res = methods.pdfDelete(inputMethod);
             }
+            else if (inputMethod.Type == "Convert images to PDF")
+            {
+                res = methods.pdfConvertImage(inputMethod);
+            }
             else if (inputMethod.Type == "Open website")
             {
                 res = methods.openWebsite(inputMethod);
@@ -485,6 +503,14 @@ namespace tasker
             else if (inputMethod.Type == "Transfer file from FTP to FTP")
             {
                 res = methods.ftpTransfer(inputMethod, userFTPAccounts);
+            }
+            else if (inputMethod.Type == "Download folder with FTP")
+            {
+                res = methods.ftpFolderDownload(inputMethod, userFTPAccounts);
+            }
+            else if (inputMethod.Type == "Upload folder with FTP")
+            {
+                res = methods.ftpFolderUpload(inputMethod, userFTPAccounts);
             }
             else if (inputMethod.Type == "Convert Word to PDF")
             {
@@ -565,6 +591,14 @@ namespace tasker
             else if (inputMethod.Type == "Decrypt a file with PGP")
             {
                 res = methods.decryptFilePGP(inputMethod);
+            }
+            else if (inputMethod.Type == "Playback / record mouse and keyboard")
+            {
+                res = methods.mouseKeyboardPlayback(inputMethod);
+            }
+            else if (inputMethod.Type == "Move the mouse")
+            {
+                res = methods.moveMouse(inputMethod);
             }
             else if (inputMethod.Type == "Restore task configs")
             {

@@ -15,6 +15,7 @@ using System.Data.OleDb;
 
 using Microsoft.Win32;
 using System.Dynamic;
+using CalvaRex;
 
 namespace tasker
 {

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Forms;
 using Button = System.Windows.Controls.Button;
 using Application = System.Windows.Application;
+using CalvaRex;
 
 namespace tasker
 {

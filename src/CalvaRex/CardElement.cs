@@ -1,6 +1,6 @@
 using System;
 
-namespace tasker
+namespace CalvaRex
 {
     /// <summary>
     /// Fields of a display card. All values are text, including the ID and the number title.
@@ -12,6 +12,7 @@ namespace tasker
         public String cardSubheaderElement { get; set; }
         public String cardID { get; set; }
         public String cardNumberTitle { get; set; }
+        public String cardStatus { get; set; }
 
         public CardElement() { }
     }

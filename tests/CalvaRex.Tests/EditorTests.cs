@@ -1,0 +1,94 @@
+using System;
+using System.Collections.ObjectModel;
+using System.IO;
+using tasker;
+using Xunit;
+
+namespace CalvaRex.Tests
+{
+    /// <summary>
+    /// The checks and texts behind the action and trigger editors: what AddMethod and AddTrigger
+    /// accept, the weekly day order AddTask stores and the attachment rows of an e-mail action.
+    /// </summary>
+    public class EditorTests
+    {
+        private readonly UtilLibrary utils = new UtilLibrary();
+        private readonly string source = Path.Combine(Path.GetTempPath(), "in", "report.txt");
+        private readonly string target = Path.Combine(Path.GetTempPath(), "out", "report.txt");
+
+        private static Method action(string type, params string[] parameters)
+        {
+            return new Method { Type = type, Parameters = new ObservableCollection<string>(parameters) };
+        }
+
+        private static Trigger timeTrigger(string recurrence, string time, string days)
+        {
+            return new Trigger
+            {
+                Type = "On time",
+                Parameters = new ObservableCollection<string> { recurrence, time, days, "", "", "", "", "", "", DateTime.Now.ToShortDateString(), "1" }
+            };
+        }
+
+        [Fact]
+        public void CompleteActionsAreAccepted()
+        {
+            Assert.True(utils.validateMethod(action("Copy / move / delete file", "Copy", source, target, "true", "")));
+            Assert.True(utils.validateMethod(action("Copy / move / delete file", "Delete", source, "", "true", "")));
+            Assert.True(utils.validateMethod(action("Send email with plain text", "me@example.org", "you@example.org", "", "", "Report", "", "", "False", "", "")));
+            Assert.True(utils.validateMethod(action("Transfer text file data to Excel", source, ";", target, "", "", "true")));
+            Assert.True(utils.validateMethod(action("No action", "", "", "", "", "")));
+        }
+
+        [Fact]
+        public void IncompleteActionsAreRefused()
+        {
+            // Copy and move need a target; only delete does without.
+            Assert.False(utils.validateMethod(action("Copy / move / delete file", "Copy", source, "", "true", "")));
+            Assert.False(utils.validateMethod(action("Send email with plain text", "me@example.org", "", "", "", "Report", "", "", "False", "", "")));
+            Assert.False(utils.validateMethod(action("Run ODBC database SQL / stored procedure", "", "select 1", "", "", "", "")));
+            // The text import splits on exactly one character.
+            Assert.False(utils.validateMethod(action("Transfer text file data to Excel", source, ";;", target, "", "", "true")));
+            Assert.False(utils.validateMethod(action(null, "", "", "", "", "")));
+        }
+
+        [Fact]
+        public void CardTextsComeFromTheParameters()
+        {
+            Method copy = action("Copy / move / delete file", "Move", source, target, "true", "");
+
+            Assert.Equal("Move file", utils.getSimplifiedMethodType(copy));
+            Assert.Equal(source + " -> " + target, utils.getMethodDescription(copy, "subheading"));
+        }
+
+        [Fact]
+        public void TimeTriggersNeedTheirRecurrenceFields()
+        {
+            Assert.True(utils.validateTrigger(timeTrigger("Daily", "08:30:00", "")));
+            Assert.True(utils.validateTrigger(timeTrigger("Weekly", "08:30:00", "Monday,Friday")));
+            Assert.Equal("Weekly on Monday, Friday at 08:30:00", utils.getTriggerDescription(timeTrigger("Weekly", "08:30:00", "Monday,Friday"), "subheading"));
+
+            // A weekly trigger without days, or a time the scheduler cannot read, is refused.
+            Assert.False(utils.validateTrigger(timeTrigger("Weekly", "08:30:00", "")));
+            Assert.False(utils.validateTrigger(timeTrigger("Daily", "8.30", "")));
+            Assert.False(utils.validateTrigger(new Trigger { Type = "File created", Parameters = new ObservableCollection<string> { "", DateTime.Now.ToShortDateString() } }));
+        }
+
+        [Fact]
+        public void WeeklyDaysAreStoredInWeekOrder()
+        {
+            Assert.Equal("Monday,Wednesday,Sunday", utils.orderTimeTriggerWeekly("Sunday,Monday,Wednesday"));
+            Assert.Equal("", utils.orderTimeTriggerWeekly(""));
+        }
+
+        [Fact]
+        public void AttachmentEntriesAreDescribedByKind()
+        {
+            Assert.Equal("File: " + source, utils.getAttachmentDescription("File¢" + source));
+            Assert.Equal("Image {logo}: " + source, utils.getAttachmentDescription("Image¢" + source + "¢{logo}"));
+            Assert.Equal("Database data {sales}: shop - select * from sales", utils.getAttachmentDescription("Database data¢shop¢select * from sales¢{sales}"));
+            // The empty entry in front of the first '§' describes as nothing.
+            Assert.Equal("", utils.getAttachmentDescription(""));
+        }
+    }
+}
