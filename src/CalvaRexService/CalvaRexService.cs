@@ -28,7 +28,7 @@ namespace CalvaRexService
         {
             scheduler = new Scheduler { serviceRun = true };
             scheduler.appSettings = utils.readAppSettings(args[0]);
-            scheduler.userTasks = utils.readConfigs(scheduler.appSettings, true);
+            scheduler.userTasks = utils.readConfigs(scheduler.appSettings, false);
             scheduler.userEmailAccounts = utils.readEmailConfigs(scheduler.appSettings);
             scheduler.userODBCAccounts = utils.readODBCConfigs(scheduler.appSettings);
             scheduler.userFTPAccounts = utils.readFTPConfigs(scheduler.appSettings);

@@ -608,14 +608,13 @@ namespace tasker
         }
 
         /// <summary>
-        /// Starts the service with the config folder as its start argument. The service starts
-        /// from the service copy of the tasks, so the window's list is written there first.
+        /// Starts the service with the config folder as its start argument; it reads the window's
+        /// configs from there and writes its run results to the service copy (configService.xml).
         /// </summary>
         public bool startService(string configDir, Scheduler scheduler)
         {
             try
             {
-                writeConfigs(scheduler.userTasks, scheduler.appSettings, true);
                 using (ServiceController service = new ServiceController(serviceName))
                 {
                     service.Start(new string[] { configDir });

@@ -26,11 +26,7 @@ namespace WindowsInput
     public interface IKeyboardSimulator
     {
         IKeyboardSimulator KeyPress(VirtualKeyCode keyCode);
-        IKeyboardSimulator ModifiedKeyStroke(VirtualKeyCode modifierKeyCode, VirtualKeyCode keyCode);
         IKeyboardSimulator ModifiedKeyStroke(IEnumerable<VirtualKeyCode> modifierKeyCodes, VirtualKeyCode keyCode);
-        IKeyboardSimulator ModifiedKeyStroke(VirtualKeyCode modifierKey, IEnumerable<VirtualKeyCode> keyCodes);
-        IKeyboardSimulator ModifiedKeyStroke(IEnumerable<VirtualKeyCode> modifierKeyCodes, IEnumerable<VirtualKeyCode> keyCodes);
-        IKeyboardSimulator TextEntry(string text);
     }
 
     public interface IMouseSimulator
@@ -52,27 +48,7 @@ namespace WindowsInput
             return this;
         }
 
-        public IKeyboardSimulator ModifiedKeyStroke(VirtualKeyCode modifierKeyCode, VirtualKeyCode keyCode)
-        {
-            return this;
-        }
-
         public IKeyboardSimulator ModifiedKeyStroke(IEnumerable<VirtualKeyCode> modifierKeyCodes, VirtualKeyCode keyCode)
-        {
-            return this;
-        }
-
-        public IKeyboardSimulator ModifiedKeyStroke(VirtualKeyCode modifierKey, IEnumerable<VirtualKeyCode> keyCodes)
-        {
-            return this;
-        }
-
-        public IKeyboardSimulator ModifiedKeyStroke(IEnumerable<VirtualKeyCode> modifierKeyCodes, IEnumerable<VirtualKeyCode> keyCodes)
-        {
-            return this;
-        }
-
-        public IKeyboardSimulator TextEntry(string text)
         {
             return this;
         }
