@@ -39,18 +39,41 @@ namespace tasker
             { "Send email with plain text", "Send email", "To {1}: {4}", Req(0, 1) },
             { "Send email with files, images or database data", "Send email", "To {1}: {4}", Req(0, 1) },
             { "Send email with status of active tasks", "Send task status", "To {1}", Req(0, 1) },
+            { "Save emails to drive", "Save emails", saveEmailsDescription, Req(0, 1, 5) },
+            { "Save email attachments to drive", "Save attachments", saveEmailsDescription, Req(0, 1, 5) },
 
             // Files and folders
             { "Copy / move / delete file", "{0} file", transferDescription, Req(0, 1), m => m.Parameters[0] == "Delete" || filled(m.Parameters, 2) },
             { "Copy / move / delete folder", "{0} folder", transferDescription, Req(0, 1), m => m.Parameters[0] == "Delete" || filled(m.Parameters, 2) },
             { "Create folder", "Create folder", "{0}", Req(0) },
+            { "Open folder", "Open folder", "{0}", Req(0) },
+            { "Rename file", "Rename file", "{0} -> {1}", Req(0, 1) },
+            { "Rename folder", "Rename folder", "{0} -> {1}", Req(0, 1) },
             { "Zip file / folder", "Zip", "{1} -> {2}", Req(1, 2) },
             { "Unzip file", "Unzip", "{1} -> {2}", Req(1, 2) },
             { "Backup task configs", "Backup task configs", "To {2}", Req(2) },
+            { "Restore task configs", "Restore task configs", "From {2}", Req(2) },
 
             // Programs
             { "Run a program", "Run program", "{0} {1}", Req(0) },
             { "Stop a program", "Stop program", "{0}", Req(0) },
+
+            // Scripts
+            { "Run a VB script", "Run VB script", "{0} {1}", Req(0) },
+            { "Run a Python script", "Run Python script", "{0} {1}", Req(0) },
+            { "Run an R script", "Run R script", "{0} {1}", Req(0) },
+            { "Run a Powershell script", "Run Powershell script", "{0} {1}", Req(0) },
+            { "Run a Javascript", "Run Javascript", "{0} {1}", Req(0) },
+
+            // Computer
+            { "Lock computer", "Lock computer", "", Req() },
+            { "Log off from computer", "Log off", "", Req() },
+            { "Restart computer", "Restart computer", "", Req() },
+            { "Shut down computer", "Shut down computer", "", Req() },
+            { "Display a message", "Display message", "{0}", Req(0) },
+            { "Print a document", "Print document", "{0}", Req(0) },
+            { "Playback / record mouse and keyboard", "Play back mouse and keyboard", recordingDescription, Req(0) },
+            { "Move the mouse", "Move the mouse", "To {0}, {1}", Req(0, 1), m => numberOrEmpty(m.Parameters, 0) && numberOrEmpty(m.Parameters, 1) },
 
             // Excel
             { "Copy-paste Excel data", "{6} Excel data", "{0} ({1}) -> {3} ({4})", Req(0, 1, 3, 4, 6, 7), m => filled(m.Parameters, 2) == filled(m.Parameters, 5) },
@@ -62,6 +85,8 @@ namespace tasker
             { "Transfer Excel data to text file", "Excel to text file", "{0} ({1}) -> {3}", Req(0, 1, 3) },
             { "Transfer Excel data to Access", "Excel to Access", "{0} ({1}) -> {3} ({4})", Req(0, 1, 2, 3, 4) },
             { "Transfer text file data to Excel", "Text file to Excel", "{0} -> {2} ({3})", Req(0, 1, 2), m => m.Parameters[1].Length == 1 },
+            { "Print Excel data to PDF", "Excel to PDF", "{0} ({1}) -> {3}", Req(0, 1, 3) },
+            { "Convert Excel range to screenshot", "Excel range to image", "{0} ({1}) {2} -> {3}", Req(0, 1, 2, 3) },
 
             // Access
             { "Run Access query / SQL", "Run Access query", "{0}: {1}", Req(0, 1) },
@@ -72,6 +97,40 @@ namespace tasker
             { "Run ODBC database SQL / stored procedure", "Run ODBC SQL", "{0}: {1}", Req(0, 1) },
             { "Transfer ODBC database data to Excel file", "ODBC to Excel", "{0} -> {3} ({5})", Req(0, 1, 3) },
             { "Transfer ODBC database data to text file", "ODBC to text file", "{0} -> {3}", Req(0, 1, 3) },
+
+            // Word
+            { "Convert Word to PDF", "Word to PDF", "{0} -> {1}", Req(0, 1) },
+            { "Open Word document", "Open Word document", "{0}", Req(0) },
+            { "Refresh Word links", "Refresh Word links", "{0}", Req(0) },
+            { "Replace Word text", "Replace Word text", "{0}: {1} -> {2}", Req(0, 1) },
+            { "Transfer Excel range to Word", "Excel range to Word", "{0} ({1}) -> {3}", Req(0, 1, 3) },
+            { "Transfer Excel chart to Word", "Excel chart to Word", "{0} ({1}) {2} -> {3}", Req(0, 1, 2, 3) },
+
+            // PDF
+            { "Merge PDF files", "Merge PDF", pdfMergeDescription, Req(0, 2) },
+            { "Split PDF file", "Split PDF", pdfSplitDescription, Req(0) },
+            { "Delete pages from PDF", "Delete PDF pages", pdfDeleteDescription, Req(0, 2) },
+            { "Convert images to PDF", "Images to PDF", "{0} -> {1}", Req(0, 1) },
+
+            // Web, FTP and SFTP
+            { "Open website", "Open website", "{0}", Req(0) },
+            { "Download file from website", "Download file", "{0} -> {1}", Req(0, 1) },
+            { "Download file with FTP", "FTP download", "{0}: {1} -> {2}", Req(0, 1, 2) },
+            { "Download folder with FTP", "FTP folder download", "{0}: {1} -> {2}", Req(0, 1, 2) },
+            { "Upload file with FTP", "FTP upload", "{1} -> {0}: {2}", Req(0, 1, 2) },
+            { "Upload folder with FTP", "FTP folder upload", "{1} -> {0}: {2}", Req(0, 1, 2) },
+            { "Delete file with FTP", "FTP delete", "{0}: {1}", Req(0, 1) },
+            { "Transfer file from FTP to FTP", "FTP transfer", withMoveNote("{0}: {1} -> {2}: {3}"), Req(0, 1, 2, 3) },
+            { "Download file with SFTP", "SFTP download", "{0}: {1} -> {2}", Req(0, 1, 2) },
+            { "Upload file with SFTP", "SFTP upload", "{1} -> {0}: {2}", Req(0, 1, 2) },
+            { "Delete file with SFTP", "SFTP delete", "{0}: {1}", Req(0, 1) },
+            { "Transfer file from SFTP to SFTP", "SFTP transfer", withMoveNote("{0}: {1} -> {2}: {3}"), Req(0, 1, 2, 3) },
+            { "Copy / move file with SFTP", "SFTP copy / move", withMoveNote("{0}: {1} -> {2}"), Req(0, 1, 2) },
+
+            // PGP
+            { "Generate a PGP key", "Generate PGP key", "{3} -> {0}, {1}", Req(0, 1, 3, 4) },
+            { "Encrypt a file with PGP", "Encrypt with PGP", "{0} -> {1} (key {2})", Req(0, 1, 2) },
+            { "Decrypt a file with PGP", "Decrypt with PGP", "{0} -> {1} (key {2})", Req(0, 1, 2, 3) },
 
             { "No action", "No action", "", Req() },
         };
@@ -290,6 +349,74 @@ namespace tasker
                 return method.Parameters[1];
             }
             return method.Parameters[1] + " -> " + method.Parameters[2];
+        }
+
+        /// <summary>
+        /// The description of the FTP / SFTP transfers and the SFTP copy, marked when Parameters[4]
+        /// says the source is moved.
+        /// </summary>
+        private static Func<Method, string> withMoveNote(string text)
+        {
+            return m => format(text, m.Parameters) + (filled(m.Parameters, 4) && m.Parameters[4].ToLower() == "true" ? " (move)" : "");
+        }
+
+        /// <summary>
+        /// Parameters of both e-mail savers: [0] account, [1] folder, [2] subject and [3] sender
+        /// filters, [4] attachment name filter (attachments only), [5]/[6] period and unit.
+        /// </summary>
+        private static string saveEmailsDescription(Method method)
+        {
+            string description = format("{0} (last {5} {6}) -> {1}", method.Parameters);
+            if (filled(method.Parameters, 2))
+            {
+                description += format(", subject contains \"{2}\"", method.Parameters);
+            }
+            if (filled(method.Parameters, 3))
+            {
+                description += format(", sender contains \"{3}\"", method.Parameters);
+            }
+            if (filled(method.Parameters, 4) && method.Type == "Save email attachments to drive")
+            {
+                description += format(", name contains \"{4}\"", method.Parameters);
+            }
+            return description;
+        }
+
+        /// <summary>
+        /// A recording is a '÷'-separated list of steps; the card shows how many there are.
+        /// </summary>
+        private static string recordingDescription(Method method)
+        {
+            return format("{0}", method.Parameters).Split('÷').Count(s => s != "") + " recorded step(s)";
+        }
+
+        private static string pdfMergeDescription(Method method)
+        {
+            if (filled(method.Parameters, 1))
+            {
+                return format("{0} + {1} -> {2}", method.Parameters);
+            }
+            return format("{0} -> {2}", method.Parameters);
+        }
+
+        private static string pdfSplitDescription(Method method)
+        {
+            string description = filled(method.Parameters, 1) ? format("{0} -> {1}", method.Parameters) : format("{0}", method.Parameters);
+            if (filled(method.Parameters, 2))
+            {
+                description += format(" (pages {2})", method.Parameters);
+            }
+            return description;
+        }
+
+        private static string pdfDeleteDescription(Method method)
+        {
+            string description = format("Pages {2} of {0}", method.Parameters);
+            if (filled(method.Parameters, 1))
+            {
+                description += format(" -> {1}", method.Parameters);
+            }
+            return description;
         }
 
         /// <summary>

@@ -62,6 +62,15 @@ namespace CalvaRex.Tests
         }
 
         [Fact]
+        public void MouseMovesNeedPixelNumbers()
+        {
+            Assert.True(utils.validateMethod(action("Move the mouse", "640", "480", "", "", "")));
+            Assert.Equal("To 640, 480", utils.getMethodDescription(action("Move the mouse", "640", "480", "", "", ""), "subheading"));
+            Assert.False(utils.validateMethod(action("Move the mouse", "640", "", "", "", "")));
+            Assert.False(utils.validateMethod(action("Move the mouse", "left", "480", "", "", "")));
+        }
+
+        [Fact]
         public void TimeTriggersNeedTheirRecurrenceFields()
         {
             Assert.True(utils.validateTrigger(timeTrigger("Daily", "08:30:00", "")));
