@@ -106,18 +106,15 @@ namespace tasker
 
     /// <summary>
     /// A user task: its triggers, its chain of actions and its run state. Flags are kept as "True"/"False" text.
+    /// The run state, which the Scheduler sets while the task list is shown, raises PropertyChanged like Trigger.
     /// </summary>
-    public class TaskConfig
+    public class TaskConfig : INotifyPropertyChanged
     {
         public int ID { get; set; }
         public int OrderID { get; set; }
         public string Name { get; set; }
         public List<Trigger> Triggers { get; set; }
         public List<Method> Methods { get; set; }
-        public string Status { get; set; }
-        public string StatusMessage { get; set; }
-        public string LastRun { get; set; }
-        public string NextRun { get; set; }
         public string LastModified { get; set; }
         public string ExecutionType { get; set; }
         public string TriggerConditions { get; set; }
@@ -125,10 +122,28 @@ namespace tasker
         public int DelayActionsAfterTriggerFire { get; set; }
         public string ActivationDateTime { get; set; }
         public string ExpiryDateTime { get; set; }
+
+        string _status, _statusMessage, _lastRun, _nextRun;
+        public string Status { get { return _status; } set { change(ref _status, value, "Status"); } }
+        public string StatusMessage { get { return _statusMessage; } set { change(ref _statusMessage, value, "StatusMessage"); } }
+        public string LastRun { get { return _lastRun; } set { change(ref _lastRun, value, "LastRun"); } }
+        public string NextRun { get { return _nextRun; } set { change(ref _nextRun, value, "NextRun"); } }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        void change(ref string field, string value, string propertyName)
+        {
+            if (value != field)
+            {
+                field = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
     }
 
     /// <summary>
     /// One action of a task: its type, the name the user gave it and its parameters in the order its method reads them.
+    /// Status and Parameters raise PropertyChanged: the task list shows the status of a running action, and the action
+    /// editor gives a new parameter list when the action type changes, so its fields bind to the new one.
     /// </summary>
     public class Method : INotifyPropertyChanged
     {
@@ -137,39 +152,15 @@ namespace tasker
         public string StatusMessage { get; set; }
 
         string _status;
-        public string Status
-        {
-            set
-            {
-                if (value != _status)
-                {
-                    _status = value;
-                    Notify("Status");
-                }
-            }
-            get { return _status; }
-        }
+        public string Status { get { return _status; } set { if (value != _status) { _status = value; Notify("Status"); } } }
 
-        // The action editor gives a new list when the action type changes, so its fields bind to the new one.
         ObservableCollection<string> _parameters;
-        public ObservableCollection<string> Parameters
-        {
-            set
-            {
-                if (value != _parameters)
-                {
-                    _parameters = value;
-                    Notify("Parameters");
-                }
-            }
-            get { return _parameters; }
-        }
+        public ObservableCollection<string> Parameters { get { return _parameters; } set { if (value != _parameters) { _parameters = value; Notify("Parameters"); } } }
 
         public event PropertyChangedEventHandler PropertyChanged;
-        protected void Notify(string propertyName)
+        void Notify(string propertyName)
         {
-            if (this.PropertyChanged != null)
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 
