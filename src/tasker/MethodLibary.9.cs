@@ -5,7 +5,6 @@ using System.Net;
 using System.Diagnostics;
 using System.Threading;
 using System.Text.RegularExpressions;
-using CalvaRex;
 
 namespace tasker
 {
