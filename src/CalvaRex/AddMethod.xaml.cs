@@ -260,7 +260,8 @@ namespace CalvaRex
             {
                 newTaskMethod.Name = actionName.Text;
                 newTaskMethod.Type = actionType.Content.ToString();
-                newTaskMethod.Status = "Active";
+                // An edited action keeps "Inactive" when it was switched off.
+                newTaskMethod.Status = newTaskMethod.Status == "Inactive" ? "Inactive" : "Active";
                 if (!(utils.validateMethod(newTaskMethod)))
                 {
                     DialogContent dialog = new DialogContent { Header = "Action fields incomplete", Subheader = "Please fill out all fields of the selected action" };
@@ -1407,6 +1408,7 @@ namespace CalvaRex
             tempMethod.Parameters = new ObservableCollection<string>();
             tempMethod.Name = inputMethod.Name;
             tempMethod.Type = inputMethod.Type;
+            tempMethod.Status = inputMethod.Status;
             for (int i = 0; i < inputMethod.Parameters.Count; i++)
             {
                 tempMethod.Parameters.Add((string)inputMethod.Parameters[i].Clone());

@@ -512,6 +512,7 @@ namespace CalvaRex
                         newElement.cardSubheaderElement = utils.getMethodDescription(tempMethod, "subheading");
                         newElement.cardIconElement = utils.getIconMethods(tempMethod.Type);
                         newElement.cardID = "M" + (uiTagID).ToString();
+                        if (tempMethod.Status == "Inactive") { newElement.cardStatus = "Disabled"; ; }
 
                         // Update UI card
                         ((ContentPresenter)methodCardGrid.Children[uiTagID + 1]).Content = newElement;

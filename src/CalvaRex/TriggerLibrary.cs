@@ -333,28 +333,17 @@ namespace CalvaRex
 
                         int dayOrderOfMonth = Int32.Parse(currentTrigger.Parameters[4]);
 
-                        // The plain day-of-month case uses today's date and the clock rather than
-                        // currentTime or the start date. A day number above the length of the
-                        // month throws, and the catch below turns that into an error date.
-                        if (dayOrderOfMonth >= DateTime.Today.Day)
+                        // The plain day-of-month case starts in currentTime's month (the start
+                        // date's when that is later). A day number above the length of a month
+                        // is that month's last day. When the day and its time have come or passed,
+                        // the run moves to the same day next month.
+                        DateTime month = new DateTime(currentTime.Year, currentTime.Month, 1);
+                        do
                         {
-                            maximumDateTime = new DateTime(DateTime.Today.Year, DateTime.Today.Month, dayOrderOfMonth).Add(spanTime);
-                            // When the day is today and its time has come or passed, the run moves
-                            // to the same day next month.
-                            if (DateTime.Today.Day == dayOrderOfMonth)
-                            {
-                                if (DateTime.Now.TimeOfDay >= spanTime)
-                                {
-                                    maximumDateTime = maximumDateTime.AddMonths(1);
-                                }
-                            }
+                            maximumDateTime = month.AddDays(Math.Min(dayOrderOfMonth, DateTime.DaysInMonth(month.Year, month.Month)) - 1).Add(spanTime);
+                            month = month.AddMonths(1);
                         }
-                        else
-                        {
-                            // A day already past this month moves to next month; AddMonths clamps
-                            // to the last day of a shorter month.
-                            maximumDateTime = new DateTime(DateTime.Today.Year, DateTime.Today.Month, dayOrderOfMonth).AddMonths(1).Add(spanTime);
-                        }
+                        while (maximumDateTime <= currentTime);
                     }
                 }
                 else if (currentTrigger.Parameters[0] == "Once")
@@ -505,17 +494,17 @@ namespace CalvaRex
                     {
                         // Rounds the time from start up to the next whole multiple of the
                         // interval; e.g. start 08:00, triggerTime 09:10 and a 30-minute interval
-                        // give 70 + 30 - 10 = 90 minutes, so 09:30. An exact multiple is pushed a
-                        // full interval on.
-                        maximumDateTime = start.AddHours((triggerTime - start).TotalHours + frequencyValue - (triggerTime - start).TotalHours % frequencyValue);
+                        // give 70 + (30 - 10) = 90 minutes, so 09:30. An exact multiple is the run
+                        // time itself.
+                        maximumDateTime = start.AddHours((triggerTime - start).TotalHours + (frequencyValue - (triggerTime - start).TotalHours % frequencyValue) % frequencyValue);
                     }
                     else if (frequencyUnit == "minute")
                     {
-                        maximumDateTime = start.AddMinutes((triggerTime - start).TotalMinutes + frequencyValue - (triggerTime - start).TotalMinutes % frequencyValue);
+                        maximumDateTime = start.AddMinutes((triggerTime - start).TotalMinutes + (frequencyValue - (triggerTime - start).TotalMinutes % frequencyValue) % frequencyValue);
                     }
                     else if (frequencyUnit == "second")
                     {
-                        maximumDateTime = start.AddSeconds((triggerTime - start).TotalSeconds + frequencyValue - (triggerTime - start).TotalSeconds % frequencyValue);
+                        maximumDateTime = start.AddSeconds((triggerTime - start).TotalSeconds + (frequencyValue - (triggerTime - start).TotalSeconds % frequencyValue) % frequencyValue);
                     }
                 }
 
@@ -713,9 +702,9 @@ namespace CalvaRex
                     if (userTasks[i].ID == parameter1)
                     {
                         // Get start time of task
-                        DateTime allTaskStartTime = new DateTime(9999, 12, 31);
-                        // A task with no run time is treated as year 9999, so it never counts as
-                        // having run before this trigger.
+                        DateTime allTaskStartTime = DateTime.MinValue;
+                        // A task with no run time is treated as the earliest date, so it never
+                        // counts as having run after this trigger or the start.
                         if (userTasks[i].LastRun != null && userTasks[i].LastRun != "-")
                         {
                             allTaskStartTime = DateTime.Parse(userTasks[i].LastRun);

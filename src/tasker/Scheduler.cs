@@ -33,7 +33,7 @@ namespace tasker
         public bool serviceRun;
         public bool schedulerBusy;
 
-        void checkIfWakeUpRun(object s, PowerModeChangedEventArgs e)
+        public void checkIfWakeUpRun(object s, PowerModeChangedEventArgs e)
         {
             PowerModes mode = e.Mode;
 
@@ -48,7 +48,7 @@ namespace tasker
                 wakeUpRun = true;
             }
         }
-        void checkIfLockUnlock(object sender, SessionSwitchEventArgs e)
+        public void checkIfLockUnlock(object sender, SessionSwitchEventArgs e)
         {
             if (e.Reason == SessionSwitchReason.SessionLock)
             {
@@ -180,6 +180,7 @@ namespace tasker
                             userTasks = utils.readConfigs(appSettings, false);
                             userEmailAccounts = utils.readEmailConfigs(appSettings);
                             userODBCAccounts = utils.readODBCConfigs(appSettings);
+                            userFTPAccounts = utils.readFTPConfigs(appSettings);
                             userDynamicVariables = utils.readDynamicVariableConfigs(appSettings);
                             loadUserData();
                             utils.writeToLogFile(appSettings, DateTime.Now.ToString() + ": CalvaRexService: New task configuration detected, " + userTasks.Count.ToString() + " tasks found");
@@ -196,31 +197,37 @@ namespace tasker
         public async Task<int> runTaskAsync(TaskConfig currentTask, bool notifyService = false)
         {
             MethodResult res = new MethodResult();
-            // ExecutionType "False" with more than one method runs all methods in parallel.
-            // Otherwise they run in order, and each runs only if the one before it ended "Done",
-            // so one failure skips the rest of the chain.
-            if (!bool.Parse(currentTask.ExecutionType) && currentTask.Methods.Count > 1)
+            // ExecutionType "True" ("Execute actions in parallel") with more than one method runs
+            // all methods in parallel. Otherwise they run in order, and each runs only if the one
+            // before it that is not disabled ended "Done", so one failure skips the rest of the
+            // chain. Disabled ("Inactive") methods are skipped in both and keep their status.
+            if (bool.Parse(currentTask.ExecutionType) && currentTask.Methods.Count > 1)
             {
-                Parallel.ForEach(currentTask.Methods, i =>
+                Parallel.ForEach(currentTask.Methods.Where(m => m.Status != "Inactive"), i =>
                 {
                     runMethodAsync(i).Wait();
                 });
             }
             else
             {
+                int previous = -1;
                 for (int i = 0; i < currentTask.Methods.Count; i++)
                 {
+                    if (currentTask.Methods[i].Status == "Inactive")
+                    {
+                        continue;
+                    }
                     bool toRun = false;
                     // Each method is marked "Pending" before its check, so skipped methods after a
                     // failure stay "Pending" and never keep a "Done" from an earlier run.
                     currentTask.Methods[i].Status = "Pending";
-                    if (i == 0)
+                    if (previous == -1)
                     {
                         toRun = true;
                     }
                     else
                     {
-                        if (currentTask.Methods[i - 1].Status == "Done")
+                        if (currentTask.Methods[previous].Status == "Done")
                         {
                             toRun = true;
                         }
@@ -229,6 +236,7 @@ namespace tasker
                     {
                         runMethod(currentTask.Methods[i]);
                     }
+                    previous = i;
                 }
             }
             bool taskError = false;
@@ -603,15 +611,19 @@ namespace tasker
             else if (inputMethod.Type == "Restore task configs")
             {
                 res = methods.restoreConfigs(inputMethod);
-                // After a restore, the UI's static copies are reloaded from disk. The task, email
-                // and ODBC lists are read with this scheduler's appSettings, not the freshly read
-                // MainWindow.appSettings.
+                // After a restore, the UI's static copies are reloaded from disk and this scheduler
+                // takes them too. The task, email and ODBC lists are read with this scheduler's
+                // appSettings, not the freshly read MainWindow.appSettings.
                 if (res.Status == "Active" && UI != null)
                 {
                     MainWindow.appSettings = utils.readAppSettings(AppDomain.CurrentDomain.BaseDirectory + "\\config\\");
                     MainWindow.userTasks = utils.readConfigs(appSettings, false);
                     MainWindow.userEmailAccounts = utils.readEmailConfigs(appSettings);
                     MainWindow.userODBCAccounts = utils.readODBCConfigs(appSettings);
+                    userTasks = MainWindow.userTasks;
+                    userEmailAccounts = MainWindow.userEmailAccounts;
+                    userODBCAccounts = MainWindow.userODBCAccounts;
+                    loadUserData();
                     utils.setTheme(appSettings.darkTheme);
                     UI.refreshUI(0);
                 }
@@ -634,7 +646,7 @@ namespace tasker
             inputMethod.StatusMessage = res.ErrorMessage;
 
             // Update task status after each method to enable live progress view
-            utils.writeConfigs(userTasks, appSettings, false);
+            utils.writeConfigs(userTasks, appSettings, serviceRun);
             return 1;
         }
 
@@ -742,6 +754,7 @@ namespace tasker
             bool eventTrigger = false;
             bool timeTrigger = false;
             bool triggerError = false;
+            bool triggerMissed = false;
             if (currentTask.ExpiryDateTime != "")
             {
                 DateTime expirtyDateTime = DateTime.Parse(currentTask.ExpiryDateTime);
@@ -828,10 +841,15 @@ namespace tasker
                     {
                         runTask = true;
                     }
-                    else if (currentTask.TriggerConditions == "True")
+                    else
                     {
-                        runTask = false;
+                        triggerMissed = true;
                     }
+                }
+                // With TriggerConditions "True" the task runs only when every trigger fired.
+                if (triggerMissed && currentTask.TriggerConditions == "True")
+                {
+                    runTask = false;
                 }
             }
             if (displayRun)

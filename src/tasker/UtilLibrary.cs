@@ -608,8 +608,9 @@ namespace tasker
         }
 
         /// <summary>
-        /// Starts the service with the config folder as its start argument; it reads the window's
-        /// configs from there and writes its run results to the service copy (configService.xml).
+        /// Starts the service with the config folder and the scheduler's startupRun as its start
+        /// arguments; it reads the window's configs from there and writes its run results to the
+        /// service copy (configService.xml).
         /// </summary>
         public bool startService(string configDir, Scheduler scheduler)
         {
@@ -617,7 +618,7 @@ namespace tasker
             {
                 using (ServiceController service = new ServiceController(serviceName))
                 {
-                    service.Start(new string[] { configDir });
+                    service.Start(new string[] { configDir, scheduler.startupRun.ToString() });
                     service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                 }
                 return true;

@@ -8,7 +8,8 @@ namespace CalvaRex.Tests
 {
     /// <summary>
     /// The checks and texts behind the action and trigger editors: what AddMethod and AddTrigger
-    /// accept, the weekly day order AddTask stores and the attachment rows of an e-mail action.
+    /// accept, the weekly day order AddTask stores and the attachment rows of an e-mail action;
+    /// and the run times TriggerLibrary gives the triggers they save.
     /// </summary>
     public class EditorTests
     {
@@ -88,6 +89,52 @@ namespace CalvaRex.Tests
         {
             Assert.Equal("Monday,Wednesday,Sunday", utils.orderTimeTriggerWeekly("Sunday,Monday,Wednesday"));
             Assert.Equal("", utils.orderTimeTriggerWeekly(""));
+        }
+
+        [Fact]
+        public void MonthlyCalendarDayRunsFromTheStartMonth()
+        {
+            TriggerLibrary triggers = new TriggerLibrary();
+            Trigger monthly = timeTrigger("Monthly", "08:00:00", "");
+            monthly.Parameters[5] = "calendar day";
+            monthly.Parameters[9] = new DateTime(2099, 2, 15).ToShortDateString();
+
+            monthly.Parameters[4] = "20";
+            Assert.Equal(new DateTime(2099, 2, 20, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
+            // A day past the month's end is its last day; a day before the start is next month's.
+            monthly.Parameters[4] = "31";
+            Assert.Equal(new DateTime(2099, 2, 28, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
+            monthly.Parameters[4] = "10";
+            Assert.Equal(new DateTime(2099, 3, 10, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
+        }
+
+        [Fact]
+        public void HighFrequencyRunsAtTheStartOfItsHours()
+        {
+            Trigger every30Minutes = timeTrigger("High frequency", "00:00:00", "Monday,Tuesday,Wednesday,Thursday,Friday,Saturday,Sunday");
+            every30Minutes.Parameters[3] = "2";
+            every30Minutes.Parameters[4] = "24";
+            every30Minutes.Parameters[6] = "30";
+            every30Minutes.Parameters[7] = "minute";
+            every30Minutes.Parameters[9] = DateTime.Today.AddDays(-1).ToShortDateString();
+
+            Assert.Equal(DateTime.Today.AddHours(2), new TriggerLibrary().triggerTime(every30Minutes, DateTime.Today.AddHours(1)));
+        }
+
+        [Fact]
+        public void AnotherTaskDoneFiresOnceAfterTheTaskRan()
+        {
+            TriggerLibrary triggers = new TriggerLibrary();
+            DateTime schedulerStart = DateTime.Now.AddMinutes(-1);
+            TaskConfig watched = new TaskConfig { ID = 5, Status = "Active", LastRun = "-" };
+            Trigger done = new Trigger { Type = "Another task done", Parameters = new ObservableCollection<string> { "5", DateTime.Today.ToShortDateString() } };
+            var tasks = new System.Collections.Generic.List<TaskConfig> { watched };
+
+            // A task saved by AddTask has never run.
+            Assert.Equal(9999, triggers.triggerTask(done, schedulerStart, tasks).Year);
+            watched.LastRun = DateTime.Now.ToString();
+            Assert.NotEqual(9999, triggers.triggerTask(done, schedulerStart, tasks).Year);
+            Assert.Equal(9999, triggers.triggerTask(done, schedulerStart, tasks).Year);
         }
 
         [Fact]
