@@ -729,6 +729,8 @@ namespace CalvaRex
             // Confirm delete
             if (this.uiDialog)
             {
+                // An OK given to an earlier message must not count as this confirmation.
+                this.uiResponse = false;
                 DialogContent newDialog = new DialogContent();
                 newDialog.Header = "Delete selected item?";
                 var result = await DialogHost.Show(newDialog, "confirmWindowHost"); // the result by close dialog command, a param will also be passed into dialog buttons
@@ -762,7 +764,7 @@ namespace CalvaRex
                 // The card's child is removed first, then a row definition. The loops below
                 // renumber the remaining cards so that the tag, list index and row agree again.
                 uiGrid.Children.RemoveAt(uiTagID + 1);
-                uiGrid.RowDefinitions.RemoveAt(uiTagID + 1);
+                uiGrid.RowDefinitions.RemoveAt(uiTagID);
 
             
 

@@ -412,7 +412,7 @@ namespace CalvaRex
                 {
                     newVersion = Double.Parse(lines[3], System.Globalization.CultureInfo.InvariantCulture);
                 }
-                if (((newVersion > appVersion) && (newVersion != onlineVersion)) || ((newVersion > appVersion) && (sender != null)))
+                if (((newVersion > appVersion) && (newVersion != onlineVersion) && !appSettings.dontNotifyUpdates) || ((newVersion > appVersion) && (sender != null)))
                 {
                     System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                     {

@@ -21,8 +21,8 @@ namespace CalvaRex
         }
 
         /// <summary>
-        /// Read by the owner after this window closes; it holds only what was changed here,
-        /// starting from a fresh AppSettings.
+        /// Read by the owner after this window closes; it starts from what the window shows when it
+        /// opens (the owner's current settings) and takes what is changed here.
         /// </summary>
         public AppSettings windowOut
         {
@@ -49,6 +49,15 @@ namespace CalvaRex
             // e.g. a main window at (100, 50) puts this one at (140, 130).
             this.Left = System.Windows.Application.Current.MainWindow.Left + 40;
             this.Top = System.Windows.Application.Current.MainWindow.Top + 80;
+            this.Loaded += (s, e) => newAppSettings = new AppSettings
+            {
+                configsPath = configPath.Text,
+                runAtStartup = startupRun.IsChecked == true,
+                runSchedulingAtStart = startupScheduling.IsChecked == true,
+                darkTheme = darkTheme.IsChecked == true,
+                dontNotifyUpdates = notifyUpdates.IsChecked != true,
+                runAsService = serviceRun.IsChecked == true
+            };
         }
 
         /// <summary>

@@ -182,15 +182,23 @@ namespace tasker
 
         /// <summary>
         /// Passwords and connection strings are stored protected for the current Windows user
-        /// (DPAPI), as base64 text.
+        /// (DPAPI), as base64 text. An empty (or null) text stays empty, as the account windows expect.
         /// </summary>
         public string Protect(string text)
         {
+            if (string.IsNullOrEmpty(text))
+            {
+                return "";
+            }
             return Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
         }
 
         public string Unprotect(string protectedText)
         {
+            if (string.IsNullOrEmpty(protectedText))
+            {
+                return "";
+            }
             return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.CurrentUser));
         }
 

@@ -134,8 +134,9 @@ namespace tasker
             {
                 // The task picker stores the task name, but the saved trigger keeps the task ID
                 // instead. If validation then fails and the window stays open, fillTasks sees an
-                // all-digit value and maps it back to a name.
-                newTaskTrigger.Parameters[0] = MainWindow.userTasks.Find(i => i.Name == newTaskTrigger.Parameters[0]).ID.ToString();
+                // all-digit value and maps it back to a name. With no task chosen it is left empty,
+                // which validateTrigger refuses.
+                newTaskTrigger.Parameters[0] = MainWindow.userTasks.Find(i => i.Name == newTaskTrigger.Parameters[0])?.ID.ToString() ?? "";
                 newTaskTrigger.LastRun = DateTime.Now.ToString();
             }
 
@@ -248,9 +249,10 @@ namespace tasker
                 // leaves the selection at 0.
                 if (newTaskTrigger.Parameters[0].All(char.IsDigit))//procedure if ID is the last value
                 {
-                    // Find returns null if no task has this ID, so the ID must belong to an
-                    // existing task.
-                    string toDoTask = MainWindow.userTasks.Find(i => i.ID == int.Parse(newTaskTrigger.Parameters[0])).Name;
+                    // Find returns null if no task has this ID (the task was deleted); then no
+                    // task is selected.
+                    string toDoTask = MainWindow.userTasks.Find(i => i.ID == int.Parse(newTaskTrigger.Parameters[0]))?.Name;
+                    currentTask = -1;
                     for (int i = 0; i < tasks.Count; i++)
                     {
                         if (tasks[i] == toDoTask)
@@ -468,6 +470,7 @@ namespace tasker
         {
             MainWindow.appSettings.runAtStartup = true;
             MainWindow.appSettings.runSchedulingAtStart = true;
+            utils.setStartupInRegistry(true);
             DialogHost.CloseDialogCommand.Execute(null, null);
             // Running addTrigger again after both settings are true lets the startup trigger go
             // through validation and close the window. The dialog is closed first so the new

@@ -126,6 +126,9 @@ namespace CalvaRex.Tests
             Assert.NotEqual("s3cret pässword", stored);
             Assert.DoesNotContain("s3cret", stored);
             Assert.Equal("s3cret pässword", utils.Unprotect(stored));
+            // No password stays empty: AddEmailAccount refuses "" and legacy FTP connections hold null.
+            Assert.Equal("", utils.Protect(""));
+            Assert.Equal("", utils.Unprotect(null));
         }
 
         [Fact]
