@@ -360,12 +360,19 @@ namespace tasker
                         // Only tasks whose status is not "Inactive" are listed.
                         if (userTasks[iii].Status != "Inactive")
                         {
-                            string lastRunAux = "-";
-                            if (userTasks[iii].LastRun != "-" && userTasks[iii].LastRun != null)
+                            // A run time that is no date ("-", "In execution", "Trigger error",
+                            // "Scheduling starts on ...") is shown as it is.
+                            string lastRunAux = userTasks[iii].LastRun ?? "-";
+                            string nextRunAux = userTasks[iii].NextRun ?? "-";
+                            DateTime runTime;
+                            if (DateTime.TryParse(lastRunAux, out runTime))
                             {
-                                lastRunAux = Convert.ToDateTime((String)userTasks[iii].LastRun.Clone()).ToString("yyyy-MM-dd hh:mm");
+                                lastRunAux = runTime.ToString("yyyy-MM-dd hh:mm");
                             }
-                            string nextRunAux = Convert.ToDateTime((String)userTasks[iii].NextRun.Clone()).ToString("yyyy-MM-dd hh:mm");
+                            if (DateTime.TryParse(nextRunAux, out runTime))
+                            {
+                                nextRunAux = runTime.ToString("yyyy-MM-dd hh:mm");
+                            }
                             // Any formatted date that contains "999" is shown as "-" instead.
                             if (lastRunAux.Contains("999"))
                             {
@@ -723,7 +730,6 @@ namespace tasker
                             if (attach[0] == "File")
                             {
                                 msg.Attachments.Add(utils.newAttachment(utils.parseFormula(attach[1])));
-                                embeddedMails.Add("NA");
                             }
                             else if (attach[0] == "Image")
                             {

@@ -73,7 +73,7 @@ namespace tasker
             { "Display a message", "Display message", "{0}", Req(0) },
             { "Print a document", "Print document", "{0}", Req(0) },
             { "Playback / record mouse and keyboard", "Play back mouse and keyboard", recordingDescription, Req(0) },
-            { "Move the mouse", "Move the mouse", "To {0}, {1}", Req(0, 1), m => numberOrEmpty(m.Parameters, 0) && numberOrEmpty(m.Parameters, 1) },
+            { "Move the mouse", "Move the mouse", "To {0}, {1}", Req(0, 1), m => new[] { 0, 1 }.All(i => m.Parameters[i].StartsWith("=") || numberOrEmpty(m.Parameters, i)) },
 
             // Excel
             { "Copy-paste Excel data", "{6} Excel data", "{0} ({1}) -> {3} ({4})", Req(0, 1, 3, 4, 6, 7), m => filled(m.Parameters, 2) == filled(m.Parameters, 5) },
@@ -147,7 +147,7 @@ namespace tasker
             { "File deleted", "{0}", Req(0), t => dateOrEmpty(t.Parameters, 1) },
             { "Another task done", anotherTaskDescription, Req(0), t => t.Parameters[0].All(char.IsDigit) && dateOrEmpty(t.Parameters, 1) },
             { "Another task error", anotherTaskDescription, Req(0), t => t.Parameters[0].All(char.IsDigit) && dateOrEmpty(t.Parameters, 1) },
-            { "Email received", emailDescription, Req(0), t => numberOrEmpty(t.Parameters, 5) },
+            { "Email received", emailDescription, Req(0, 5), t => numberOrEmpty(t.Parameters, 5) },
             { "ODBC SQL / sproc returns records", "{0}: {1}", Req(0, 1, 2), t => numberOrEmpty(t.Parameters, 2) },
             { "At computer startup", startupDescription, Req(), t => numberOrEmpty(t.Parameters, 0) },
             { "At computer wake up from sleep", "When the computer wakes up", Req() },

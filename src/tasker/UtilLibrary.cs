@@ -242,7 +242,12 @@ namespace tasker
                         workbook.NamedRanges.Add(variable.Name, cell.AsRange());
                     }
                 }
-                return sheet.Evaluate(formula.Substring(1));
+                XLCellValue value = sheet.Evaluate(formula.Substring(1));
+                if (value.IsError)
+                {
+                    throw new Exception("The formula " + formula + " gives " + value + ".");
+                }
+                return value;
             }
         }
 

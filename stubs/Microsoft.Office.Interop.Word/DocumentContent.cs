@@ -1,8 +1,10 @@
 // Stand-in for Microsoft.Office.Interop.Word (the Word program's automation objects), written for CalvaRex:
 // the document content members its Word actions call. The text of a .docx file is read and changed with
-// DocumentFormat.OpenXml and a PDF of it is written with PDFsharp; pictures and fields are plain (nothing happens).
+// DocumentFormat.OpenXml and a PDF of it is written with PDFsharp; pictures are plain (nothing happens), and
+// updating fields and links fails saying that it needs the Word program.
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -404,10 +406,10 @@ namespace Microsoft.Office.Interop.Word
 
     public class Fields
     {
-        /// <summary>Updates the document's fields and links; here there is nothing to update from. Returns 0 (no error).</summary>
+        /// <summary>Updates the document's fields and links; that needs Word's own engine, so it fails.</summary>
         public int Update()
         {
-            return 0;
+            throw new COMException("Updating fields and links needs the Word program.");
         }
     }
 

@@ -1,5 +1,8 @@
 // Stand-in for Microsoft.Office.Interop.Word (the Word program's automation objects), written for CalvaRex:
-// only the members CalvaRex calls. Word itself is not here: the objects keep what they are given and run nothing.
+// only the members CalvaRex calls. Word itself is not here: the objects keep what they are given, and running a
+// macro fails saying that it needs the Word program.
+using System.Runtime.InteropServices;
+
 namespace Microsoft.Office.Interop.Word
 {
     /// <summary>The Word program.</summary>
@@ -17,10 +20,10 @@ namespace Microsoft.Office.Interop.Word
 
         public WdWindowState WindowState { get; set; }
 
-        /// <summary>Runs a macro with one argument; here no macro host exists, so nothing runs.</summary>
+        /// <summary>Runs a macro with one argument; here no macro host exists, so it fails.</summary>
         public object Run(string MacroName, ref object varg1)
         {
-            return null;
+            throw new COMException("Cannot run the macro '" + MacroName + "': running VBA macros needs the Word program.");
         }
     }
 

@@ -63,12 +63,14 @@ namespace CalvaRex.Tests
         }
 
         [Fact]
-        public void MouseMovesNeedPixelNumbers()
+        public void MouseMovesNeedPixelNumbersOrFormulas()
         {
             Assert.True(utils.validateMethod(action("Move the mouse", "640", "480", "", "", "")));
             Assert.Equal("To 640, 480", utils.getMethodDescription(action("Move the mouse", "640", "480", "", "", ""), "subheading"));
             Assert.False(utils.validateMethod(action("Move the mouse", "640", "", "", "", "")));
             Assert.False(utils.validateMethod(action("Move the mouse", "left", "480", "", "", "")));
+            // moveMouse evaluates formulas, so a formula is accepted too.
+            Assert.True(utils.validateMethod(action("Move the mouse", "=320*2", "480", "", "", "")));
         }
 
         [Fact]
@@ -82,6 +84,8 @@ namespace CalvaRex.Tests
             Assert.False(utils.validateTrigger(timeTrigger("Weekly", "08:30:00", "")));
             Assert.False(utils.validateTrigger(timeTrigger("Daily", "8.30", "")));
             Assert.False(utils.validateTrigger(new Trigger { Type = "File created", Parameters = new ObservableCollection<string> { "", DateTime.Now.ToShortDateString() } }));
+            // triggerEmail reads its check interval from Parameters[5].
+            Assert.False(utils.validateTrigger(new Trigger { Type = "Email received", Parameters = new ObservableCollection<string> { "me@example.org", "", "", "", "", "" } }));
         }
 
         [Fact]

@@ -186,6 +186,31 @@ namespace CalvaRex.Tests
         }
 
         [Fact]
+        public void StatusTableAndEmbeddedImageInTheBody()
+        {
+            string logo = LocalFile("logo.jpg", "jpeg");
+            List<TaskConfig> tasks = new List<TaskConfig>
+            {
+                new TaskConfig { ID = 1, Name = "Sender", Status = "Active", StatusMessage = "-", LastRun = "-", NextRun = "In execution" },
+                new TaskConfig { ID = 2, Name = "Later", Status = "Active", StatusMessage = "-", LastRun = "-", NextRun = "Scheduling starts on 2099" },
+            };
+
+            Ok(methods.sendEmail(Action("Send email with status of active tasks", MailUser, MailUser, "", "", "Status " + id, "", "", "true", "", ""),
+                emailAccounts, tasks, new List<CalvaRex.ODBCConnection>()));
+            // A file ahead of the image must not move the image to another placeholder.
+            Ok(methods.sendEmail(Action("Send email with files, images or database data", MailUser, MailUser, "", "", "Logo " + id,
+                "Logo {logo} for NASA", "§File¢" + logo + "§Image¢" + logo + "¢{logo}", "True", "", ""),
+                emailAccounts, new List<TaskConfig>(), new List<CalvaRex.ODBCConnection>()));
+
+            string emails = Path.Combine(local, "emails");
+            Ok(methods.saveEmailAttchments(Action("Save emails to drive", MailUser, emails, id, "", "", "5", "minutes", "True", "", ""), emailAccounts));
+            // The bodies are quoted-printable: soft line breaks and "=3D" for "=".
+            string[] bodies = Directory.GetFiles(emails, "*.eml").Select(x => System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(x), "=\r?\n", "").Replace("=3D", "=")).ToArray();
+            Assert.Contains(bodies, x => x.Contains(">In execution<") && x.Contains(">Scheduling starts on 2099<"));
+            Assert.Contains(bodies, x => x.Contains("Logo <img src='cid:img2'/> for NASA"));
+        }
+
+        [Fact]
         public void EmailTriggerFiresOnMatchingMail()
         {
             DateTime schedulerStart = DateTime.Now;

@@ -265,6 +265,8 @@ namespace CalvaRex.Tests
             Assert.Throws<FileNotFoundException>(() => utils.parseFormula("=\"x_\" & missingFile"));
             Exception error = Assert.ThrowsAny<Exception>(() => utils.parseFormula("=missingConnection"));
             Assert.Contains("Nowhere", error.Message);
+            // A name that no variable has, or a result Excel cannot compute, is an error, not a value.
+            Assert.Contains("#NAME?", Assert.ThrowsAny<Exception>(() => utils.parseFormula("=\"folder_\" & misspeltVariable")).Message);
             // Formulas that do not name a broken variable are not touched by it.
             Assert.Equal("3", utils.parseFormula("=1+2"));
         }
