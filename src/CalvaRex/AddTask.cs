@@ -802,6 +802,7 @@ namespace CalvaRex
                         newElement.cardSubheaderElement = utils.getMethodDescription(newTaskConfig.Methods[i], "");
                         newElement.cardIconElement = utils.getIconMethods(newTaskConfig.Methods[i].Type);
                         newElement.cardID = taskType + i.ToString();
+                        if (newTaskConfig.Methods[i].Status == "Inactive") { newElement.cardStatus = "Disabled"; ; }
 
                         ((ContentPresenter)uiGrid.Children[i + 1]).Content = null;
                         ((ContentPresenter)uiGrid.Children[i + 1]).Content = newElement;

@@ -234,7 +234,17 @@ namespace tasker
                     }
                     if (toRun)
                     {
-                        runMethod(currentTask.Methods[i]);
+                        // An exception that leaves an action (a formula that cannot be computed
+                        // throws before the action's own try) ends the action in "Error".
+                        try
+                        {
+                            runMethod(currentTask.Methods[i]);
+                        }
+                        catch (Exception exp)
+                        {
+                            currentTask.Methods[i].Status = "Error";
+                            currentTask.Methods[i].StatusMessage = exp.Message;
+                        }
                     }
                     previous = i;
                 }
@@ -641,7 +651,16 @@ namespace tasker
             MethodResult res = new MethodResult();
             // Used for the parallel path; it saves configs after each method so progress shows
             // live.
-            res = runMethod(inputMethod);            
+            try
+            {
+                res = runMethod(inputMethod);
+            }
+            catch (Exception exp)
+            {
+                res.Status = "Error";
+                res.ErrorCode = "1";
+                res.ErrorMessage = exp.Message;
+            }
             inputMethod.Status = res.Status.Replace("Active", "Done");
             inputMethod.StatusMessage = res.ErrorMessage;
 
