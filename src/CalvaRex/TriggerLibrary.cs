@@ -118,8 +118,13 @@ namespace CalvaRex
                     DateTime from = DateTime.Parse(currentTrigger.Parameters[9]);
                     int dayFrequency = int.Parse(currentTrigger.Parameters[10]);
 
+                    // A week begins on the culture's first day of week; weeks are counted from
+                    // 1 Jan 0001 to that day, so the count runs on across year ends.
+                    Func<DateTime, DateTime> weekStart = d => d.Date.AddDays(-(((int)d.DayOfWeek - (int)ci.DateTimeFormat.FirstDayOfWeek + 7) % 7));
+                    Func<DateTime, int> weekNumber = d => (weekStart(d) - DateTime.MinValue).Days / 7;
+
                     // Get which week from, for example a if date from falls on a Wednesday the the week number will be the same as the week number for the current week  
-                    int fromWeek = ci.Calendar.GetWeekOfYear(from, ci.DateTimeFormat.CalendarWeekRule, ci.DateTimeFormat.FirstDayOfWeek);
+                    int fromWeek = weekNumber(from);
 
                     // Before the start date, all week arithmetic is counted from the start date
                     // instead of now.
@@ -129,7 +134,7 @@ namespace CalvaRex
                     }
 
                     // Get which week current time, for example on a Thursday
-                    int weekNow = ci.Calendar.GetWeekOfYear(currentTime, ci.DateTimeFormat.CalendarWeekRule, ci.DateTimeFormat.FirstDayOfWeek);
+                    int weekNow = weekNumber(currentTime);
 
                     // Get frequency of weeks will repeat job
                     int remainDay = dayFrequency - Math.Abs(weekNow - fromWeek) % dayFrequency;
@@ -142,10 +147,9 @@ namespace CalvaRex
 
                     if (remainDay > 0)
                     {
-                        // On a later run week the search begins on that week's Monday (DayOfWeek
-                        // Sunday=0 to Saturday=6, so minus day plus one), so that every chosen day
-                        // in that week is still reachable.
-                        currentTime = currentTime.AddDays(-(int)currentTime.DayOfWeek + 1);
+                        // On a later run week the search begins just before that week's first
+                        // day, so that every chosen day and time in that week is still ahead.
+                        currentTime = weekStart(currentTime).AddTicks(-1);
                     }
 
                     // Break the days into a string array
@@ -225,10 +229,8 @@ namespace CalvaRex
                             }
 
                             // Each candidate is pushed forward whole weeks until it lands in a
-                            // week that fits the frequency counted from the start week. Week
-                            // numbers restart each year, so this is measured within a calendar
-                            // year.
-                            int triggerDateWeek = ci.Calendar.GetWeekOfYear(DateTime.FromOADate(triggerDate), ci.DateTimeFormat.CalendarWeekRule, ci.DateTimeFormat.FirstDayOfWeek);
+                            // week that fits the frequency counted from the start week.
+                            int triggerDateWeek = weekNumber(DateTime.FromOADate(triggerDate));
                             remainDay = dayFrequency - Math.Abs(triggerDateWeek - fromWeek) % dayFrequency;
                             if (remainDay == dayFrequency)
                             {
@@ -566,10 +568,13 @@ namespace CalvaRex
                                 // Creation time is cut to whole seconds because LastRun is kept as
                                 // a string without sub-second precision; without this the same
                                 // file would seem newer than the saved LastRun and fire again.
+                                // lastRun follows the newest file seen, so LastRun ends on it
+                                // whatever the listing order.
                                 if (file.CreationTime.AddTicks(-(file.CreationTime.Ticks % TimeSpan.TicksPerSecond)) > lastRun)
                                 {
                                     maximumDateTime = DateTime.Now;
                                     currentTrigger.LastRun = file.CreationTime.ToString();
+                                    lastRun = file.CreationTime;
                                 }
                             }
                         }
@@ -614,6 +619,7 @@ namespace CalvaRex
                                 {
                                     maximumDateTime = DateTime.Now;
                                     currentTrigger.LastRun = file.LastWriteTime.ToString();
+                                    lastRun = file.LastWriteTime;
                                 }
                             }
                         }
@@ -790,7 +796,7 @@ namespace CalvaRex
                 ODBCConnection odbc = userODBCAccounts.Find(x => x.Name == dbName);
                 string odbcString = "";
                 // A missing account name leaves odbc null; the exception is caught below and gives
-                // the 9999 result.
+                // the 9998 error result.
                 if (odbc.Encryption == "True")
                 {
                     odbcString = utils.Unprotect(odbc.ConnectionString);
@@ -851,9 +857,12 @@ namespace CalvaRex
 
                 recordSet.Close();
                 adoDatabase.Close();
+                currentTrigger.Status = "";
             }
             catch (Exception e)
             {
+                maximumDateTime = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
+                currentTrigger.Status = e.Message;
                 // Close is called only if Open succeeded, since closing an unopened connection
                 // throws.
                 if (adoOpened != 0)

@@ -46,7 +46,7 @@ namespace tasker
 
                     if (currentTask.Triggers[i].Parameters[0] == "Weekly")
                     {
-                        if (DateTime.Today.DayOfWeek.ToString() != currentTask.Triggers[i].Parameters[2])
+                        if (Array.IndexOf(currentTask.Triggers[i].Parameters[2].Split(','), DateTime.Today.DayOfWeek.ToString()) < 0)
                         {
                             result = false;
                         }
@@ -107,8 +107,13 @@ namespace tasker
                         currentTime = taskStart;
                     }
 
+                    // Weeks run from Monday to Sunday and are counted from 1 Jan 0001 (a Monday),
+                    // so the count runs on across year ends.
+                    Func<DateTime, DateTime> weekStart = d => d.Date.AddDays(-(((int)d.DayOfWeek + 6) % 7));
+                    Func<DateTime, int> weekNumber = d => (weekStart(d) - DateTime.MinValue).Days / 7;
+
                     //get remaining weeks correspond to weekFrequency based from taskStart
-                    int remainingWeeksToThisRepeatCycle = weekFrequency - Math.Abs((int)Math.Ceiling((double)(currentTime.DayOfYear / 7)) - (int)Math.Ceiling((double)(taskStart.DayOfYear / 7))) % weekFrequency;
+                    int remainingWeeksToThisRepeatCycle = weekFrequency - Math.Abs(weekNumber(currentTime) - weekNumber(taskStart)) % weekFrequency;
                     if (remainingWeeksToThisRepeatCycle == weekFrequency) //prevent getting weekFrequency as remainingWeeks
                     {
                         remainingWeeksToThisRepeatCycle = 0;
@@ -122,9 +127,9 @@ namespace tasker
                     // excluded.
                     if (remainingWeeksToThisRepeatCycle > 0)
                     {
-                        // DayOfWeek counts Sunday as 0, so a Sunday lands on the following Monday
-                        // (+1) instead of going back six days.
-                        currentTime = currentTime.AddDays(-(int)currentTime.DayOfWeek + 1); //reset to Monday
+                        // The search begins just before that week's Monday, so that every selected
+                        // day and time in that week is still ahead.
+                        currentTime = weekStart(currentTime).AddTicks(-1); //reset to Monday
                     }
 
                     //save integers of each selected week day to a temporary string
@@ -176,6 +181,14 @@ namespace tasker
                                 // following week.
                                 remainingTime = currentTime.Date.AddDays(7 + remainingDays).Add(time).ToOADate();
                             }
+                            // Each slot is pushed forward whole weeks until it lands in a week that
+                            // fits the frequency counted from the start week.
+                            int remainingWeeks = weekFrequency - Math.Abs(weekNumber(DateTime.FromOADate(remainingTime)) - weekNumber(taskStart)) % weekFrequency;
+                            if (remainingWeeks == weekFrequency)
+                            {
+                                remainingWeeks = 0;
+                            }
+                            remainingTime = DateTime.FromOADate(remainingTime).AddDays(remainingWeeks * 7).ToOADate();
                             // Subtracting currentTime from both sides leaves the comparison
                             // unchanged; it simply picks the earliest date.
                             if (remainingTime - currentTime.ToOADate() < minTime - currentTime.ToOADate())
@@ -265,28 +278,17 @@ namespace tasker
                     else
                     {
                         int dayInMonth = int.Parse(currentTrigger.Parameters[4]);
-                        // This branch uses DateTime.Today and DateTime.Now, not currentTime, so
-                        // the taskStart adjustment above has no effect on day-of-month triggers.
-                        if (dayInMonth >= DateTime.Today.Day)
+                        // The search starts in currentTime's month (the start month when that is
+                        // later). A dayInMonth larger than the days in a month is that month's
+                        // last day. When the day and its time have come or passed, the run moves
+                        // to the same day next month.
+                        DateTime month = new DateTime(currentTime.Year, currentTime.Month, 1);
+                        do
                         {
-                            // A dayInMonth larger than the days in the current month makes the
-                            // DateTime constructor throw, and the catch returns the error date.
-                            NextTriggerDate = (new DateTime(DateTime.Today.Year, DateTime.Today.Month, dayInMonth)).Add(time);
-                            if (DateTime.Today.Day == dayInMonth)
-                            {
-                                if (DateTime.Now.TimeOfDay >= time)
-                                {
-                                    NextTriggerDate = NextTriggerDate.AddMonths(1);
-                                }
-                            }
+                            NextTriggerDate = month.AddDays(Math.Min(dayInMonth, DateTime.DaysInMonth(month.Year, month.Month)) - 1).Add(time);
+                            month = month.AddMonths(1);
                         }
-                        else
-                        {
-                            // The date is built in the current month first, then moved one month
-                            // on; AddMonths clamps to the last day of a shorter month.
-                            NextTriggerDate = (new DateTime(DateTime.Today.Year, DateTime.Today.Month, dayInMonth)).AddMonths(1).Add(time);
-
-                        }
+                        while (NextTriggerDate <= currentTime);
                     }
 
                 }
@@ -485,9 +487,10 @@ namespace tasker
                                     if (file.CreationTime.AddTicks(-(file.CreationTime.Ticks % TimeSpan.TicksPerSecond)) > lastExecution)
                                     {
                                         NextTriggerDate = DateTime.Now;
-                                        // LastRun takes the time of the last matching file in the
-                                        // enumeration, not always the newest one.
+                                        // lastExecution follows the newest matching file, so
+                                        // LastRun ends on it whatever the enumeration order.
                                         currentTrigger.LastRun = file.CreationTime.ToString();
+                                        lastExecution = file.CreationTime;
                                     }
 
                                 }
@@ -533,6 +536,7 @@ namespace tasker
                                     {
                                         NextTriggerDate = DateTime.Now;
                                         currentTrigger.LastRun = file.LastWriteTime.ToString();
+                                        lastExecution = file.LastWriteTime;
                                     }
 
                                 }
@@ -618,7 +622,9 @@ namespace tasker
                         if (userTasks[i].ID == triggerTaskId)
                         {
                             //CHECK IF TASK DONE PROPERLY
-                            DateTime lastTaskExecution = new DateTime(9999, 12, 31);
+                            // A task that has never run counts as the earliest date, so it never
+                            // counts as having run after this trigger or the start.
+                            DateTime lastTaskExecution = DateTime.MinValue;
                             if (userTasks[i].LastRun != null && userTasks[i].LastRun != "-")
                             {
                                 lastTaskExecution = DateTime.Parse(userTasks[i].LastRun);
@@ -761,11 +767,15 @@ namespace tasker
 
                 rs.Close();
                 cn.Close();
+                currentTrigger.Status = "";
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any failure, including an unknown connection name, leaves LastRun as it was and
-                // returns the 9999 default, so the query is retried on the next call.
+                // Any failure, including an unknown connection name, leaves LastRun as it was, so
+                // the query is retried on the next call, and returns the 9998 error date with the
+                // message in Status.
+                NextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+                currentTrigger.Status = ex.Message;
                 if (opened != 0)
                 {
                     cn.Close();

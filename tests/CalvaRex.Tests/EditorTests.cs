@@ -113,6 +113,81 @@ namespace CalvaRex.Tests
         }
 
         [Fact]
+        public void WeeklyRunsInItsCycleWeeks()
+        {
+            TriggerLibrary triggers = new TriggerLibrary();
+            Trigger everyTwoWeeks = timeTrigger("Weekly", "08:00:00", "Monday");
+            everyTwoWeeks.Parameters[9] = new DateTime(2030, 6, 3).ToShortDateString();
+            everyTwoWeeks.Parameters[10] = "2";
+            // From an off week's afternoon, the next cycle week's Monday morning is still ahead.
+            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 13, 15, 0, 0)));
+
+            // Weeks count on across the year's end.
+            Trigger everyThreeWeeks = timeTrigger("Weekly", "08:00:00", "Friday");
+            everyThreeWeeks.Parameters[9] = new DateTime(2029, 12, 10).ToShortDateString();
+            everyThreeWeeks.Parameters[10] = "3";
+            Assert.Equal(new DateTime(2030, 1, 4, 8, 0, 0), triggers.triggerTime(everyThreeWeeks, new DateTime(2030, 1, 2, 6, 0, 0)));
+        }
+
+        [Fact]
+        public void OlderTriggerLibraryRunTimes()
+        {
+            tasker.TriggerLibrary triggers = new tasker.TriggerLibrary();
+            Trigger everyTwoWeeks = timeTrigger("Weekly", "08:00:00", "Monday");
+            everyTwoWeeks.Parameters[9] = new DateTime(2030, 6, 3).ToShortDateString();
+            everyTwoWeeks.Parameters[10] = "2";
+            // A day already past in a cycle week, and a Monday morning seen from an off week's
+            // afternoon, both run on the next cycle week's Monday.
+            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 5, 12, 0, 0)));
+            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 13, 15, 0, 0)));
+            Trigger everyThreeWeeks = timeTrigger("Weekly", "08:00:00", "Friday");
+            everyThreeWeeks.Parameters[9] = new DateTime(2029, 12, 10).ToShortDateString();
+            everyThreeWeeks.Parameters[10] = "3";
+            Assert.Equal(new DateTime(2030, 1, 4, 8, 0, 0), triggers.triggerTime(everyThreeWeeks, new DateTime(2030, 1, 2, 6, 0, 0)));
+
+            // The calendar day counts from the start month, and day 31 is April's last day.
+            Trigger monthly = timeTrigger("Monthly", "08:00:00", "");
+            monthly.Parameters[5] = "calendar day";
+            monthly.Parameters[9] = new DateTime(2099, 4, 10).ToShortDateString();
+            monthly.Parameters[4] = "31";
+            Assert.Equal(new DateTime(2099, 4, 30, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
+            monthly.Parameters[4] = "5";
+            Assert.Equal(new DateTime(2099, 5, 5, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
+
+            // Any one of several weekdays makes a weekly time trigger executable today.
+            TaskConfig weekly = new TaskConfig { Triggers = new System.Collections.Generic.List<Trigger> { new Trigger { Type = "Time", Parameters = new ObservableCollection<string> { "Weekly", "08:00:00", "Monday,Tuesday,Wednesday,Thursday,Friday,Saturday,Sunday" } } } };
+            Assert.True(triggers.checkIfTaskExecutable(weekly));
+        }
+
+        [Fact]
+        public void FileModifiedWildcardFiresOnceForTheNewestFile()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "calvarex-trigger-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+                File.WriteAllText(Path.Combine(folder, "b.txt"), "b");
+                // The file listed first is the newest, the one after it older.
+                FileInfo[] listed = new DirectoryInfo(folder).GetFiles("*.txt");
+                DateTime newest = DateTime.Now.AddSeconds(-10);
+                File.SetLastWriteTime(listed[0].FullName, newest);
+                File.SetLastWriteTime(listed[1].FullName, newest.AddSeconds(-50));
+                Trigger modified = new Trigger { Type = "File modified", Parameters = new ObservableCollection<string> { Path.Combine(folder, "*.txt"), DateTime.Today.ToShortDateString() } };
+                modified.LastRun = DateTime.Now.AddMinutes(-2).ToString();
+                TriggerLibrary triggers = new TriggerLibrary();
+
+                Assert.NotEqual(9999, triggers.triggerFile(modified, DateTime.Now.AddMinutes(-5)).Year);
+                Assert.Equal(newest.ToString(), modified.LastRun);
+                Assert.Equal(9999, triggers.triggerFile(modified, DateTime.Now.AddMinutes(-5)).Year);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
         public void HighFrequencyRunsAtTheStartOfItsHours()
         {
             Trigger every30Minutes = timeTrigger("High frequency", "00:00:00", "Monday,Tuesday,Wednesday,Thursday,Friday,Saturday,Sunday");
@@ -136,6 +211,7 @@ namespace CalvaRex.Tests
 
             // A task saved by AddTask has never run.
             Assert.Equal(9999, triggers.triggerTask(done, schedulerStart, tasks).Year);
+            Assert.Equal(9999, new tasker.TriggerLibrary().triggerTask(done, schedulerStart, tasks).Year);
             watched.LastRun = DateTime.Now.ToString();
             Assert.NotEqual(9999, triggers.triggerTask(done, schedulerStart, tasks).Year);
             Assert.Equal(9999, triggers.triggerTask(done, schedulerStart, tasks).Year);
