@@ -16,6 +16,9 @@ namespace tasker
         CalvaRex.TriggerLibrary triggers = new CalvaRex.TriggerLibrary();
         UtilLibrary utils = new UtilLibrary();
         BackgroundWorker worker = new BackgroundWorker();
+        // Held by runTasker for each pass; the event handlers set their flags under it, so a
+        // flag is set only between passes.
+        object passLock = new object();
         public bool schedulerRunning;
         public DateTime schedulerStart = DateTime.Now;
         public bool startupRun;
@@ -45,7 +48,10 @@ namespace tasker
                 {
                     Thread.Sleep(50);
                 }
-                wakeUpRun = true;
+                lock (passLock)
+                {
+                    wakeUpRun = true;
+                }
             }
         }
         public void checkIfLockUnlock(object sender, SessionSwitchEventArgs e)
@@ -56,7 +62,10 @@ namespace tasker
                 {
                     Thread.Sleep(50);
                 }
-                lockRun = true;
+                lock (passLock)
+                {
+                    lockRun = true;
+                }
             }
             else if (e.Reason == SessionSwitchReason.SessionUnlock)
             {
@@ -64,7 +73,10 @@ namespace tasker
                 {
                     Thread.Sleep(50);
                 }
-                unlockRun = true;
+                lock (passLock)
+                {
+                    unlockRun = true;
+                }
             }
         }
 
@@ -93,6 +105,12 @@ namespace tasker
         {
             SystemEvents.PowerModeChanged += checkIfWakeUpRun;
             SystemEvents.SessionSwitch += checkIfLockUnlock;
+            // A worker still finishing the loop that stopScheduler cancelled is left to end, and
+            // a new one runs the loop.
+            if (worker.IsBusy)
+            {
+                worker = new BackgroundWorker();
+            }
             worker.WorkerReportsProgress = false;
             worker.WorkerSupportsCancellation = true;
             // Removing before adding keeps runTasker attached once across repeated starts.
@@ -122,14 +140,15 @@ namespace tasker
 
         /// <summary>
         /// Polling loop on the worker thread, repeating about every 500 ms until schedulerRunning
-        /// is cleared. CancelAsync is never checked here; only the flag ends the loop.
+        /// is cleared or its worker is cancelled.
         /// </summary>
         public async void runTasker(object sender, DoWorkEventArgs e)
         {
             schedulerStart = DateTime.Now;
             bool firstRun = true;
-            while (schedulerRunning)
+            while (schedulerRunning && !((BackgroundWorker)sender).CancellationPending)
             {
+                Monitor.Enter(passLock);
                 schedulerBusy = true;
                 int userTaskCount = userTasks.Count;
                 // Iterates over a copy because userTasks may be replaced by a config reload.
@@ -157,14 +176,14 @@ namespace tasker
                     }
                 }
                 // Event flags are cleared after one full pass, so every task saw them exactly
-                // once. The event handlers wait for schedulerBusy to drop, so they set a flag only
-                // between passes.
+                // once. The event handlers set a flag under passLock, so only between passes.
                 startupRun = false;
                 wakeUpRun = false;
                 lockRun = false;
                 unlockRun = false;
                 firstRun = false;
                 schedulerBusy = false;
+                Monitor.Exit(passLock);
                 Thread.Sleep(500);
                 // firstRun was just set to false, so this check runs only in service mode. A newer
                 // write time on serviceComms.txt means the configs changed; they are reloaded and
@@ -201,7 +220,7 @@ namespace tasker
             // all methods in parallel. Otherwise they run in order, and each runs only if the one
             // before it that is not disabled ended "Done", so one failure skips the rest of the
             // chain. Disabled ("Inactive") methods are skipped in both and keep their status.
-            if (bool.Parse(currentTask.ExecutionType) && currentTask.Methods.Count > 1)
+            if (currentTask.ExecutionType == "True" && currentTask.Methods.Count > 1)
             {
                 Parallel.ForEach(currentTask.Methods.Where(m => m.Status != "Inactive"), i =>
                 {
