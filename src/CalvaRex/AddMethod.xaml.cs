@@ -30,6 +30,18 @@ namespace CalvaRex
             base.OnMouseLeftButtonDown(e);
             DragMove();
         }
+        /// <summary>
+        /// A recording still running when the window closes releases its global hook.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            if (macroRecording)
+            {
+                globalHook.Dispose();
+                macroRecording = false;
+            }
+            base.OnClosed(e);
+        }
         public Method windowOut
         {
             get { return newTaskMethod; }
@@ -40,9 +52,9 @@ namespace CalvaRex
         private Method newTaskMethod = new Method { Parameters = new ObservableCollection<string> { "", "", "", "", "" } };
         private bool macroRecording = false;
         /// <summary>
-        /// Static, so only one recording hook exists across all instances of this dialog.
+        /// The recording hook of this dialog; it exists only while a recording runs.
         /// </summary>
-        static private IKeyboardMouseEvents globalHook;
+        private IKeyboardMouseEvents globalHook;
         private bool keySequenceInProgress = false;
         private bool mouseDragInProgress = false;
         private UtilLibrary utils = new UtilLibrary();
@@ -786,8 +798,9 @@ namespace CalvaRex
             }
         }
         /// <summary>
-        /// Uses a file dialog to pick a folder. If the chosen path is a file, its parent directory
-        /// is stored instead.
+        /// Uses a file dialog to pick a folder. If the chosen path is an existing file, its parent
+        /// directory is stored instead; any other path, also one that does not exist yet, is
+        /// stored as the folder.
         /// </summary>
         public void openFolderDialogButton(object sender, RoutedEventArgs e)
         {
@@ -803,7 +816,7 @@ namespace CalvaRex
             if (openFileDialog.ShowDialog() == true)
             {
                 string selectedFolder = openFileDialog.FileName.Replace("(Enter folder name)", "");
-                if ((File.GetAttributes(selectedFolder) & FileAttributes.Directory) == FileAttributes.Directory)
+                if (!File.Exists(selectedFolder))
                 {
                     newTaskMethod.Parameters[parametersIndex] = selectedFolder;
                 }
@@ -1395,11 +1408,10 @@ namespace CalvaRex
             {
                 inputMethod.Parameters.Add("false");
             }
-            // Earlier saves of this action had 5 parameters. Index 4 is overwritten with "Include"
-            // and a 6th slot is added.
+            // Earlier saves of this action had 5 parameters. Index 4 keeps the saved subfolder
+            // choice and a 6th slot is added.
             if (inputMethod.Type == "Copy / move / delete folder" && inputMethod.Parameters.Count < 6)
             {
-                inputMethod.Parameters[4] = "Include";
                 inputMethod.Parameters.Add("");
             }
 
@@ -1495,7 +1507,7 @@ namespace CalvaRex
             }
             else if (inputMethod.Type == "Open Excel workbook")
             {
-                contentMethod.ContentTemplate = this.FindResource("methodExcelRefresh") as DataTemplate;
+                contentMethod.ContentTemplate = this.FindResource("methodExcelRecalculate") as DataTemplate;
             }
             else if (inputMethod.Type == "Refresh Excel workbook")
             {
