@@ -863,6 +863,7 @@ namespace CalvaRex
                 newElement.cardSubheaderElement = utils.getMethodDescription(newTaskConfig.Methods[i], "subheading");
                 newElement.cardIconElement = utils.getIconMethods(newTaskConfig.Methods[i].Type);
                 newElement.cardID = "M" + (i).ToString();
+                if (newTaskConfig.Methods[i].Status == "Inactive") { newElement.cardStatus = "Disabled"; ; }
 
                 addCard(this.methodCardGrid, newElement, (i));
 
