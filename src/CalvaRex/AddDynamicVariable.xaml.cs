@@ -192,11 +192,11 @@ namespace CalvaRex {
             ComboBox s = (ComboBox)sender;
 
             // While the sheet ComboBox initializes, newDynamicVariable still has Name "" and no
-            // Parameters, so the first branch is only reached once Type and Parameters have been
-            // set.
-            if (newDynamicVariable.Type == "Excel file" && newDynamicVariable.Parameters[1] != "") {
+            // Parameters, so the first branch is only reached once Source and Parameters have been
+            // set; slot 2 holds the sheet of an Excel-file variable.
+            if (newDynamicVariable.Source == "Excel file" && newDynamicVariable.Parameters[2] != "") {
                 for (int i = 0; i < s.Items.Count; i++) {
-                    if (s.Items[i].ToString() == newDynamicVariable.Parameters[1]) {
+                    if (s.Items[i].ToString() == newDynamicVariable.Parameters[2]) {
                         s.SelectedIndex = i;
                         return;
                     }
