@@ -80,8 +80,8 @@ namespace CalvaRex
             {
                 // A separate UtilLibrary instance is used here, not the window's utils field.
                 UtilLibrary startupUtils = new UtilLibrary();
-                // opening the key for writing fails when the user lacks permissions
-                Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+                // opening the key for writing fails when the user lacks permissions; the key is closed again at once
+                Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true)?.Dispose();
                 // IsChecked is a nullable bool, so it is compared to true; null counts as off.
                 if (startupRun.IsChecked == true)
                 {
