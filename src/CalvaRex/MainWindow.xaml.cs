@@ -84,8 +84,8 @@ namespace CalvaRex
         private MethodLibary methods = new MethodLibary();
         private TriggerLibrary triggers = new TriggerLibrary();
         private UtilLibrary utils = new UtilLibrary();
-        private Scheduler scheduler = new Scheduler();
-        private string exePath = System.AppDomain.CurrentDomain.BaseDirectory;
+        internal Scheduler scheduler = new Scheduler();
+        internal string exePath = System.AppDomain.CurrentDomain.BaseDirectory;
         private string configsPath = System.AppDomain.CurrentDomain.BaseDirectory;
         private System.Windows.Forms.NotifyIcon nIcon = new System.Windows.Forms.NotifyIcon();
         private bool uiResponse = false;

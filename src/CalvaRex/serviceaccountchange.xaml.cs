@@ -28,8 +28,15 @@ namespace CalvaRex
             if (utils.changeServiceLogon(serviceUser.Text, servicePwd.Password))
             {
                 // The service is stopped once the account changes, so it has to be started again
-                // to pick up the new logon.
+                // to pick up the new logon; it is started with the window's start arguments when
+                // it was running.
+                bool serviceWasRunning = utils.isServiceRunning();
                 utils.stopService();
+                if (serviceWasRunning)
+                {
+                    MainWindow mainWindow = (MainWindow)System.Windows.Application.Current.MainWindow;
+                    utils.startService(mainWindow.exePath + "\\config\\", mainWindow.scheduler);
+                }
                 Close();
             }
             else
