@@ -90,6 +90,7 @@ namespace CalvaRex
         private System.Windows.Forms.NotifyIcon nIcon = new System.Windows.Forms.NotifyIcon();
         private bool uiResponse = false;
         private DateTime lastModifiedConfigs = DateTime.Now;
+        private bool configMonitorStarted = false;
 
         public MainWindow()
         {
@@ -475,7 +476,7 @@ namespace CalvaRex
                     var returnedTask = utils.cloneTask(thisTask, false);
                     scheduler.runAllTriggers(returnedTask, false, true);
                     userTasks.Add(returnedTask);
-                    refreshUI(returnedTask.ID);
+                    refreshUI(returnedTask.OrderID);
                     utils.writeConfigs(userTasks, appSettings, false);
                 }
                 utils.notifyService(appSettings);
@@ -622,7 +623,7 @@ namespace CalvaRex
                             {
                                 userTasks[i] = pw.windowOut;
                                 scheduler.runAllTriggers(userTasks[i], false, true);
-                                refreshUI(userTasks[i].ID);
+                                refreshUI(userTasks[i].OrderID);
                                 utils.writeConfigs(userTasks, appSettings, false);
                                 utils.writeAppConfigs(exePath + "\\config\\", appSettings);
                                 utils.notifyService(appSettings);
@@ -808,7 +809,7 @@ namespace CalvaRex
                     var mergedTask = utils.mergeTasks(items, false);
                     scheduler.runAllTriggers(mergedTask, false, true);
                     userTasks.Add(mergedTask);
-                    refreshUI(mergedTask.ID);
+                    refreshUI(mergedTask.OrderID);
                     utils.writeConfigs(userTasks, appSettings, false);
                     utils.notifyService(appSettings);
                 }
@@ -1386,6 +1387,13 @@ namespace CalvaRex
         }
         public async void startConfigMonitor()
         {
+            // One monitor loop serves every start of the service scheduling; it idles while
+            // scheduling is stopped.
+            if (configMonitorStarted)
+            {
+                return;
+            }
+            configMonitorStarted = true;
             await Task.Run(() =>
             {
                 return updateUIService();
@@ -1420,24 +1428,28 @@ namespace CalvaRex
                         {
                             lastModifiedConfigs = lastModified;
                             var temporaryTaskList = utils.readConfigs(appSettings, true);
-                            for (int i = 0; i < temporaryTaskList.Count; i += 1)
+                            // The task list and its items belong to the UI thread, so they are updated there.
+                            this.Dispatcher.Invoke((Action)(() =>
                             {
-                                for (int j = 0; j < userTasks.Count; j += 1)
+                                for (int i = 0; i < temporaryTaskList.Count; i += 1)
                                 {
-                                    if (userTasks[j].ID == temporaryTaskList[i].ID)
+                                    for (int j = 0; j < userTasks.Count; j += 1)
                                     {
-                                        if (userTasks[j].Status == "Inactive")
+                                        if (userTasks[j].ID == temporaryTaskList[i].ID)
                                         {
+                                            if (userTasks[j].Status == "Inactive")
+                                            {
+                                                break;
+                                            }
+                                            userTasks[j].Status = temporaryTaskList[i].Status;
+                                            userTasks[j].StatusMessage = temporaryTaskList[i].StatusMessage;
+                                            userTasks[j].LastRun = temporaryTaskList[i].LastRun;
+                                            userTasks[j].NextRun = temporaryTaskList[i].NextRun;
                                             break;
                                         }
-                                        userTasks[j].Status = temporaryTaskList[i].Status;
-                                        userTasks[j].StatusMessage = temporaryTaskList[i].StatusMessage;
-                                        userTasks[j].LastRun = temporaryTaskList[i].LastRun;
-                                        userTasks[j].NextRun = temporaryTaskList[i].NextRun;
-                                        break;
                                     }
                                 }
-                            }
+                            }));
                         }
                     }
                 }
