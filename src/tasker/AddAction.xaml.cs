@@ -675,9 +675,9 @@ namespace tasker
             if (openFolderDialog.ShowDialog() == true)
             {
                 string selectedFolder = openFolderDialog.FileName.Replace("(Enter folder name)", "");
-                // If a file was picked instead, its containing directory is stored.
-                // File.GetAttributes throws when the path does not exist.
-                if ((File.GetAttributes(selectedFolder) & FileAttributes.Directory) == FileAttributes.Directory)
+                // If a file was picked instead, its containing directory is stored. A typed
+                // folder name that does not exist yet is stored as it is.
+                if (!File.Exists(selectedFolder))
                 {
                     newTaskMethod.Parameters[index] = selectedFolder;
                 }
@@ -834,7 +834,7 @@ namespace tasker
             {
                 contentMethod.ContentTemplate = this.FindResource("methodFolderTransfer") as DataTemplate;
                 // Slot 4 defaults to "Include". updateUIExistingMethods writes the same value when
-                // it upgrades older folder steps.
+                // it upgrades older folder steps with an empty slot 4.
                 newTaskMethod.Parameters = new ObservableCollection<string> { "Copy", "", "", "true", "Include" };
             }
             else if (type == "Rename file")
@@ -916,8 +916,8 @@ namespace tasker
             }
             else if (type == "Open Excel workbook")
             {
-                // "Open Excel workbook" shares a template with another Excel action here.
-                // updateUIExistingMethods maps it to methodExcelRefresh.
+                // "Open Excel workbook" shares the workbook-only template with "Recalculate Excel
+                // workbook", here and in updateUIExistingMethods.
                 contentMethod.ContentTemplate = this.FindResource("methodExcelRecalculate") as DataTemplate;
                 newTaskMethod.Parameters = new ObservableCollection<string> { "", "", "", "", "", "" };
             }
@@ -1189,11 +1189,14 @@ namespace tasker
             {
                 inputMethod.Parameters.Add("false");
             }
-            // Folder steps saved with five parameters have slot 4 overwritten with "Include" and
-            // gain a sixth empty slot. Whatever slot 4 held before is lost.
+            // Folder steps saved with five parameters gain a sixth empty slot; an empty slot 4
+            // gets "Include", and a slot 4 the user chose is kept.
             if (inputMethod.Type == "Copy / move / delete folder" && inputMethod.Parameters.Count < 6)
             {
-                inputMethod.Parameters[4] = "Include";
+                if (inputMethod.Parameters[4] == "")
+                {
+                    inputMethod.Parameters[4] = "Include";
+                }
                 inputMethod.Parameters.Add("");
             }
 
@@ -1285,7 +1288,7 @@ namespace tasker
             }
             else if (inputMethod.Type == "Open Excel workbook")
             {
-                contentMethod.ContentTemplate = this.FindResource("methodExcelRefresh") as DataTemplate;
+                contentMethod.ContentTemplate = this.FindResource("methodExcelRecalculate") as DataTemplate;
             }
             else if (inputMethod.Type == "Refresh Excel workbook")
             {
