@@ -120,18 +120,6 @@ namespace tasker
 
             newEmailAccount.ServerParameters = serverParameters;
 
-            bool accountFound = false;
-            // Username is the key: a matching entry is replaced in place. No new entry is added in
-            // that case.
-            for (int i = 0; i < MainWindow.userEmailAccounts.Count; i++)
-            {
-                if (MainWindow.userEmailAccounts[i].Username == newEmailAccount.Username)
-                {
-                    MainWindow.userEmailAccounts[i] = newEmailAccount;
-                    accountFound = true;
-                }
-            }
-
             // Outlook skips validation because it has no credentials. For Custom, the SMTP server
             // at index 0 is also required.
             if(newEmailAccount.Server != "Outlook")
@@ -145,8 +133,17 @@ namespace tasker
                 }
             }
             
-            // Matched entries were already replaced above, even when validation failed and
-            // returned early.
+            bool accountFound = false;
+            // Username is the key: a matching entry is replaced in place. No new entry is added in
+            // that case.
+            for (int i = 0; i < MainWindow.userEmailAccounts.Count; i++)
+            {
+                if (MainWindow.userEmailAccounts[i].Username == newEmailAccount.Username)
+                {
+                    MainWindow.userEmailAccounts[i] = newEmailAccount;
+                    accountFound = true;
+                }
+            }
             if (accountFound == false)
             {
                 MainWindow.userEmailAccounts.Add(newEmailAccount);
