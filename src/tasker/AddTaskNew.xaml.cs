@@ -309,7 +309,6 @@ namespace tasker
                     }
 
                     triggerResult.LastRun = null;
-                    newTaskConfig.Triggers.Add(triggerResult);
 
                     if (triggerResult.Type != "No trigger")
                     {
@@ -325,6 +324,7 @@ namespace tasker
                             }
                         }
                     }
+                    newTaskConfig.Triggers.Add(triggerResult);
 
                     cardContent.cardHeaderElement = triggerResult.Type;
                     cardContent.cardSubheaderElement = utils.getTriggerDescription(triggerResult, "subheading");
