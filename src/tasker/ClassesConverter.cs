@@ -75,7 +75,7 @@ namespace tasker
                     (Path.GetExtension(excelFileName).Contains(".xl")) &&
                     (!Path.GetExtension(excelFileName).Contains(".xlsb")))
                 {
-                    sheetList = localUtilLibrary.getExcelSheets((string) value);
+                    sheetList = localUtilLibrary.getExcelSheets(excelFileName);
                 }
 
                 // The placeholder entry is added only after real sheets were found, so an empty
