@@ -78,8 +78,8 @@ namespace tasker
         }
 
         /// <summary>
-        /// Only the first entry whose Host equals the clicked row's Host is removed, and the list
-        /// is then saved. Later entries with the same Host stay.
+        /// The clicked row's entry is removed, and the list is then saved. Other entries with the
+        /// same Host stay.
         /// </summary>
         private void removeAccount(object sender, RoutedEventArgs e)
         {
@@ -95,12 +95,11 @@ namespace tasker
             if (row != null)
             {
                 FTPConnection selectedConnection = (FTPConnection)row.Item;
-                string name = selectedConnection.Host;
                 ItemCollection rowCell = FTPAccountList.Items;
 
                 for (int i = 0; i < MainWindow.userFTPAccounts.Count; i++)
                 {
-                    if (MainWindow.userFTPAccounts[i].Host == name)
+                    if (MainWindow.userFTPAccounts[i] == selectedConnection)
                     {
                         MainWindow.userFTPAccounts.RemoveAt(i);
                         break;
