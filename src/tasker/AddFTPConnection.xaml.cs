@@ -54,7 +54,7 @@ namespace tasker
                 try
                 {
                     String newHost = newFTPAccount.Host;
-                    if (newHost.Substring(0,4).ToLower() != "ftp:")
+                    if (!newHost.ToLower().StartsWith("ftp:"))
                     {
                         newHost = "ftp://" + newHost;
                     }
@@ -90,17 +90,17 @@ namespace tasker
                 {
                     // A real connect test. A non-numeric port makes Parse throw, and that is
                     // reported as the failure message.
-                    var connectionInfo = new SftpClient(newFTPAccount.Host, Int32.Parse(newFTPAccount.Port), newFTPAccount.Username, utils.Unprotect(newFTPAccount.Pwd));
-                    connectionInfo.Connect();
-
-                    if (connectionInfo.IsConnected == false)
+                    // The using block disposes the client also when Connect throws.
+                    using (var connectionInfo = new SftpClient(newFTPAccount.Host, Int32.Parse(newFTPAccount.Port), newFTPAccount.Username, utils.Unprotect(newFTPAccount.Pwd)))
                     {
-                        ftpConFailed = true;
+                        connectionInfo.Connect();
+
+                        if (connectionInfo.IsConnected == false)
+                        {
+                            ftpConFailed = true;
+                        }
+                        connectionInfo.Disconnect();
                     }
-                    // Runs only when no exception occurs. Connect throwing skips disconnect and
-                    // dispose.
-                    connectionInfo.Disconnect();
-                    connectionInfo.Dispose();
                 }
                 catch (Exception exception)
                 {
