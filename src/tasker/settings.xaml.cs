@@ -64,7 +64,7 @@ namespace tasker
                 var cont = new DialogContent();
                 UtilLibrary utils = new UtilLibrary();
 
-                RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+                using RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
 
                 if (this.startupRun.IsChecked == true)
                 {
