@@ -194,6 +194,12 @@ namespace tasker
                 {
                     newTaskTrigger.Parameters[2] = newTaskTrigger.Parameters[2].Substring(1, newTaskTrigger.Parameters[2].Length - 1);
                 }
+                // Removing the last day, such as "Tuesday" from "Monday,Tuesday", leaves
+                // "Monday,". Here the trailing comma is dropped.
+                if (newTaskTrigger.Parameters[2].EndsWith(","))
+                {
+                    newTaskTrigger.Parameters[2] = newTaskTrigger.Parameters[2].Substring(0, newTaskTrigger.Parameters[2].Length - 1);
+                }
             }
         }
 
