@@ -496,7 +496,7 @@ namespace tasker
                     TaskConfig newTask = utils.cloneTask(selectedTask, false);
                     scheduler.runAllTriggers(newTask, false, true);
                     userTasks.Add(newTask);
-                    refreshUI(newTask.ID);
+                    refreshUI(newTask.OrderID);
                     utils.writeConfigs(userTasks, appSettings, false);
                 }
                 utils.notifyService(appSettings);
@@ -641,7 +641,7 @@ namespace tasker
                         {
                             userTasks[i] = newTaskWindow.windowOut;
                             scheduler.runAllTriggers(userTasks[i], false, true);
-                            refreshUI(userTasks[i].ID);
+                            refreshUI(userTasks[i].OrderID);
                             utils.writeConfigs(userTasks, appSettings, false);
                             utils.writeAppConfigs(exePath + "\\config\\", appSettings);
                             utils.notifyService(appSettings);
@@ -888,7 +888,7 @@ namespace tasker
                     TaskConfig newTask = utils.mergeTasks(selectedTasks, false);
                     scheduler.runAllTriggers(newTask, false, true);
                     userTasks.Add(newTask);
-                    refreshUI(newTask.ID);
+                    refreshUI(newTask.OrderID);
                     utils.writeConfigs(userTasks, appSettings, false);
                     utils.notifyService(appSettings);
                 }
