@@ -67,6 +67,7 @@ namespace tasker
         static extern uint GetWindowThreadProcessId(IntPtr hWnd, out int lpdwProcessId);
 
         DateTime lastModifiedConfigs = DateTime.Now;
+        bool configMonitorStarted = false;
 
         public MainWindow()
         {
@@ -1493,6 +1494,12 @@ namespace tasker
 
         public async void startConfigMonitor()
         {
+            // One polling loop serves every start; it does nothing while scheduling is stopped.
+            if (configMonitorStarted)
+            {
+                return;
+            }
+            configMonitorStarted = true;
             await Task.Run(() => { return updateUIService(); });
         }
 
@@ -1518,23 +1525,27 @@ namespace tasker
                     {
                         lastModifiedConfigs = d;
                         var svcConfigs =  utils.readConfigs(appSettings, true);
-                        for (int i = 0; i < svcConfigs.Count; i++)
+                        // The task list is changed on the UI thread, so it is read and updated there.
+                        this.Dispatcher.Invoke(new Action(() =>
                         {
-                            for (int x = 0; x < userTasks.Count; x++)
+                            for (int i = 0; i < svcConfigs.Count; i++)
                             {
-                                if (userTasks[x].ID == svcConfigs[i].ID)
+                                for (int x = 0; x < userTasks.Count; x++)
                                 {
-                                    if (userTasks[x].Status != "Inactive")
+                                    if (userTasks[x].ID == svcConfigs[i].ID)
                                     {
-                                        userTasks[x].Status = svcConfigs[i].Status;
-                                        userTasks[x].StatusMessage = svcConfigs[i].StatusMessage;
-                                        userTasks[x].LastRun = svcConfigs[i].LastRun;
-                                        userTasks[x].NextRun = svcConfigs[i].NextRun;
+                                        if (userTasks[x].Status != "Inactive")
+                                        {
+                                            userTasks[x].Status = svcConfigs[i].Status;
+                                            userTasks[x].StatusMessage = svcConfigs[i].StatusMessage;
+                                            userTasks[x].LastRun = svcConfigs[i].LastRun;
+                                            userTasks[x].NextRun = svcConfigs[i].NextRun;
+                                        }
+                                        break;
                                     }
-                                    break;
                                 }
                             }
-                        }
+                        }));
                     }
                 }
                 Thread.Sleep(1000);
