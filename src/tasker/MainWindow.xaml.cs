@@ -1556,11 +1556,22 @@ namespace tasker
         {
             DialogHost.CloseDialogCommand.Execute(null, null);
             var result = DialogHost.Show(new DialogContent(), "progressHost");
-            await Task.Run(() => { return updateVersion(); });
-            windowClose(null, new RoutedEventArgs());
+            bool updateStarted = await Task.Run(() => { return updateVersion(); });
+            if (updateStarted)
+            {
+                windowClose(null, new RoutedEventArgs());
+            }
+            else
+            {
+                DialogHost.CloseDialogCommand.Execute(null, null);
+                var dContext = new DialogContent();
+                dContext.Header = "Unable to update CalvaRex";
+                dContext.Subheader = "The new version could not be downloaded or unpacked. Please try again later.";
+                await DialogHost.Show(dContext, "notificationHost");
+            }
         }
 
-        async Task updateVersion()
+        async Task<bool> updateVersion()
         {
             try
             {
@@ -1621,7 +1632,10 @@ namespace tasker
                     newMethod.Parameters.Add(updateDir + "newVersion");
                     newMethod.Parameters.Add("");
 
-                    methods.zipUnzipFile(newMethod);
+                    if (methods.zipUnzipFile(newMethod).Status == "Error")
+                    {
+                        return false;
+                    }
 
                     // Create file that switches app files with new version in a separate process after app has closed
                     StreamWriter sW = new StreamWriter(updateDir + "updateVersion.bat");
@@ -1660,8 +1674,9 @@ namespace tasker
                     process.StartInfo = si;
                     process.Start();
                 }
+                return true;
             }
-            catch (Exception e) { }
+            catch (Exception e) { return false; }
         }
 
         private void windowMinimize(object sender, RoutedEventArgs e)
