@@ -1408,10 +1408,14 @@ namespace CalvaRex
             {
                 inputMethod.Parameters.Add("false");
             }
-            // Earlier saves of this action had 5 parameters. Index 4 keeps the saved subfolder
-            // choice and a 6th slot is added.
+            // Earlier saves of this action had 5 parameters. An empty index 4 gets "Include", a
+            // saved subfolder choice is kept, and a 6th slot is added.
             if (inputMethod.Type == "Copy / move / delete folder" && inputMethod.Parameters.Count < 6)
             {
+                if (inputMethod.Parameters[4] == "")
+                {
+                    inputMethod.Parameters[4] = "Include";
+                }
                 inputMethod.Parameters.Add("");
             }
 
