@@ -97,7 +97,7 @@ namespace tasker
                         // rollback.
                         try { ODBCcon.BeginTrans(); inTrans = 1; } catch (Exception) { }
                         ODBCcon.Execute(sql, out rAffected);
-                        try { ODBCcon.CommitTrans(); } catch (Exception) { }
+                        if (inTrans == 1) { ODBCcon.CommitTrans(); }
 
                         mr.Status = "Active";
                         mr.ErrorCode = "0";
@@ -199,12 +199,11 @@ namespace tasker
 
                             sht.Range[pasteStart].CopyFromRecordset(rsl);
 
-                            // After CopyFromRecordset, the most filled cells in any column are
-                            // counted. Only the first RecordCount columns are checked, so k ranges
-                            // over rows as the column offset.
+                            // After CopyFromRecordset, the most filled cells in any of the
+                            // Fields.Count pasted columns are counted; k is the column offset.
                             double maxRows = 0;
                             rsl.MoveFirst();
-                            for (int k = 0; k < rsl.RecordCount; k++)
+                            for (int k = 0; k < rsl.Fields.Count; k++)
                             {
                                 Excel.Range rng = sht.Range[sht.Range[pasteStart].Cells[1, 1].Offset[0, k], sht.Range[pasteStart].Cells[1, 1].Offset[rsl.RecordCount - 1, k]];
                                 if (xl.WorksheetFunction.CountA(rng) > maxRows)
@@ -260,9 +259,10 @@ namespace tasker
                             xl.Quit();
 
                             // Quit alone may leave the process running, so the captured process is
-                            // killed as well. xlState is not reset afterwards, so the catch would
-                            // try to kill the same id again if a later step threw.
-                            if (xlState != 0) { Process.GetProcessById(xlState).Kill(); }
+                            // killed as well, unless it has already exited. xlState is not reset
+                            // afterwards, so the catch would try to kill the same id again if a
+                            // later step threw.
+                            if (xlState != 0) { try { Process.GetProcessById(xlState).Kill(); } catch (ArgumentException) { } }
                         }
                         else if (currentTaskMethod.Type.Contains("text") == true)
                         {
@@ -343,7 +343,7 @@ namespace tasker
                 // The cleanup relies on the state flags, so it only touches resources that were
                 // actually acquired.
                 if (dbState != 0) { ODBCcon.Close(); }
-                if (xlState != 0) { Process.GetProcessById(xlState).Kill(); }
+                if (xlState != 0) { try { Process.GetProcessById(xlState).Kill(); } catch (ArgumentException) { } }
                 if (submissionText != null) { submissionText.Close(); }
 
                 mr.Status = "Error";

@@ -285,6 +285,22 @@ namespace CalvaRex.Tests
             Assert.Equal("amount", cell(file("fruit.xlsx"), "Fruit", "C1"));
             Assert.Equal("Pears", cell(file("fruit.xlsx"), "Fruit", "B3"));
             Assert.Equal(7.0, Convert.ToDouble(cell(file("fruit.xlsx"), "Fruit", "C3")));
+
+            // More rows than the sheet has columns right of the paste start.
+            assertActive(methods.runODBCQuery(method("Transfer ODBC database data to Excel file", "Fruit", "WITH RECURSIVE n(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM n LIMIT 17000) SELECT x, x * 2 FROM n", "", file("many.xlsx"), "", "Many", "B2", "false", "true"), accounts));
+            Assert.Equal(34000.0, Convert.ToDouble(cell(file("many.xlsx"), "Many", "C17001")));
+        }
+
+        [Fact]
+        public void RunOdbcStatement()
+        {
+            List<CalvaRex.ODBCConnection> accounts = makeDatabase();
+            accounts[0].ConnectionString += ";FKSupport=1";
+            assertActive(methods.runODBCQuery(method("Run ODBC database SQL / stored procedure", "Fruit", "CREATE TABLE crate (id INTEGER PRIMARY KEY, inside INTEGER REFERENCES crate(id) DEFERRABLE INITIALLY DEFERRED)", ""), accounts));
+
+            assertActive(methods.runODBCQuery(method("Run ODBC database SQL / stored procedure", "Fruit", "INSERT INTO crate VALUES (1, NULL)", ""), accounts));
+            // The insert runs, but its commit fails on the deferred foreign key.
+            assertError(methods.runODBCQuery(method("Run ODBC database SQL / stored procedure", "Fruit", "INSERT INTO crate VALUES (2, 9)", ""), accounts), "constraint");
         }
 
         [Fact]
