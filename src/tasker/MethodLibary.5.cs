@@ -29,21 +29,6 @@ namespace tasker
 
             int iProcessId = 0;
 
-            if(sheetRange == "")
-            {
-                if (Path.GetExtension(workbookPath) == ".xls")
-                {
-                    // .xls sheets stop at column IV and 65536 rows, so this default stays inside
-                    // that grid.
-                    sheetRange = "A1:IV65500";
-                }
-                else
-                {
-                    // XFD is the last column of the newer workbook formats.
-                    sheetRange = "A1:XFD1000000";
-                }
-            }
-            
             try
             {
                 Excel.Application xlApp = new Excel.Application();
@@ -61,8 +46,15 @@ namespace tasker
                 xlWorkBook.Activate();
                 xlWorkBook.Worksheets[worksheetName].Select();
 
-                // Counts come from the range itself, not the used cells, so the default range
-                // writes a line for every row, even empty ones.
+                if(sheetRange == "")
+                {
+                    // With no range given, the sheet is written from A1 to its last used cell.
+                    Excel.Range usedRange = xlWorkBook.Worksheets[worksheetName].UsedRange;
+                    sheetRange = "A1:" + usedRange.Cells[usedRange.Rows.Count, usedRange.Columns.Count].Address;
+                }
+
+                // Counts come from the range itself, not the used cells, so a given range writes
+                // a line for every row, even empty ones.
                 int iRowsCount = xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Rows.Count();
                 int iColumnsCount = xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Columns.Count();
 
@@ -101,9 +93,8 @@ namespace tasker
                         worksheetData += xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Cells(i + 1, j + 1).Text + fieldDelimiter;
                     }
 
-                    // Drop the final character, which is the delimiter added after the last cell
-                    // of the row.
-                    worksheetData = worksheetData.Substring(0, worksheetData.Length - 1);
+                    // Drop the delimiter added after the last cell of the row.
+                    worksheetData = worksheetData.Substring(0, worksheetData.Length - fieldDelimiter.Length);
                     sw.WriteLine(worksheetData);
                 }
 
@@ -113,7 +104,7 @@ namespace tasker
                 xlWorkBook.Close(false);
                 xlApp.Quit();
 
-                if (iProcessId != 0) { Process.GetProcessById(iProcessId).Kill(); }
+                if (iProcessId != 0) { try { Process.GetProcessById(iProcessId).Kill(); } catch (ArgumentException) { } }
 
                 // "Active" with error code "0" marks success.
                 excelToTextTransferResult.Status = "Active";
@@ -122,11 +113,13 @@ namespace tasker
             }
             catch (Exception ex)
             {
-                // Zero means Excel never started, so there is no process to kill.
+                // Zero means Excel never started, so there is no process to kill; one that has
+                // already exited is not found and left.
                 if (iProcessId != 0)
                 {
-                    Process.GetProcessById(iProcessId).Kill();
+                    try { Process.GetProcessById(iProcessId).Kill(); } catch (ArgumentException) { }
                 }
+                if (sw != null) { sw.Close(); }
 
                 excelToTextTransferResult.Status = "Error";
                 excelToTextTransferResult.ErrorCode = "1";

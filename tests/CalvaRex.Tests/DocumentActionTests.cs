@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Data.Odbc;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using OfficeOpenXml;
@@ -221,6 +222,12 @@ namespace CalvaRex.Tests
             assertActive(methods.excelToTextTransfer(method("Transfer Excel data to text file", file("source.xlsx"), "Data", "A1:B2", file("data.csv"), ";", "true")));
 
             Assert.Equal(new[] { "Item;Count", "Apples;3" }, File.ReadAllLines(file("data.csv")));
+
+            // Without a range the used cells are written, not the whole grid.
+            Task<tasker.MethodResult> run = Task.Run(() => methods.excelToTextTransfer(method("Transfer Excel data to text file", file("source.xlsx"), "Data", "", file("all.csv"), ";", "true")));
+            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
+            assertActive(run.Result);
+            Assert.Equal(new[] { "Item;Count", "Apples;3" }, File.ReadAllLines(file("all.csv")));
         }
 
         [Fact]
