@@ -121,9 +121,8 @@ namespace tasker
                 workbook.Save();
                 workbook.Close(false);
                 excel.Quit();
-                // Kill runs after Quit; if the process has already exited, GetProcessById throws,
-                // and the catch reports an error even though the workbook was saved.
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                // Kill runs after Quit; a process that has already exited is not found and left.
+                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -132,8 +131,9 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
                 }
+                if (csv != null) { csv.Close(); }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
                 methodResult.ErrorMessage = ex.Message;
@@ -174,7 +174,7 @@ namespace tasker
                 Thread.Sleep(seconds * 1000);
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -183,7 +183,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -198,14 +198,14 @@ namespace tasker
             MethodResult methodResult = new MethodResult();
 
             string source = utils.parseFormula(currentTaskMethod.Parameters[0]);
+            int seconds = 3;
             int pid = 0;
             try
             {
                 if (currentTaskMethod.Parameters[1]  != "")
                 {
-                    // The parsed value is discarded. The call only rejects non-numeric input, and
-                    // the wait below stays fixed at 3 seconds.
-                    int.Parse(currentTaskMethod.Parameters[1]);
+                    // A value that is not a number throws here, before Excel starts.
+                    seconds = int.Parse(currentTaskMethod.Parameters[1]);
                 }
                 Excel.Application excel = new Excel.Application();
                 excel.DisplayAlerts = false;
@@ -218,12 +218,12 @@ namespace tasker
                 }
                 Excel._Workbook workbook = excel.Workbooks.Open(source);
                 workbook.Application.Calculate();
-                // The fixed pause gives the calculation time to settle before Close(true) saves
-                // the results.
-                Thread.Sleep(3000);
+                // The pause, which defaults to 3 seconds, gives the calculation time to settle
+                // before Close(true) saves the results.
+                Thread.Sleep(seconds * 1000);
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -232,7 +232,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -309,7 +309,7 @@ namespace tasker
                 }
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -318,7 +318,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -375,7 +375,7 @@ namespace tasker
                 }
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -384,7 +384,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
