@@ -99,8 +99,8 @@ namespace tasker
                     queryPhrase = queryPhrase.Substring(0, queryPhrase.Length - 1);
                     queryPhrase += ")";
 
-                    //Execute insert
-                    accessApp.DoCmd.RunSQL(queryPhrase);
+                    //Execute insert inside the transaction, without Access's confirmation prompt
+                    accessDB.Execute(queryPhrase);
                 }
 
                 //commit and close transaction
@@ -110,12 +110,12 @@ namespace tasker
                 //Close Access
                 accessApp.CloseCurrentDatabase();
                 accessApp.Quit(AcQuitOption.acQuitSaveAll);
-                System.Diagnostics.Process.GetProcessById(accessExecutableProcessId).Kill();
+                try { System.Diagnostics.Process.GetProcessById(accessExecutableProcessId).Kill(); } catch (ArgumentException) { }
 
                 //Close excel
                 workBook.Close(false);
                 excelApp.Quit();
-                System.Diagnostics.Process.GetProcessById(excelExecutableId).Kill();
+                try { System.Diagnostics.Process.GetProcessById(excelExecutableId).Kill(); } catch (ArgumentException) { }
 
                 result.Status = "Active";
                 result.ErrorCode = "0";
@@ -123,16 +123,17 @@ namespace tasker
             }
             catch (Exception e) {
 
+                //Roll back while Access still runs
+                if (transactionOpen) {
+                    accessDB.Rollback();
+                }
+
                 if (accessExecutableProcessId != 0) {
-                    System.Diagnostics.Process.GetProcessById(accessExecutableProcessId).Kill();
+                    try { System.Diagnostics.Process.GetProcessById(accessExecutableProcessId).Kill(); } catch (ArgumentException) { }
                 }
 
                 if (excelExecutableId != 0) {
-                    System.Diagnostics.Process.GetProcessById(excelExecutableId).Kill();
-                }
-
-                if (transactionOpen) {
-                    accessDB.Rollback();
+                    try { System.Diagnostics.Process.GetProcessById(excelExecutableId).Kill(); } catch (ArgumentException) { }
                 }
                 
                 result.Status = "Error";
@@ -145,10 +146,10 @@ namespace tasker
 
         private static string excelCellValueToSqlLiteral(object value) {
             if (value == null) {
-                return "";
+                return "NULL";
             }
             if (value is double || value is decimal || value is int || value is long || value is short || value is float || value is byte || value is bool) {
-                return value.ToString();
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
             }
             return "'" + Convert.ToString(value).Replace("'", "''") + "'";
         }
