@@ -60,9 +60,12 @@ namespace tasker
 					string outputTarget = utils.parseFormula(currentTaskMethod.Parameters[3]);
 					Microsoft.Office.Interop.Access.Dao.Recordset rs = cdb.OpenRecordset(query);
 					// DAO only reports the full RecordCount after moving to the last record;
-					// MoveFirst then rewinds for reading.
-					rs.MoveLast();
-					rs.MoveFirst();
+					// MoveFirst then rewinds for reading. An empty result has no record to move to.
+					if (!rs.EOF)
+					{
+						rs.MoveLast();
+						rs.MoveFirst();
+					}
 					if (rs.RecordCount > 0)
 					{
 						if (currentTaskMethod.Type.Contains("Excel"))
@@ -127,10 +130,10 @@ namespace tasker
 							theSheetWithHoles.Range[outputRangeStarting].CopyFromRecordset(rs);
 							double endColumnCounter = 0;
 							rs.MoveFirst();
-							// Finds the largest count of non-empty cells in any column j, taking
-							// RecordCount cells down from the start column; CopyFromRecordset can
+							// Finds the largest count of non-empty cells in any of the Fields.Count
+							// pasted columns j, taking RecordCount cells down; CopyFromRecordset can
 							// leave cells empty.
-							for (int j = 0; j < rs.RecordCount; j++)
+							for (int j = 0; j < rs.Fields.Count; j++)
 							{
 								_Excel.Range endColumnChecker = theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
 								if (oXL.WorksheetFunction.CountA(endColumnChecker) > endColumnCounter)
@@ -179,8 +182,8 @@ namespace tasker
 							theWorkbook.Close(false);
 							oXL.Quit();
 							// Quit alone can leave the Excel process running, so it is killed by
-							// the id recorded earlier.
-							Process.GetProcessById(excelProcessId).Kill();
+							// the id recorded earlier, unless it has already exited.
+							try { Process.GetProcessById(excelProcessId).Kill(); } catch (ArgumentException) { }
 						}
 						else if (currentTaskMethod.Type.Contains("text"))
 						{
@@ -212,9 +215,8 @@ namespace tasker
 								{
 									fieldHeaders += rs.Fields[j].Name + delimiter;
 								}
-								// Trimming one character drops the trailing delimiter only when it
-								// is one character long.
-								fieldHeaders = fieldHeaders.Substring(0, fieldHeaders.Length - 1);
+								// This drops the trailing delimiter, whatever its length.
+								fieldHeaders = fieldHeaders.Substring(0, fieldHeaders.Length - delimiter.Length);
 								commaSepValuesOutputFile.WriteLine(fieldHeaders);
 							}
 							// The do-while writes at least one line, which is safe only because
@@ -233,7 +235,7 @@ namespace tasker
 										line += delimiter;
 									}
 								}
-								line = line.Substring(0, line.Length - 1);
+								line = line.Substring(0, line.Length - delimiter.Length);
 								commaSepValuesOutputFile.WriteLine(line);
 								rs.MoveNext();
 							} while (!rs.EOF);
@@ -247,7 +249,7 @@ namespace tasker
 				// Access is quit with save-all and then killed by process id, mirroring the Excel
 				// shutdown.
 				ha.Quit(_Access.AcQuitOption.acQuitSaveAll);
-				Process.GetProcessById(accessProcessId).Kill();
+				try { Process.GetProcessById(accessProcessId).Kill(); } catch (ArgumentException) { }
 				if (mr.Status != "Error")
 				{
 					mr.Status = "Active";
@@ -259,11 +261,11 @@ namespace tasker
 			{
 				if (accessProcessId != 0)
 				{
-					Process.GetProcessById(accessProcessId).Kill();
+					try { Process.GetProcessById(accessProcessId).Kill(); } catch (ArgumentException) { }
 				}
 				if (excelProcessId != 0)
 				{
-					Process.GetProcessById(excelProcessId).Kill();
+					try { Process.GetProcessById(excelProcessId).Kill(); } catch (ArgumentException) { }
 				}
 				if (commaSepValuesOutputFile != null)
 				{
