@@ -99,8 +99,8 @@ namespace tasker
                     queryPhrase = queryPhrase.Substring(0, queryPhrase.Length - 1);
                     queryPhrase += ")";
 
-                    //Execute insert inside the transaction, without Access's confirmation prompt
-                    accessDB.Execute(queryPhrase);
+                    //Execute insert inside the transaction, without Access's confirmation prompt; a row that fails raises an error
+                    accessDB.Execute(queryPhrase, DAO.RecordsetOptionEnum.dbFailOnError);
                 }
 
                 //commit and close transaction

@@ -32,7 +32,7 @@ namespace Microsoft.Office.Interop.Access.Dao
             throw Application.NotAvailable();
         }
 
-        public void Execute(string Query)
+        public void Execute(string Query, object Options = null)
         {
             throw Application.NotAvailable();
         }
@@ -41,6 +41,11 @@ namespace Microsoft.Office.Interop.Access.Dao
         {
             throw Application.NotAvailable();
         }
+    }
+
+    public enum RecordsetOptionEnum
+    {
+        dbFailOnError = 128
     }
 
     public class TableDefs : IEnumerable
