@@ -94,11 +94,12 @@ namespace tasker
                 {
                     if (action == "Copy")
                     {
-                        // A target with no extension is treated as a folder, and the source file
-                        // name is appended to it. A target file with no extension, or a folder
-                        // whose name contains a dot, is read the other way.
+                        // A target with no extension is treated as a folder, created when missing,
+                        // and the source file name is appended to it. A target file with no
+                        // extension, or a folder whose name contains a dot, is read the other way.
                         if (!Path.HasExtension(target))
                         {
+                            Directory.CreateDirectory(target);
                             target = target+@"\"+Path.GetFileName(source);
                         }
                         File.Copy(source, target, overwrite);
@@ -107,6 +108,7 @@ namespace tasker
                     {
                         if (!Path.HasExtension(target))
                         {
+                            Directory.CreateDirectory(target);
                             target = target + @"\" + Path.GetFileName(source);
                         }
                         if (overwrite && File.Exists(target))

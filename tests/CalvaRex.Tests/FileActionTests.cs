@@ -71,10 +71,20 @@ namespace CalvaRex.Tests
             Assert.Equal("Active", copied.Status);
             Assert.Equal("alpha", File.ReadAllText(at("out", "b.txt")));
 
+            // A target without an extension is a folder, made when it does not exist yet.
+            var copiedToFolder = methods.fileTransfer(action("Copy / move / delete file", "Copy", source, at("newcopy"), "true", ""));
+            Assert.Equal("Active", copiedToFolder.Status);
+            Assert.Equal("alpha", File.ReadAllText(at("newcopy", "a.txt")));
+
             var moved = methods.fileTransfer(action("Copy / move / delete file", "Move", source, at("moved", "c.txt"), "true", ""));
             Assert.Equal("Active", moved.Status);
             Assert.False(File.Exists(source));
             Assert.Equal("alpha", File.ReadAllText(at("moved", "c.txt")));
+
+            var movedToFolder = methods.fileTransfer(action("Copy / move / delete file", "Move", at("moved", "c.txt"), at("newmove"), "true", ""));
+            Assert.Equal("Active", movedToFolder.Status);
+            Assert.False(File.Exists(at("moved", "c.txt")));
+            Assert.Equal("alpha", File.ReadAllText(at("newmove", "c.txt")));
 
             var deleted = methods.fileTransfer(action("Copy / move / delete file", "Delete", at("out", "b.txt"), "", "true", ""));
             Assert.Equal("Active", deleted.Status);
