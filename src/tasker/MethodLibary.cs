@@ -350,7 +350,7 @@ namespace tasker
                 {
                     // For a status e-mail, the user's body is replaced entirely by the generated
                     // table.
-                    body = "Status of tasks as of " + DateTime.Now.ToString("yyyy-MM-dd hh:mm") + ":<br><br>";
+                    body = "Status of tasks as of " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") + ":<br><br>";
                     body += "<table style='font-size:12px; font-family:calibri'>";
                     body += "<th align=\"center\" nowrap=\"nowrap\">Task ID</th><th align=\"center\" nowrap=\"nowrap\">Task Name</th><th align=\"center\" nowrap=\"nowrap\">Status</th><th align=\"center\">Status Message</th><th align=\"center\" nowrap=\"nowrap\">Last run</th><th align=\"center\" nowrap=\"nowrap\">Next run</th>";
 
@@ -367,11 +367,11 @@ namespace tasker
                             DateTime runTime;
                             if (DateTime.TryParse(lastRunAux, out runTime))
                             {
-                                lastRunAux = runTime.ToString("yyyy-MM-dd hh:mm");
+                                lastRunAux = runTime.ToString("yyyy-MM-dd HH:mm");
                             }
                             if (DateTime.TryParse(nextRunAux, out runTime))
                             {
-                                nextRunAux = runTime.ToString("yyyy-MM-dd hh:mm");
+                                nextRunAux = runTime.ToString("yyyy-MM-dd HH:mm");
                             }
                             // Any formatted date that contains "999" is shown as "-" instead.
                             if (lastRunAux.Contains("999"))

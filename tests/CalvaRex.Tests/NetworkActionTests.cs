@@ -193,6 +193,7 @@ namespace CalvaRex.Tests
             {
                 new TaskConfig { ID = 1, Name = "Sender", Status = "Active", StatusMessage = "-", LastRun = "-", NextRun = "In execution" },
                 new TaskConfig { ID = 2, Name = "Later", Status = "Active", StatusMessage = "-", LastRun = "-", NextRun = "Scheduling starts on 2099" },
+                new TaskConfig { ID = 3, Name = "Afternoon", Status = "Active", StatusMessage = "-", LastRun = "2024-05-06 15:30:00", NextRun = "-" },
             };
 
             Ok(methods.sendEmail(Action("Send email with status of active tasks", MailUser, MailUser, "", "", "Status " + id, "", "", "true", "", ""),
@@ -207,6 +208,7 @@ namespace CalvaRex.Tests
             // The bodies are quoted-printable: soft line breaks and "=3D" for "=".
             string[] bodies = Directory.GetFiles(emails, "*.eml").Select(x => System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(x), "=\r?\n", "").Replace("=3D", "=")).ToArray();
             Assert.Contains(bodies, x => x.Contains(">In execution<") && x.Contains(">Scheduling starts on 2099<"));
+            Assert.Contains(bodies, x => x.Contains(">2024-05-06 15:30<"));
             Assert.Contains(bodies, x => x.Contains("Logo <img src='cid:img2'/> for NASA"));
         }
 
