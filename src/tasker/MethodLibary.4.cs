@@ -216,7 +216,8 @@ namespace tasker
                 }
 
                 excelApp.Quit();
-                if (excelProcessId != 0) { Process.GetProcessById(excelProcessId).Kill(); }
+                // An ArgumentException from the lookup means Excel already exited after Quit.
+                if (excelProcessId != 0) { try { Process.GetProcessById(excelProcessId).Kill(); } catch (ArgumentException) { } }
 
                 // The codes "0" and "1" with "Active"/"Error" are what callers read. A failure
                 // records only the exception message.

@@ -89,8 +89,12 @@ namespace tasker
                 excelApp.Quit();
                 utils.releaseObject(activeWorkbook);
                 utils.releaseObject(excelApp);
-                Process proc = Process.GetProcessById(processId);
-                proc.Kill();
+                try
+                {
+                    Process proc = Process.GetProcessById(processId);
+                    proc.Kill();
+                }
+                catch (ArgumentException) { } //Excel already exited after Quit
 
                 //Set method as successful
                 currentResult.Status = "Active";
