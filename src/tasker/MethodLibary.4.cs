@@ -184,6 +184,8 @@ namespace tasker
                     // unranged Cut deletes the whole source sheet instead of clearing cells.
                     if (sourceRange == "A1:IV65500" || sourceRange == "A1:XFD1000000")
                     {
+                        // Alerts off, so the delete asks no confirmation in the unattended run.
+                        excelApp.DisplayAlerts = false;
                         sourceWorkbook.Worksheets[sourceSheet].Delete();
                     }
                     else
