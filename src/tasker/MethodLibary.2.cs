@@ -360,13 +360,15 @@ namespace tasker
                 Process proc = System.Diagnostics.Process.Start(procStartInfo);
 
                 // The interactive branch polls every 100 ms until the program shows a main window
-                // title. A program that never gets a titled window keeps this loop going, and
-                // exceptions from it, for example when the process exits, are swallowed.
+                // title, for at most 30 seconds, so a program that never gets a titled window does
+                // not hold the step. Exceptions from it, for example when the process exits, are
+                // swallowed.
                 if (!serviceRun && !proc.HasExited)
                 {
                     try
                     {
-                        while (string.IsNullOrEmpty(proc.MainWindowTitle))
+                        DateTime windowDeadline = DateTime.Now.AddSeconds(30);
+                        while (string.IsNullOrEmpty(proc.MainWindowTitle) && DateTime.Now < windowDeadline)
                         {
                             Thread.Sleep(100);
                             proc.Refresh();
