@@ -362,8 +362,9 @@ namespace tasker
                 // The interactive branch polls every 100 ms until the program shows a main window
                 // title, for at most 30 seconds, so a program that never gets a titled window does
                 // not hold the step. Exceptions from it, for example when the process exits, are
-                // swallowed.
-                if (!serviceRun && !proc.HasExited)
+                // swallowed. Process.Start gives null when the shell hands a document to a program
+                // that is already running, and then there is no process to wait for.
+                if (proc != null && !serviceRun && !proc.HasExited)
                 {
                     try
                     {
@@ -379,9 +380,12 @@ namespace tasker
 
                 // The third parameter ("true", in any letter case) makes the step block until the
                 // program exits. Otherwise the step returns as soon as the program is running.
-                if ((currentTaskMethod.Parameters[2].ToLower() == "true") && !proc.HasExited)
+                if (proc != null && (currentTaskMethod.Parameters[2].ToLower() == "true") && !proc.HasExited)
                 {
                     proc.WaitForExit();
+                }
+                if (proc != null)
+                {
                     proc.Dispose();
                 }
 
