@@ -887,19 +887,24 @@ namespace tasker
                     msg.AlternateViews.Add(AV);
 
                     //Email SEND
-                    smtpClient.Send(msg);
-
-                    // Dispose of the attachments and linked resources after sending to release the
-                    // open file handles on the source files.
-                    foreach (Attachment attachment in msg.Attachments)
+                    try
                     {
-                        attachment.Dispose();
+                        smtpClient.Send(msg);
                     }
-                    foreach (var membed in embeddedFiles)
+                    finally
                     {
-                        membed.Dispose();
+                        // Dispose of the attachments and linked resources after sending, also when
+                        // the send fails, to release the open file handles on the source files.
+                        foreach (Attachment attachment in msg.Attachments)
+                        {
+                            attachment.Dispose();
+                        }
+                        foreach (var membed in embeddedFiles)
+                        {
+                            membed.Dispose();
+                        }
+                        smtpClient.Dispose();
                     }
-                    smtpClient.Dispose();
                 }
 
                 //Set method as successful
