@@ -215,7 +215,7 @@ namespace CalvaRex.Tests
         }
 
         [Fact]
-        public void TransferExcelDataToTextFile()
+        public async Task TransferExcelDataToTextFile()
         {
             makeWorkbook("source.xlsx", new object[] { "Item", "Count" }, new object[] { "Apples", 3 });
 
@@ -225,8 +225,8 @@ namespace CalvaRex.Tests
 
             // Without a range the used cells are written, not the whole grid.
             Task<tasker.MethodResult> run = Task.Run(() => methods.excelToTextTransfer(method("Transfer Excel data to text file", file("source.xlsx"), "Data", "", file("all.csv"), ";", "true")));
-            Assert.True(run.Wait(TimeSpan.FromSeconds(60)));
-            assertActive(run.Result);
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(60))));
+            assertActive(await run);
             Assert.Equal(new[] { "Item;Count", "Apples;3" }, File.ReadAllLines(file("all.csv")));
         }
 
