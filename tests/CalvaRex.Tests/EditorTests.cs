@@ -110,53 +110,38 @@ namespace CalvaRex.Tests
             Assert.Equal(new DateTime(2099, 2, 28, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
             monthly.Parameters[4] = "10";
             Assert.Equal(new DateTime(2099, 3, 10, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
+
+            // The older library counts the same days.
+            tasker.TriggerLibrary older = new tasker.TriggerLibrary();
+            Assert.Equal(new DateTime(2099, 3, 10, 8, 0, 0), older.triggerTime(monthly, DateTime.Now));
+            monthly.Parameters[4] = "31";
+            Assert.Equal(new DateTime(2099, 2, 28, 8, 0, 0), older.triggerTime(monthly, DateTime.Now));
         }
 
         [Fact]
         public void WeeklyRunsInItsCycleWeeks()
         {
             TriggerLibrary triggers = new TriggerLibrary();
+            tasker.TriggerLibrary older = new tasker.TriggerLibrary();
             Trigger everyTwoWeeks = timeTrigger("Weekly", "08:00:00", "Monday");
             everyTwoWeeks.Parameters[9] = new DateTime(2030, 6, 3).ToShortDateString();
             everyTwoWeeks.Parameters[10] = "2";
-            // From an off week's afternoon, the next cycle week's Monday morning is still ahead.
+            // From an off week's afternoon, the next cycle week's Monday morning is still ahead;
+            // a day already past in a cycle week runs in the next cycle week.
             Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 13, 15, 0, 0)));
+            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), older.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 13, 15, 0, 0)));
+            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), older.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 5, 12, 0, 0)));
 
             // Weeks count on across the year's end.
-            Trigger everyThreeWeeks = timeTrigger("Weekly", "08:00:00", "Friday");
-            everyThreeWeeks.Parameters[9] = new DateTime(2029, 12, 10).ToShortDateString();
-            everyThreeWeeks.Parameters[10] = "3";
-            Assert.Equal(new DateTime(2030, 1, 4, 8, 0, 0), triggers.triggerTime(everyThreeWeeks, new DateTime(2030, 1, 2, 6, 0, 0)));
-        }
+            everyTwoWeeks.Parameters[2] = "Friday";
+            everyTwoWeeks.Parameters[9] = new DateTime(2029, 12, 10).ToShortDateString();
+            everyTwoWeeks.Parameters[10] = "3";
+            Assert.Equal(new DateTime(2030, 1, 4, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 1, 2, 6, 0, 0)));
+            Assert.Equal(new DateTime(2030, 1, 4, 8, 0, 0), older.triggerTime(everyTwoWeeks, new DateTime(2030, 1, 2, 6, 0, 0)));
 
-        [Fact]
-        public void OlderTriggerLibraryRunTimes()
-        {
-            tasker.TriggerLibrary triggers = new tasker.TriggerLibrary();
-            Trigger everyTwoWeeks = timeTrigger("Weekly", "08:00:00", "Monday");
-            everyTwoWeeks.Parameters[9] = new DateTime(2030, 6, 3).ToShortDateString();
-            everyTwoWeeks.Parameters[10] = "2";
-            // A day already past in a cycle week, and a Monday morning seen from an off week's
-            // afternoon, both run on the next cycle week's Monday.
-            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 5, 12, 0, 0)));
-            Assert.Equal(new DateTime(2030, 6, 17, 8, 0, 0), triggers.triggerTime(everyTwoWeeks, new DateTime(2030, 6, 13, 15, 0, 0)));
-            Trigger everyThreeWeeks = timeTrigger("Weekly", "08:00:00", "Friday");
-            everyThreeWeeks.Parameters[9] = new DateTime(2029, 12, 10).ToShortDateString();
-            everyThreeWeeks.Parameters[10] = "3";
-            Assert.Equal(new DateTime(2030, 1, 4, 8, 0, 0), triggers.triggerTime(everyThreeWeeks, new DateTime(2030, 1, 2, 6, 0, 0)));
-
-            // The calendar day counts from the start month, and day 31 is April's last day.
-            Trigger monthly = timeTrigger("Monthly", "08:00:00", "");
-            monthly.Parameters[5] = "calendar day";
-            monthly.Parameters[9] = new DateTime(2099, 4, 10).ToShortDateString();
-            monthly.Parameters[4] = "31";
-            Assert.Equal(new DateTime(2099, 4, 30, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
-            monthly.Parameters[4] = "5";
-            Assert.Equal(new DateTime(2099, 5, 5, 8, 0, 0), triggers.triggerTime(monthly, DateTime.Now));
-
-            // Any one of several weekdays makes a weekly time trigger executable today.
+            // The older library's check takes any one of several weekdays as today's.
             TaskConfig weekly = new TaskConfig { Triggers = new System.Collections.Generic.List<Trigger> { new Trigger { Type = "Time", Parameters = new ObservableCollection<string> { "Weekly", "08:00:00", "Monday,Tuesday,Wednesday,Thursday,Friday,Saturday,Sunday" } } } };
-            Assert.True(triggers.checkIfTaskExecutable(weekly));
+            Assert.True(older.checkIfTaskExecutable(weekly));
         }
 
         [Fact]
