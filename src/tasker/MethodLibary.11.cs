@@ -740,7 +740,7 @@ namespace tasker
                 }
                 workbook.Close(false);
                 excel.Quit();
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -749,7 +749,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -818,7 +818,7 @@ namespace tasker
                 }
                 workbook.Close(false);
                 excel.Quit();
-                if (excelPid != 0) { Process.GetProcessById(excelPid).Kill(); }
+                if (excelPid != 0) { killProcess(excelPid); }
                 excelPid = 0;
 
                 Word.Application word = new Word.Application();
@@ -870,11 +870,11 @@ namespace tasker
             {
                 if (excelPid != 0)
                 {
-                    Process.GetProcessById(excelPid).Kill();
+                    killProcess(excelPid);
                 }
                 if (wordPid != 0)
                 {
-                    Process.GetProcessById(wordPid).Kill();
+                    killProcess(wordPid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -938,7 +938,7 @@ namespace tasker
 
                 workbook.Close(false);
                 excel.Quit();
-                if (pid != 0) { Process.GetProcessById(pid).Kill(); }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -947,7 +947,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -988,7 +988,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -1051,7 +1051,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -1096,7 +1096,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";

@@ -262,7 +262,7 @@ namespace tasker
                             // killed as well, unless it has already exited. xlState is not reset
                             // afterwards, so the catch would try to kill the same id again if a
                             // later step threw.
-                            if (xlState != 0) { try { Process.GetProcessById(xlState).Kill(); } catch (ArgumentException) { } }
+                            if (xlState != 0) { killProcess(xlState); }
                         }
                         else if (currentTaskMethod.Type.Contains("text") == true)
                         {
@@ -343,7 +343,7 @@ namespace tasker
                 // The cleanup relies on the state flags, so it only touches resources that were
                 // actually acquired.
                 if (dbState != 0) { ODBCcon.Close(); }
-                if (xlState != 0) { try { Process.GetProcessById(xlState).Kill(); } catch (ArgumentException) { } }
+                if (xlState != 0) { killProcess(xlState); }
                 if (submissionText != null) { submissionText.Close(); }
 
                 mr.Status = "Error";

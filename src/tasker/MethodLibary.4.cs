@@ -218,8 +218,7 @@ namespace tasker
                 }
 
                 excelApp.Quit();
-                // An ArgumentException from the lookup means Excel already exited after Quit.
-                if (excelProcessId != 0) { try { Process.GetProcessById(excelProcessId).Kill(); } catch (ArgumentException) { } }
+                if (excelProcessId != 0) { killProcess(excelProcessId); }
 
                 // The codes "0" and "1" with "Active"/"Error" are what callers read. A failure
                 // records only the exception message.
@@ -231,7 +230,7 @@ namespace tasker
             {
                 if (excelProcessId != 0)
                 {
-                    Process.GetProcessById(excelProcessId).Kill();
+                    killProcess(excelProcessId);
                 }
                 result.Status = "Error";
                 result.ErrorCode = "1";

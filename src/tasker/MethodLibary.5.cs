@@ -104,7 +104,7 @@ namespace tasker
                 xlWorkBook.Close(false);
                 xlApp.Quit();
 
-                if (iProcessId != 0) { try { Process.GetProcessById(iProcessId).Kill(); } catch (ArgumentException) { } }
+                if (iProcessId != 0) { killProcess(iProcessId); }
 
                 // "Active" with error code "0" marks success.
                 excelToTextTransferResult.Status = "Active";
@@ -117,7 +117,7 @@ namespace tasker
                 // already exited is not found and left.
                 if (iProcessId != 0)
                 {
-                    try { Process.GetProcessById(iProcessId).Kill(); } catch (ArgumentException) { }
+                    killProcess(iProcessId);
                 }
                 if (sw != null) { sw.Close(); }
 

@@ -122,7 +122,7 @@ namespace tasker
                 workbook.Close(false);
                 excel.Quit();
                 // Kill runs after Quit; a process that has already exited is not found and left.
-                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -131,7 +131,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+                    killProcess(pid);
                 }
                 if (csv != null) { csv.Close(); }
                 methodResult.Status = "Error";
@@ -174,7 +174,7 @@ namespace tasker
                 Thread.Sleep(seconds * 1000);
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -183,7 +183,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -223,7 +223,7 @@ namespace tasker
                 Thread.Sleep(seconds * 1000);
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -232,7 +232,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -261,7 +261,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    Process.GetProcessById(pid).Kill();
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -309,7 +309,7 @@ namespace tasker
                 }
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -318,7 +318,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";
@@ -375,7 +375,7 @@ namespace tasker
                 }
                 workbook.Close(true);
                 excel.Quit();
-                if (pid != 0) { try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { } }
+                if (pid != 0) { killProcess(pid); }
                 methodResult.Status = "Active";
                 methodResult.ErrorCode = "0";
                 methodResult.ErrorMessage = "-";
@@ -384,7 +384,7 @@ namespace tasker
             {
                 if (pid != 0)
                 {
-                    try { Process.GetProcessById(pid).Kill(); } catch (ArgumentException) { }
+                    killProcess(pid);
                 }
                 methodResult.Status = "Error";
                 methodResult.ErrorCode = "1";

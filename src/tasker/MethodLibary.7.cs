@@ -110,12 +110,12 @@ namespace tasker
                 //Close Access
                 accessApp.CloseCurrentDatabase();
                 accessApp.Quit(AcQuitOption.acQuitSaveAll);
-                try { System.Diagnostics.Process.GetProcessById(accessExecutableProcessId).Kill(); } catch (ArgumentException) { }
+                killProcess(accessExecutableProcessId);
 
                 //Close excel
                 workBook.Close(false);
                 excelApp.Quit();
-                try { System.Diagnostics.Process.GetProcessById(excelExecutableId).Kill(); } catch (ArgumentException) { }
+                killProcess(excelExecutableId);
 
                 result.Status = "Active";
                 result.ErrorCode = "0";
@@ -129,11 +129,11 @@ namespace tasker
                 }
 
                 if (accessExecutableProcessId != 0) {
-                    try { System.Diagnostics.Process.GetProcessById(accessExecutableProcessId).Kill(); } catch (ArgumentException) { }
+                    killProcess(accessExecutableProcessId);
                 }
 
                 if (excelExecutableId != 0) {
-                    try { System.Diagnostics.Process.GetProcessById(excelExecutableId).Kill(); } catch (ArgumentException) { }
+                    killProcess(excelExecutableId);
                 }
                 
                 result.Status = "Error";

@@ -48,6 +48,19 @@ namespace tasker
         bool outlookSearchComplete = false;
         private UtilLibrary utils = new UtilLibrary();
 
+        /// <summary>
+        /// Kills the Office process this method started; one that has already exited (Quit may
+        /// end it) is not found and left.
+        /// </summary>
+        private void killProcess(int processId)
+        {
+            try
+            {
+                Process.GetProcessById(processId).Kill();
+            }
+            catch (ArgumentException) { }
+        }
+
         //Excel
         public MethodResult runExcelMacro(Method currentTaskMethod)
         {
@@ -89,12 +102,7 @@ namespace tasker
                 excelApp.Quit();
                 utils.releaseObject(activeWorkbook);
                 utils.releaseObject(excelApp);
-                try
-                {
-                    Process proc = Process.GetProcessById(processId);
-                    proc.Kill();
-                }
-                catch (ArgumentException) { } //Excel already exited after Quit
+                killProcess(processId); //Excel may already have exited after Quit
 
                 //Set method as successful
                 currentResult.Status = "Active";
@@ -107,8 +115,7 @@ namespace tasker
                 // nothing of ours to kill.
                 if (processId != 0)
                 {
-                    Process proc = Process.GetProcessById(processId);
-                    proc.Kill();
+                    killProcess(processId);
                 }
                 //Set method as failed
                 currentResult.Status = "Error";
@@ -161,8 +168,7 @@ namespace tasker
             {
                 if (processId != 0)
                 {
-                    Process proc = Process.GetProcessById(processId);
-                    proc.Kill();
+                    killProcess(processId);
                 }
                 //Set method as failed
                 currentResult.Status = "Error";
@@ -244,8 +250,7 @@ namespace tasker
             {
                 if (processId != 0)
                 {
-                    Process proc = Process.GetProcessById(processId);
-                    proc.Kill();
+                    killProcess(processId);
                 }
                 //Set method as failed
                 currentResult.Status = "Error";
@@ -310,8 +315,7 @@ namespace tasker
             {
                 if (processId != 0)
                 {
-                    Process proc = Process.GetProcessById(processId);
-                    proc.Kill();
+                    killProcess(processId);
                 }
                 //Set method as failed
                 currentResult.Status = "Error";
@@ -918,8 +922,7 @@ namespace tasker
                 // already running.
                 if (processId != 0 && !runningOutlook)
                 {
-                    Process proc = Process.GetProcessById(processId);
-                    proc.Kill();
+                    killProcess(processId);
                 }
                 
                 //Set method as failed

@@ -183,7 +183,7 @@ namespace tasker
 							oXL.Quit();
 							// Quit alone can leave the Excel process running, so it is killed by
 							// the id recorded earlier, unless it has already exited.
-							try { Process.GetProcessById(excelProcessId).Kill(); } catch (ArgumentException) { }
+							killProcess(excelProcessId);
 						}
 						else if (currentTaskMethod.Type.Contains("text"))
 						{
@@ -249,7 +249,7 @@ namespace tasker
 				// Access is quit with save-all and then killed by process id, mirroring the Excel
 				// shutdown.
 				ha.Quit(_Access.AcQuitOption.acQuitSaveAll);
-				try { Process.GetProcessById(accessProcessId).Kill(); } catch (ArgumentException) { }
+				killProcess(accessProcessId);
 				if (mr.Status != "Error")
 				{
 					mr.Status = "Active";
@@ -261,11 +261,11 @@ namespace tasker
 			{
 				if (accessProcessId != 0)
 				{
-					try { Process.GetProcessById(accessProcessId).Kill(); } catch (ArgumentException) { }
+					killProcess(accessProcessId);
 				}
 				if (excelProcessId != 0)
 				{
-					try { Process.GetProcessById(excelProcessId).Kill(); } catch (ArgumentException) { }
+					killProcess(excelProcessId);
 				}
 				if (commaSepValuesOutputFile != null)
 				{
