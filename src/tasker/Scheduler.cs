@@ -34,7 +34,6 @@ namespace tasker
         DateTime serviceLastConfigUpdateCheck = DateTime.Now;
         public MainWindow UI;
         public bool serviceRun;
-        public bool schedulerBusy;
 
         public void checkIfWakeUpRun(object s, PowerModeChangedEventArgs e)
         {
@@ -44,10 +43,6 @@ namespace tasker
             if (mode == PowerModes.Resume)
             {
                 // Waits for a pass to finish so the flag is not cleared before tasks see it.
-                while (schedulerBusy)
-                {
-                    Thread.Sleep(50);
-                }
                 lock (passLock)
                 {
                     wakeUpRun = true;
@@ -58,10 +53,6 @@ namespace tasker
         {
             if (e.Reason == SessionSwitchReason.SessionLock)
             {
-                while (schedulerBusy)
-                {
-                    Thread.Sleep(50);
-                }
                 lock (passLock)
                 {
                     lockRun = true;
@@ -69,10 +60,6 @@ namespace tasker
             }
             else if (e.Reason == SessionSwitchReason.SessionUnlock)
             {
-                while (schedulerBusy)
-                {
-                    Thread.Sleep(50);
-                }
                 lock (passLock)
                 {
                     unlockRun = true;
@@ -149,7 +136,6 @@ namespace tasker
             while (schedulerRunning && !((BackgroundWorker)sender).CancellationPending)
             {
                 Monitor.Enter(passLock);
-                schedulerBusy = true;
                 int userTaskCount = userTasks.Count;
                 // Iterates over a copy because userTasks may be replaced by a config reload.
                 foreach (var currentTask in userTasks.ToList())
@@ -182,7 +168,6 @@ namespace tasker
                 lockRun = false;
                 unlockRun = false;
                 firstRun = false;
-                schedulerBusy = false;
                 Monitor.Exit(passLock);
                 Thread.Sleep(500);
                 // firstRun was just set to false, so this check runs only in service mode. A newer
