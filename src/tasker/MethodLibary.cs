@@ -32,7 +32,7 @@ namespace tasker
         [DllImport("User32.dll", EntryPoint = "GetWindowThreadProcessId")]
         static extern uint GetWindowThreadProcessIdNative(IntPtr hWnd, out int lpdwProcessId);
 
-        // A zero handle is no window and so no process (the stand-ins for the Office programs have no window).
+        // A zero handle is no window and so no process.
         static uint GetWindowThreadProcessId(IntPtr hWnd, out int lpdwProcessId)
         {
             lpdwProcessId = 0;
