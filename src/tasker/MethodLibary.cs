@@ -199,20 +199,20 @@ namespace tasker
                 double newestProcess = 0;
                 // Word gives no window handle for the PID here. The WinWord process with the
                 // latest start time is taken to be the one just created.
-                Process[] processName = Process.GetProcessesByName("WinWord");
-                Process p = processName[0];
-                for (int i=0; i<processName.Length; i++)
+                Process[] processes = Process.GetProcessesByName("WinWord");
+                Process p = processes[0];
+                for (int i=0; i<processes.Length; i++)
                 {
                     // Start times are compared as OLE Automation doubles. A larger value means a
                     // later start.
-                    if (processName[i].StartTime.ToOADate() > newestProcess)
+                    if (processes[i].StartTime.ToOADate() > newestProcess)
                     {
-                        processId = processName[i].Id;
-                        newestProcess = processName[i].StartTime.ToOADate();
+                        processId = processes[i].Id;
+                        newestProcess = processes[i].StartTime.ToOADate();
                     }
                 }
 
-                Word.Documents aDoc = word.Documents;
+                Word.Documents documents = word.Documents;
                 Object filenameObj = filename;
                 Object confirmConversions = System.Type.Missing;
                 Object readOnly = System.Type.Missing;
@@ -229,7 +229,7 @@ namespace tasker
                 Object documentDirection = System.Type.Missing;
                 Object noEncodingDialog = System.Type.Missing;
                 Object xmlTransform = System.Type.Missing;
-                aDoc.Open(ref filenameObj, ref confirmConversions, ref readOnly, ref addToRecentFiles,
+                documents.Open(ref filenameObj, ref confirmConversions, ref readOnly, ref addToRecentFiles,
                   ref passwordDocument, ref passwordTemplate, ref revert, ref writePasswordDocument,
                   ref writePasswordTemplate, ref format, ref encoding, ref visible, ref openAndRepair,
                   ref documentDirection, ref noEncodingDialog, ref xmlTransform);
@@ -279,9 +279,9 @@ namespace tasker
                 // Check whether Outlook was already running before creating the Application
                 // object. Only an instance started here gets its PID recorded, so the catch block
                 // never kills a session the user already had open.
-                Process[] processName = Process.GetProcessesByName("OUTLOOK");
+                Process[] processes = Process.GetProcessesByName("OUTLOOK");
                 bool runningOutlook = false;
-                if (processName.Length != 0) {
+                if (processes.Length != 0) {
                     runningOutlook = true;
                 }
                 outlook = new Outlook.Application();
@@ -289,13 +289,13 @@ namespace tasker
                 {
                     //Getting the PID promises to be very complicated, get the newest Outlook process
                     double newestProcess = 0;
-                    processName = Process.GetProcessesByName("OUTLOOK");
-                    for (int i = 0; i < processName.Length; i++)
+                    processes = Process.GetProcessesByName("OUTLOOK");
+                    for (int i = 0; i < processes.Length; i++)
                     {
-                        if (processName[i].StartTime.ToOADate() > newestProcess)
+                        if (processes[i].StartTime.ToOADate() > newestProcess)
                         {
-                            processId = processName[i].Id;
-                            newestProcess = processName[i].StartTime.ToOADate();
+                            processId = processes[i].Id;
+                            newestProcess = processes[i].StartTime.ToOADate();
                         }
                     }
                 }
@@ -427,8 +427,8 @@ namespace tasker
                 // looked up as a configured SMTP account.
                 if (from == "Default Outlook account")
                 {
-                    Process[] processName = Process.GetProcessesByName("OUTLOOK");
-                    if (processName.Length != 0)
+                    Process[] processes = Process.GetProcessesByName("OUTLOOK");
+                    if (processes.Length != 0)
                     {
                         runningOutlook = true;
                     }
@@ -446,13 +446,13 @@ namespace tasker
                     {
                         //Getting the PID promises to be very complicated, get the newest outlook process
                         double newestProcess = 0;
-                        processName = Process.GetProcessesByName("OUTLOOK");
-                        for (int i = 0; i < processName.Length; i++)
+                        processes = Process.GetProcessesByName("OUTLOOK");
+                        for (int i = 0; i < processes.Length; i++)
                         {
-                            if (processName[i].StartTime.ToOADate() > newestProcess)
+                            if (processes[i].StartTime.ToOADate() > newestProcess)
                             {
-                                processId = processName[i].Id;
-                                newestProcess = processName[i].StartTime.ToOADate();
+                                processId = processes[i].Id;
+                                newestProcess = processes[i].StartTime.ToOADate();
                             }
                         }
                     }
