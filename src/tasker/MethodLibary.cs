@@ -473,7 +473,7 @@ namespace tasker
                     }
 
                     //Files and DB recordsets
-                    List<string> embeddedFiles1 = new List<string> { };
+                    List<string> embeddedImages = new List<string> { };
                     for (int iii = 0; iii < attachments.Length; iii++)
                     {
                         string[] attach = attachments[iii].Split(new char[] { '¢' });
@@ -495,7 +495,7 @@ namespace tasker
                             // The stored entry is "imgN;key", where the key is the body
                             // placeholder to replace. For example, index 2 with key {logo} gives
                             // "img2;{logo}".
-                            embeddedFiles1.Add("img" + (iii.ToString() + ";" + attach[2]));
+                            embeddedImages.Add("img" + (iii.ToString() + ";" + attach[2]));
                         }
                         else if (attach[0] == "Database data")
                         {
@@ -606,11 +606,11 @@ namespace tasker
                     }
 
                     //Images (in Outlook these are being treated as embedded objects
-                    if (embeddedFiles1.Count > 0)
+                    if (embeddedImages.Count > 0)
                     {
-                        for (int iii = 0; iii < embeddedFiles1.Count; iii++)
+                        for (int iii = 0; iii < embeddedImages.Count; iii++)
                         {
-                            string[] cid = embeddedFiles1[iii].Split(new char[] { (';') });
+                            string[] cid = embeddedImages[iii].Split(new char[] { (';') });
                             // An image without a key is appended at the end of the body. With a
                             // key, every occurrence of the key is replaced by the image.
                             if (cid[1] == "")
@@ -727,7 +727,7 @@ namespace tasker
 
                     //HTML images and attachments
                     List<LinkedResource> embeddedFiles = new List<LinkedResource> { };
-                    List<string> embeddedMails = new List<string> { };
+                    List<string> imageKeys = new List<string> { };
                     for (int iii = 0; iii < attachments.Length; iii++)
                     {
                         // Splitting an empty attachment parameter yields one empty entry, and that
@@ -747,7 +747,7 @@ namespace tasker
                                 // between.
                                 img.ContentId = "img" + iii.ToString();
                                 embeddedFiles.Add(img);
-                                embeddedMails.Add(attach[2]);
+                                imageKeys.Add(attach[2]);
                             }
                             else if (attach[0] == "Database data")
                             {
@@ -852,13 +852,13 @@ namespace tasker
                         // HTML.
                         if (embeddedFiles[iii].ContentId.Substring(0, 3) == "img")
                         {
-                            if (embeddedMails[iii] == "")
+                            if (imageKeys[iii] == "")
                             {
                                 body = body + "<br><img src='cid:" + embeddedFiles[iii].ContentId + "'/><br>";
                             }
                             else
                             {
-                                body = body.Replace(embeddedMails[iii], "<img src='cid:" + embeddedFiles[iii].ContentId + "'/>");
+                                body = body.Replace(imageKeys[iii], "<img src='cid:" + embeddedFiles[iii].ContentId + "'/>");
                             }
                         }
                     }
@@ -903,9 +903,9 @@ namespace tasker
                         {
                             attachment.Dispose();
                         }
-                        foreach (var membed in embeddedFiles)
+                        foreach (var embeddedFile in embeddedFiles)
                         {
-                            membed.Dispose();
+                            embeddedFile.Dispose();
                         }
                         smtpClient.Dispose();
                     }
