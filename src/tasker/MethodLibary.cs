@@ -610,7 +610,7 @@ namespace tasker
                     {
                         for (int iii = 0; iii < embeddedImages.Count; iii++)
                         {
-                            string[] cid = embeddedImages[iii].Split(new char[] { (';') });
+                            string[] cid = embeddedImages[iii].Split(new char[] { ';' });
                             // An image without a key is appended at the end of the body. With a
                             // key, every occurrence of the key is replaced by the image.
                             if (cid[1] == "")
