@@ -56,10 +56,10 @@ namespace tasker
         {
             MethodResult mr = new MethodResult();
 
-            // dbState and xlState tell the outer catch what still needs cleanup: a nonzero dbState
-            // means the connection is open, and a nonzero xlState holds the Excel process id.
+            // dbState and xlProcessId tell the outer catch what still needs cleanup: a nonzero
+            // dbState means the connection is open, and a nonzero xlProcessId is the Excel process.
             int dbState = 0;
-            int xlState = 0;
+            int xlProcessId = 0;
             Connection ODBCcon = null;
             StreamWriter submissionText = null;
 
@@ -145,7 +145,7 @@ namespace tasker
                             xl.WindowState = Excel.XlWindowState.xlMinimized;
                             // The Excel process id is captured as soon as the instance exists, so
                             // the catch can kill that process even if the workbook never opens.
-                            GetWindowThreadProcessId(new IntPtr(xl.Hwnd), out xlState);
+                            GetWindowThreadProcessId(new IntPtr(xl.Hwnd), out xlProcessId);
 
                             Excel.Workbook wb;
                             if (File.Exists(savePath))
@@ -259,10 +259,10 @@ namespace tasker
                             xl.Quit();
 
                             // Quit alone may leave the process running, so the captured process is
-                            // killed as well, unless it has already exited. xlState is not reset
+                            // killed as well, unless it has already exited. xlProcessId is not reset
                             // afterwards, so the catch would try to kill the same id again if a
                             // later step threw.
-                            if (xlState != 0) { killProcess(xlState); }
+                            if (xlProcessId != 0) { killProcess(xlProcessId); }
                         }
                         else if (currentTaskMethod.Type.Contains("text") == true)
                         {
@@ -343,7 +343,7 @@ namespace tasker
                 // The cleanup relies on the state flags, so it only touches resources that were
                 // actually acquired.
                 if (dbState != 0) { ODBCcon.Close(); }
-                if (xlState != 0) { killProcess(xlState); }
+                if (xlProcessId != 0) { killProcess(xlProcessId); }
                 if (submissionText != null) { submissionText.Close(); }
 
                 mr.Status = "Error";
