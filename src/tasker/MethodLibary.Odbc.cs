@@ -61,7 +61,7 @@ namespace tasker
             int dbState = 0;
             int xlProcessId = 0;
             Connection ODBCcon = null;
-            StreamWriter submissionText = null;
+            StreamWriter textWriter = null;
 
             try
             {
@@ -71,10 +71,10 @@ namespace tasker
 
                 // Find returns null when no account has this name, so the next line throws and the
                 // step reports an error.
-                ODBCConnection odbcc = userODBCAccounts.Find(x => x.Name == dbName);
+                ODBCConnection odbcAccount = userODBCAccounts.Find(x => x.Name == dbName);
                 string cs = "";
-                if (odbcc.Encryption == "True") { cs = utils.Unprotect(odbcc.ConnectionString); }
-                else { cs = odbcc.ConnectionString; }
+                if (odbcAccount.Encryption == "True") { cs = utils.Unprotect(odbcAccount.ConnectionString); }
+                else { cs = odbcAccount.ConnectionString; }
 
 
                 ODBCcon = new Connection();
@@ -103,7 +103,7 @@ namespace tasker
                         mr.ErrorCode = "0";
                         mr.ErrorMessage = "Records affected: " + rAffected.ToString();
                     }
-                    catch (Exception e3)
+                    catch (Exception ex)
                     {
                         if (inTrans == 1)
                         {
@@ -112,7 +112,7 @@ namespace tasker
 
                         mr.Status = "Error";
                         mr.ErrorCode = "1";
-                        mr.ErrorMessage = e3.Message;
+                        mr.ErrorMessage = ex.Message;
                     }
                 }
 
@@ -178,16 +178,16 @@ namespace tasker
                             }
                             if (sheetFound == false)
                             {
-                                Excel.Worksheet shtx = wb.Worksheets.Add(After: wb.Sheets[wb.Sheets.Count]);
+                                Excel.Worksheet newSheet = wb.Worksheets.Add(After: wb.Sheets[wb.Sheets.Count]);
                                 if (sheetName != "")
                                 {
-                                    shtx.Name = sheetName;
+                                    newSheet.Name = sheetName;
                                 }
                                 else
                                 {
                                     // With no sheet name given, the newly added sheet keeps its
                                     // default name, and that name is used below.
-                                    sheetName = shtx.Name;
+                                    sheetName = newSheet.Name;
                                 }
                             }
 
@@ -279,11 +279,11 @@ namespace tasker
                             // value appends.
                             if (currentTaskMethod.Parameters[8].ToLower() == "true")
                             {
-                                submissionText = new StreamWriter(savePath, false);
+                                textWriter = new StreamWriter(savePath, false);
                             }
                             else
                             {
-                                submissionText = new StreamWriter(savePath, true);
+                                textWriter = new StreamWriter(savePath, true);
                             }
 
                             string dlmt = currentTaskMethod.Parameters[4];
@@ -299,7 +299,7 @@ namespace tasker
                                 // This trims the trailing delimiter. For example, with fields "a"
                                 // and "b" and delimiter ",", "a,b," becomes "a,b".
                                 row = row.Substring(0, row.Length - dlmt.Length);
-                                submissionText.WriteLine(row);
+                                textWriter.WriteLine(row);
                             }
                             // A do-while is safe here only because RecordCount > 0 was checked, so
                             // the first row exists.
@@ -321,12 +321,12 @@ namespace tasker
                                 }
                                 row = row.Substring(0, row.Length - dlmt.Length);
 
-                                submissionText.WriteLine(row);
+                                textWriter.WriteLine(row);
                                 rsl.MoveNext();
                             } while (rsl.EOF == false);
 
-                            submissionText.Flush();
-                            submissionText.Close();
+                            textWriter.Flush();
+                            textWriter.Close();
                         }
                     }
 
@@ -338,17 +338,17 @@ namespace tasker
                 }
                 ODBCcon.Close();
             }
-            catch (Exception e0)
+            catch (Exception ex)
             {
                 // The cleanup relies on the state flags, so it only touches resources that were
                 // actually acquired.
                 if (dbState != 0) { ODBCcon.Close(); }
                 if (xlProcessId != 0) { killProcess(xlProcessId); }
-                if (submissionText != null) { submissionText.Close(); }
+                if (textWriter != null) { textWriter.Close(); }
 
                 mr.Status = "Error";
                 mr.ErrorCode = "1";
-                mr.ErrorMessage = e0.Message;
+                mr.ErrorMessage = ex.Message;
             }
 
             return mr;
