@@ -16,7 +16,7 @@ namespace tasker
     {
         public MethodResult excelToTextTransfer(Method currentTaskMethod)
         {
-            MethodResult excelToTextTransferResult = new MethodResult();
+            MethodResult result = new MethodResult();
 
             string workbookPath = utils.parseFormula(currentTaskMethod.Parameters[0]);
             string worksheetName = utils.parseFormula(currentTaskMethod.Parameters[1]);
@@ -81,21 +81,21 @@ namespace tasker
                     sw = new System.IO.StreamWriter(textFilePath, true);
                 }
 
-                string worksheetData;
+                string row;
                 for (int i = 0; i < iRowsCount; i++)
                 {
-                    worksheetData = "";
+                    row = "";
 
                     for (int j = 0; j < iColumnsCount; j++)
                     {
                         // Cells is 1-based and relative to the range's top-left cell. Text gives
                         // the value as shown in Excel, with its formatting.
-                        worksheetData += xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Cells(i + 1, j + 1).Text + fieldDelimiter;
+                        row += xlWorkBook.Worksheets[worksheetName].Range[sheetRange].Cells(i + 1, j + 1).Text + fieldDelimiter;
                     }
 
                     // Drop the delimiter added after the last cell of the row.
-                    worksheetData = worksheetData.Substring(0, worksheetData.Length - fieldDelimiter.Length);
-                    sw.WriteLine(worksheetData);
+                    row = row.Substring(0, row.Length - fieldDelimiter.Length);
+                    sw.WriteLine(row);
                 }
 
                 sw.Flush();
@@ -107,9 +107,9 @@ namespace tasker
                 if (iProcessId != 0) { killProcess(iProcessId); }
 
                 // "Active" with error code "0" marks success.
-                excelToTextTransferResult.Status = "Active";
-                excelToTextTransferResult.ErrorCode = "0";
-                excelToTextTransferResult.ErrorMessage = "-";
+                result.Status = "Active";
+                result.ErrorCode = "0";
+                result.ErrorMessage = "-";
             }
             catch (Exception ex)
             {
@@ -121,12 +121,12 @@ namespace tasker
                 }
                 if (sw != null) { sw.Close(); }
 
-                excelToTextTransferResult.Status = "Error";
-                excelToTextTransferResult.ErrorCode = "1";
-                excelToTextTransferResult.ErrorMessage = ex.Message;
+                result.Status = "Error";
+                result.ErrorCode = "1";
+                result.ErrorMessage = ex.Message;
             }
 
-            return excelToTextTransferResult;
+            return result;
         }
     }
 }
