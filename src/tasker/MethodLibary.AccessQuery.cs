@@ -21,19 +21,19 @@ namespace tasker
 			// only kills processes this call started.
 			int excelProcessId = 0;
 			int accessProcessId = 0;
-			StreamWriter commaSepValuesOutputFile = null;
+			StreamWriter outputFile = null;
 			try
 			{
 				string target = utils.parseFormula(currentTaskMethod.Parameters[0]);
 				string query = currentTaskMethod.Parameters[1];
-				_Access.Application ha = new _Access.Application();
+				_Access.Application accessApp = new _Access.Application();
 				// The Access process id is taken from its window handle before anything can fail,
 				// so a failed open can still be cleaned up.
-				GetWindowThreadProcessId(new IntPtr(ha.hWndAccessApp()), out accessProcessId);
-				ha.OpenCurrentDatabase(target);
-				Microsoft.Office.Interop.Access.Dao.Database cdb = ha.CurrentDb();
-				ha.Visible = true;
-				ha.DoCmd.RunCommand(_Access.AcCommand.acCmdAppMinimize);
+				GetWindowThreadProcessId(new IntPtr(accessApp.hWndAccessApp()), out accessProcessId);
+				accessApp.OpenCurrentDatabase(target);
+				Microsoft.Office.Interop.Access.Dao.Database cdb = accessApp.CurrentDb();
+				accessApp.Visible = true;
+				accessApp.DoCmd.RunCommand(_Access.AcCommand.acCmdAppMinimize);
 				if (currentTaskMethod.Type == "Run Access query / SQL")
 				{
 					try
@@ -45,14 +45,14 @@ namespace tasker
 						mr.ErrorCode = "0";
 						mr.ErrorMessage = "-";
 					}
-					catch (Exception caughtErr)
+					catch (Exception ex)
 					{
 						// A failed statement is rolled back and reported, but Access is still
 						// closed normally below.
 						cdb.Rollback();
 						mr.Status = "Error";
 						mr.ErrorCode = "1";
-						mr.ErrorMessage = caughtErr.Message;
+						mr.ErrorMessage = ex.Message;
 					}
 				}
 				else if (currentTaskMethod.Type.Contains("Transfer Access data"))
@@ -70,10 +70,10 @@ namespace tasker
 					{
 						if (currentTaskMethod.Type.Contains("Excel"))
 						{
-							string firstColumnHeader;
+							string sheetName;
 							// This parameter names the target worksheet; when it is empty, the
 							// name of a newly added sheet is used.
-							firstColumnHeader = utils.parseFormula(currentTaskMethod.Parameters[5]);
+							sheetName = utils.parseFormula(currentTaskMethod.Parameters[5]);
 							string outputRangeStarting = currentTaskMethod.Parameters[6];
 							if (outputRangeStarting == "")
 							{
@@ -104,7 +104,7 @@ namespace tasker
 							bool workSheetExists = false;
 							for (int i = 0; i < theWorkbook.Worksheets.Count; i++)
 							{
-								if (theWorkbook.Worksheets[i + 1].Name == firstColumnHeader)
+								if (theWorkbook.Worksheets[i + 1].Name == sheetName)
 								{
 									workSheetExists = true;
 									break;
@@ -112,22 +112,22 @@ namespace tasker
 							}
 							if (!workSheetExists)
 							{
-								_Excel.Worksheet temporarySheet = theWorkbook.Worksheets.Add(After: theWorkbook.Sheets[theWorkbook.Sheets.Count]);
-								if (firstColumnHeader != "")
+								_Excel.Worksheet newSheet = theWorkbook.Worksheets.Add(After: theWorkbook.Sheets[theWorkbook.Sheets.Count]);
+								if (sheetName != "")
 								{
-									temporarySheet.Name = firstColumnHeader;
+									newSheet.Name = sheetName;
 								}
 								else
 								{
-									firstColumnHeader = temporarySheet.Name;
+									sheetName = newSheet.Name;
 								}
 							}
-							_Excel.Worksheet theSheetWithHoles = theWorkbook.Worksheets[firstColumnHeader];
+							_Excel.Worksheet targetSheet = theWorkbook.Worksheets[sheetName];
 							// Normalises the start to the absolute address of its top-left cell,
 							// so a multi-cell range such as "B2:D9" becomes "$B$2".
-							outputRangeStarting = theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Address;
-							theSheetWithHoles.Select();
-							theSheetWithHoles.Range[outputRangeStarting].CopyFromRecordset(rs);
+							outputRangeStarting = targetSheet.Range[outputRangeStarting].Cells[1, 1].Address;
+							targetSheet.Select();
+							targetSheet.Range[outputRangeStarting].CopyFromRecordset(rs);
 							double endColumnCounter = 0;
 							rs.MoveFirst();
 							// Finds the largest count of non-empty cells in any of the Fields.Count
@@ -135,7 +135,7 @@ namespace tasker
 							// leave cells empty.
 							for (int j = 0; j < rs.Fields.Count; j++)
 							{
-								_Excel.Range endColumnChecker = theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
+								_Excel.Range endColumnChecker = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
 								if (oXL.WorksheetFunction.CountA(endColumnChecker) > endColumnCounter)
 								{
 									endColumnCounter = oXL.WorksheetFunction.CountA(endColumnChecker);
@@ -145,7 +145,7 @@ namespace tasker
 							// cell by cell; values that cannot be assigned become empty strings.
 							if (endColumnCounter != rs.RecordCount)
 							{
-								_Excel.Range clearContentRange = theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]];
+								_Excel.Range clearContentRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]];
 								clearContentRange.ClearContents();
 								clearContentRange.Select();
 								rs.MoveFirst();
@@ -169,15 +169,15 @@ namespace tasker
 							{
 								// Headers go in the row above the data, so they are written only
 								// when the data does not start on row 1.
-								if (theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Row != 1)
+								if (targetSheet.Range[outputRangeStarting].Cells[1, 1].Row != 1)
 								{
 									for (int j = 0; j < rs.Fields.Count; j++)
 									{
-										theSheetWithHoles.Range[outputRangeStarting].Offset[-1, j].Value = rs.Fields[j].Name;
+										targetSheet.Range[outputRangeStarting].Offset[-1, j].Value = rs.Fields[j].Name;
 									}
 								}
 							}
-							theSheetWithHoles.Range[theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1], theSheetWithHoles.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]].Select();
+							targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]].Select();
 							theWorkbook.Save();
 							theWorkbook.Close(false);
 							oXL.Quit();
@@ -197,11 +197,11 @@ namespace tasker
 							// value appends.
 							if (currentTaskMethod.Parameters[8].ToLower() == "true")
 							{
-								commaSepValuesOutputFile = new StreamWriter(outputTarget, false);
+								outputFile = new StreamWriter(outputTarget, false);
 							}
 							else
 							{
-								commaSepValuesOutputFile = new StreamWriter(outputTarget, true);
+								outputFile = new StreamWriter(outputTarget, true);
 							}
 							string delimiter = currentTaskMethod.Parameters[4];
 							if (delimiter == "")
@@ -217,7 +217,7 @@ namespace tasker
 								}
 								// This drops the trailing delimiter, whatever its length.
 								fieldHeaders = fieldHeaders.Substring(0, fieldHeaders.Length - delimiter.Length);
-								commaSepValuesOutputFile.WriteLine(fieldHeaders);
+								outputFile.WriteLine(fieldHeaders);
 							}
 							// The do-while writes at least one line, which is safe only because
 							// RecordCount > 0 was checked first.
@@ -236,19 +236,19 @@ namespace tasker
 									}
 								}
 								line = line.Substring(0, line.Length - delimiter.Length);
-								commaSepValuesOutputFile.WriteLine(line);
+								outputFile.WriteLine(line);
 								rs.MoveNext();
 							} while (!rs.EOF);
-							commaSepValuesOutputFile.Flush();
-							commaSepValuesOutputFile.Close();
+							outputFile.Flush();
+							outputFile.Close();
 						}
 					}
 					rs.Close();
 				}
-				ha.CloseCurrentDatabase();
+				accessApp.CloseCurrentDatabase();
 				// Access is quit with save-all and then killed by process id, mirroring the Excel
 				// shutdown.
-				ha.Quit(_Access.AcQuitOption.acQuitSaveAll);
+				accessApp.Quit(_Access.AcQuitOption.acQuitSaveAll);
 				killProcess(accessProcessId);
 				if (mr.Status != "Error")
 				{
@@ -257,7 +257,7 @@ namespace tasker
 					mr.ErrorMessage = "-";
 				}
 			}
-			catch (Exception caughtErr)
+			catch (Exception ex)
 			{
 				if (accessProcessId != 0)
 				{
@@ -267,13 +267,13 @@ namespace tasker
 				{
 					killProcess(excelProcessId);
 				}
-				if (commaSepValuesOutputFile != null)
+				if (outputFile != null)
 				{
-					commaSepValuesOutputFile.Close();
+					outputFile.Close();
 				}
 				mr.Status = "Error";
 				mr.ErrorCode = "1";
-				mr.ErrorMessage = caughtErr.Message;
+				mr.ErrorMessage = ex.Message;
 			}
 			return mr;
 		}
