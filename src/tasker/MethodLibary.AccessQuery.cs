@@ -128,22 +128,22 @@ namespace tasker
 							outputRangeStarting = targetSheet.Range[outputRangeStarting].Cells[1, 1].Address;
 							targetSheet.Select();
 							targetSheet.Range[outputRangeStarting].CopyFromRecordset(rs);
-							double endColumnCounter = 0;
+							double maxFilledCells = 0;
 							rs.MoveFirst();
 							// Finds the largest count of non-empty cells in any of the Fields.Count
 							// pasted columns j, taking RecordCount cells down; CopyFromRecordset can
 							// leave cells empty.
 							for (int j = 0; j < rs.Fields.Count; j++)
 							{
-								_Excel.Range endColumnChecker = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
-								if (oXL.WorksheetFunction.CountA(endColumnChecker) > endColumnCounter)
+								_Excel.Range columnRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
+								if (oXL.WorksheetFunction.CountA(columnRange) > maxFilledCells)
 								{
-									endColumnCounter = oXL.WorksheetFunction.CountA(endColumnChecker);
+									maxFilledCells = oXL.WorksheetFunction.CountA(columnRange);
 								}
 							}
 							// If no column is fully filled, the block is cleared and rewritten
 							// cell by cell; values that cannot be assigned become empty strings.
-							if (endColumnCounter != rs.RecordCount)
+							if (maxFilledCells != rs.RecordCount)
 							{
 								_Excel.Range clearContentRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]];
 								clearContentRange.ClearContents();
