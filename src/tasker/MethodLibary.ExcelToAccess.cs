@@ -13,8 +13,8 @@ namespace tasker
         public MethodResult excelToAccessTransfer(Method currentTaskMethod) {
 
             MethodResult result = new MethodResult();
-            int excelExecutableId = 0;
-            int accessExecutableProcessId = 0;
+            int excelProcessId = 0;
+            int accessProcessId = 0;
             bool transactionOpen = false;
             DAO.Database accessDB = null;
 
@@ -23,7 +23,7 @@ namespace tasker
                 //Get parameters
                 string excelPath = utils.parseFormula(currentTaskMethod.Parameters[0]);
                 string excelSheetName = utils.parseFormula(currentTaskMethod.Parameters[1]);
-                string excelMinimumRowId = currentTaskMethod.Parameters[2];
+                string excelRange = currentTaskMethod.Parameters[2];
                 string accessPath = utils.parseFormula(currentTaskMethod.Parameters[3]);
                 string accessTableName = currentTaskMethod.Parameters[4];
 
@@ -33,19 +33,19 @@ namespace tasker
                 excelApp.Visible = true;
                 
                 excelApp.WindowState = XlWindowState.xlMinimized;
-                GetWindowThreadProcessId(new System.IntPtr(excelApp.Hwnd), out excelExecutableId);
+                GetWindowThreadProcessId(new System.IntPtr(excelApp.Hwnd), out excelProcessId);
                 
                 //open excel file
                 Microsoft.Office.Interop.Excel.Workbook workBook = excelApp.Workbooks.Open(excelPath, null, true);
                 workBook.Worksheets[excelSheetName].Select();
 
                 //Count rows and columns
-                int rowsNo = workBook.Worksheets[excelSheetName].Range[excelMinimumRowId].Rows.Count();
-                int colNo = workBook.Worksheets[excelSheetName].Range[excelMinimumRowId].Columns.Count();
+                int rowsNo = workBook.Worksheets[excelSheetName].Range[excelRange].Rows.Count();
+                int colNo = workBook.Worksheets[excelSheetName].Range[excelRange].Columns.Count();
 
                 //Start access
                 Microsoft.Office.Interop.Access.Application accessApp = new Microsoft.Office.Interop.Access.Application();
-                GetWindowThreadProcessId(new System.IntPtr(accessApp.hWndAccessApp()), out accessExecutableProcessId);
+                GetWindowThreadProcessId(new System.IntPtr(accessApp.hWndAccessApp()), out accessProcessId);
 
                 accessApp.OpenCurrentDatabase(accessPath);
                 accessDB = accessApp.CurrentDb();
@@ -65,7 +65,7 @@ namespace tasker
 
                 //https://msdn.microsoft.com/en-us/library/office/ff835390.aspx
 
-                string currentCultureShortDatePattern = CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
+                string shortDatePattern = CultureInfo.CurrentUICulture.DateTimeFormat.ShortDatePattern;
 
                 //Verify that the columns mach
                 if(columnTypes.Count != colNo) {
@@ -84,13 +84,13 @@ namespace tasker
                     for(int col = 0; col < colNo; col++) {
                         if(columnTypes[col] == 10) {
 
-                            queryPhrase += "'" + workBook.Worksheets[excelSheetName].Range[excelMinimumRowId].Cells(row + 1, col + 1).Text.Replace("'", "''") + "',";
+                            queryPhrase += "'" + workBook.Worksheets[excelSheetName].Range[excelRange].Cells(row + 1, col + 1).Text.Replace("'", "''") + "',";
                         }
                         else if (columnTypes[col] == 8) {
-                            queryPhrase += "'" + excelApp.WorksheetFunction.Text(workBook.Worksheets[excelSheetName].Range[excelMinimumRowId].Cells(row + 1, col + 1), currentCultureShortDatePattern).Replace("'", "''") + "',";
+                            queryPhrase += "'" + excelApp.WorksheetFunction.Text(workBook.Worksheets[excelSheetName].Range[excelRange].Cells(row + 1, col + 1), shortDatePattern).Replace("'", "''") + "',";
                         }
                         else {
-                            object cellValue = workBook.Worksheets[excelSheetName].Range[excelMinimumRowId].Cells(row + 1, col + 1).Value;
+                            object cellValue = workBook.Worksheets[excelSheetName].Range[excelRange].Cells(row + 1, col + 1).Value;
                             queryPhrase += "" + excelCellValueToSqlLiteral(cellValue) + ",";
                         }
                     }
@@ -110,12 +110,12 @@ namespace tasker
                 //Close Access
                 accessApp.CloseCurrentDatabase();
                 accessApp.Quit(AcQuitOption.acQuitSaveAll);
-                killProcess(accessExecutableProcessId);
+                killProcess(accessProcessId);
 
                 //Close excel
                 workBook.Close(false);
                 excelApp.Quit();
-                killProcess(excelExecutableId);
+                killProcess(excelProcessId);
 
                 result.Status = "Active";
                 result.ErrorCode = "0";
@@ -128,12 +128,12 @@ namespace tasker
                     accessDB.Rollback();
                 }
 
-                if (accessExecutableProcessId != 0) {
-                    killProcess(accessExecutableProcessId);
+                if (accessProcessId != 0) {
+                    killProcess(accessProcessId);
                 }
 
-                if (excelExecutableId != 0) {
-                    killProcess(excelExecutableId);
+                if (excelProcessId != 0) {
+                    killProcess(excelProcessId);
                 }
                 
                 result.Status = "Error";
