@@ -48,7 +48,7 @@ namespace tasker
                 // The process id is read from the window handle so that the instance can be killed
                 // even when Quit leaves it running. Once pid is set, any later failure also kills
                 // it in the catch block.
-                uint id = GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
+                GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
                 Excel._Workbook workbook = null;
                 if (File.Exists(target))
                 {
@@ -161,7 +161,7 @@ namespace tasker
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
-                uint id = GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
+                GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
                 if (utils.isFileinUse(source))
                 {
                     throw new Exception("File currently open.");
@@ -211,7 +211,7 @@ namespace tasker
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
-                uint id = GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
+                GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
                 if (utils.isFileinUse(source))
                 {
                     throw new Exception("File currently open.");
@@ -284,7 +284,7 @@ namespace tasker
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
-                uint id = GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
+                GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
                 if (utils.isFileinUse(workbookString))
                 {
                     throw new Exception("File currently open.");
@@ -343,7 +343,7 @@ namespace tasker
                 excel.DisplayAlerts = false;
                 excel.Visible = true;
                 excel.WindowState = Excel.XlWindowState.xlMinimized;
-                uint id = GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
+                GetWindowThreadProcessId(new IntPtr(excel.Hwnd), out pid);
                 if (utils.isFileinUse(workbookString))
                 {
                     throw new Exception("File currently open.");
