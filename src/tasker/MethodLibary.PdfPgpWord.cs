@@ -1113,13 +1113,13 @@ namespace tasker
         private static int getNewestProcessId(string processName)
         {
             int processId = 0;
-            double newestProcess = 0;
+            double newestStartTime = 0;
             foreach (Process process in Process.GetProcessesByName(processName))
             {
-                if (process.StartTime.ToOADate() > newestProcess)
+                if (process.StartTime.ToOADate() > newestStartTime)
                 {
                     processId = process.Id;
-                    newestProcess = process.StartTime.ToOADate();
+                    newestStartTime = process.StartTime.ToOADate();
                 }
             }
             return processId;
