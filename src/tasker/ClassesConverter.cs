@@ -18,11 +18,11 @@ namespace tasker
         /// </summary>
         public object Convert(object[] value, Type targetType, object parameter, CultureInfo culture)
         {
-            Trigger localTrigger = new Trigger();
-            localTrigger.Type = (string) value[0];
-            localTrigger.Parameters = (ObservableCollection<string>) value[1];
-            UtilLibrary localUtilLibrary = new UtilLibrary();
-            return localUtilLibrary.getTriggerDescription(localTrigger, "");
+            Trigger trigger = new Trigger();
+            trigger.Type = (string) value[0];
+            trigger.Parameters = (ObservableCollection<string>) value[1];
+            UtilLibrary utilLibrary = new UtilLibrary();
+            return utilLibrary.getTriggerDescription(trigger, "");
         }
 
         public object[] ConvertBack(object value, Type[] targetType, object parameter, CultureInfo culture)
@@ -39,11 +39,11 @@ namespace tasker
         /// </summary>
         public object Convert(object[] value, Type targetType, object parameter, CultureInfo culture)
         {
-            Method localMethod = new Method();
-            localMethod.Type = (string) value[0];
-            localMethod.Parameters = (ObservableCollection<string>) value[1];
-            UtilLibrary localUtilLibrary = new UtilLibrary();
-            return localUtilLibrary.getMethodDescription(localMethod, "");
+            Method method = new Method();
+            method.Type = (string) value[0];
+            method.Parameters = (ObservableCollection<string>) value[1];
+            UtilLibrary utilLibrary = new UtilLibrary();
+            return utilLibrary.getMethodDescription(method, "");
         }
 
         public object[] ConvertBack(object value, Type[] targetType, object parameter, CultureInfo culture)
@@ -57,7 +57,7 @@ namespace tasker
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            UtilLibrary localUtilLibrary = new UtilLibrary();
+            UtilLibrary utilLibrary = new UtilLibrary();
 
             string excelFileName = (string) value;
 
@@ -67,7 +67,7 @@ namespace tasker
             try
             {
                 // The path may be a formula, so it is resolved before its extension is checked.
-                excelFileName = localUtilLibrary.parseFormula(excelFileName);
+                excelFileName = utilLibrary.parseFormula(excelFileName);
 
                 // Extensions containing ".xl" pass except ".xlsb": ".xlsx" and ".xls" are read,
                 // while ".xlsb" or ".csv" give an empty list.
@@ -75,7 +75,7 @@ namespace tasker
                     (Path.GetExtension(excelFileName).Contains(".xl")) &&
                     (!Path.GetExtension(excelFileName).Contains(".xlsb")))
                 {
-                    sheetList = localUtilLibrary.getExcelSheets(excelFileName);
+                    sheetList = utilLibrary.getExcelSheets(excelFileName);
                 }
 
                 // The placeholder entry is added only after real sheets were found, so an empty
@@ -107,7 +107,7 @@ namespace tasker
 
             string result;
 
-            UtilLibrary localUtilLibrary = new UtilLibrary();
+            UtilLibrary utilLibrary = new UtilLibrary();
 
             if (input != "")
             {
@@ -120,7 +120,7 @@ namespace tasker
                     {
                         // A parse exception becomes an empty result, so both cases show the
                         // bracket hint.
-                        result = localUtilLibrary.parseFormula(input);
+                        result = utilLibrary.parseFormula(input);
                     }
                     catch (Exception)
                     {
