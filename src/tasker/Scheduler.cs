@@ -780,12 +780,12 @@ namespace tasker
             bool triggerMissed = false;
             if (currentTask.ExpiryDateTime != "")
             {
-                DateTime expirtyDateTime = DateTime.Parse(currentTask.ExpiryDateTime);
+                DateTime expiryDateTime = DateTime.Parse(currentTask.ExpiryDateTime);
                 // A task already in execution keeps its "In execution" text even if it expires
                 // mid-run.
-                if (DateTime.Now > expirtyDateTime & currentTask.NextRun != "In execution")
+                if (DateTime.Now > expiryDateTime & currentTask.NextRun != "In execution")
                 {
-                    currentTask.NextRun = "Scheduling expired on " + expirtyDateTime.ToString();
+                    currentTask.NextRun = "Scheduling expired on " + expiryDateTime.ToString();
                     expired = true;
                 }
             }
