@@ -37,10 +37,8 @@ namespace tasker
 
         public void checkIfWakeUpRun(object s, PowerModeChangedEventArgs e)
         {
-            PowerModes mode = e.Mode;
-
             // Resume
-            if (mode == PowerModes.Resume)
+            if (e.Mode == PowerModes.Resume)
             {
                 // Waits for a pass to finish so the flag is not cleared before tasks see it.
                 lock (passLock)
@@ -136,7 +134,6 @@ namespace tasker
             while (schedulerRunning && !((BackgroundWorker)sender).CancellationPending)
             {
                 Monitor.Enter(passLock);
-                int userTaskCount = userTasks.Count;
                 // Iterates over a copy because userTasks may be replaced by a config reload.
                 foreach (var currentTask in userTasks.ToList())
                 {
@@ -200,7 +197,6 @@ namespace tasker
         /// </summary>
         public async Task<int> runTaskAsync(TaskConfig currentTask, bool notifyService = false)
         {
-            MethodResult res = new MethodResult();
             // ExecutionType "True" ("Execute actions in parallel") with more than one method runs
             // all methods in parallel. Otherwise they run in order, and each runs only if the one
             // before it that is not disabled ended "Done", so one failure skips the rest of the
