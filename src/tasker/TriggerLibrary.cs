@@ -457,10 +457,10 @@ namespace tasker
                 {
                     lastExecution = DateTime.Parse(currentTrigger.LastRun);
                 }
-                DateTime stopCheckFile = DateTime.Parse(currentTrigger.Parameters[1]);
+                DateTime activeDate = DateTime.Parse(currentTrigger.Parameters[1]);
                 // Files are only checked once today has reached the date in index 1; before that
                 // the method returns the 9999 default.
-                if (DateTime.Today >= stopCheckFile)
+                if (DateTime.Today >= activeDate)
                 {
                     string filePath = utils.parseFormula(currentTrigger.Parameters[0]);
                     if (currentTrigger.Type == "File created")
@@ -613,8 +613,8 @@ namespace tasker
             DateTime NextTriggerDate = new DateTime(9999, 12, 31);
             try
             {
-                DateTime stopCheckTask = DateTime.Parse(currentTrigger.Parameters[1]);
-                if (DateTime.Today >= stopCheckTask)
+                DateTime activeDate = DateTime.Parse(currentTrigger.Parameters[1]);
+                if (DateTime.Today >= activeDate)
                 {
                     int triggerTaskId = int.Parse(currentTrigger.Parameters[0]);
                     for (int i = 0; i < userTasks.Count; i++)
