@@ -568,15 +568,15 @@ namespace tasker
                                 lastExecution = (new DateTime(1900, 1, 1)).AddSeconds(d.GetFiles(Path.GetFileName(filePath)).Length);
                             }
 
-                            double intLastExecution = (lastExecution - new DateTime(1900, 1, 1)).TotalSeconds;
-                            double fileAmount = d.GetFiles(Path.GetFileName(filePath)).Length;
+                            double lastFileCount = (lastExecution - new DateTime(1900, 1, 1)).TotalSeconds;
+                            double fileCount = d.GetFiles(Path.GetFileName(filePath)).Length;
                             // Fires only when the count drops. A deletion and a new file between
                             // two checks cancel out and go unseen.
-                            if (fileAmount < intLastExecution)
+                            if (fileCount < lastFileCount)
                             {
                                 NextTriggerDate = DateTime.Now;
                             }
-                            currentTrigger.LastRun = (new DateTime(1900, 1, 1)).AddSeconds(fileAmount).ToString();
+                            currentTrigger.LastRun = (new DateTime(1900, 1, 1)).AddSeconds(fileCount).ToString();
                         }
                         else
                         {
