@@ -133,22 +133,22 @@ namespace tasker
                     }
 
                     //save integers of each selected week day to a temporary string
-                    string[] remainingWeekDays = currentTrigger.Parameters[2].Split(',');
+                    string[] selectedWeekDays = currentTrigger.Parameters[2].Split(',');
                     // Seven slots, one for each possible selected day; -1 marks an unused slot.
                     // Indexes follow the split list, so more than seven entries would overflow the
                     // array.
-                    int[] remainingWeekDaysInt = new int[] { -1, -1, -1, -1, -1, -1, -1 };
-                    for (int i = 0; i < remainingWeekDays.Length; i++)
+                    int[] selectedWeekDaysInt = new int[] { -1, -1, -1, -1, -1, -1, -1 };
+                    for (int i = 0; i < selectedWeekDays.Length; i++)
                     {
-                        if (remainingWeekDays[i] == "Monday") { remainingWeekDaysInt[i] = 1; }
-                        if (remainingWeekDays[i] == "Tuesday") { remainingWeekDaysInt[i] = 2; }
-                        if (remainingWeekDays[i] == "Wednesday") { remainingWeekDaysInt[i] = 3; }
-                        if (remainingWeekDays[i] == "Thursday") { remainingWeekDaysInt[i] = 4; }
-                        if (remainingWeekDays[i] == "Friday") { remainingWeekDaysInt[i] = 5; }
-                        if (remainingWeekDays[i] == "Saturday") { remainingWeekDaysInt[i] = 6; }
+                        if (selectedWeekDays[i] == "Monday") { selectedWeekDaysInt[i] = 1; }
+                        if (selectedWeekDays[i] == "Tuesday") { selectedWeekDaysInt[i] = 2; }
+                        if (selectedWeekDays[i] == "Wednesday") { selectedWeekDaysInt[i] = 3; }
+                        if (selectedWeekDays[i] == "Thursday") { selectedWeekDaysInt[i] = 4; }
+                        if (selectedWeekDays[i] == "Friday") { selectedWeekDaysInt[i] = 5; }
+                        if (selectedWeekDays[i] == "Saturday") { selectedWeekDaysInt[i] = 6; }
                         // Sunday maps to 0 to match System.DayOfWeek, so it compares directly with
                         // dayOfWeek below.
-                        if (remainingWeekDays[i] == "Sunday") { remainingWeekDaysInt[i] = 0; }
+                        if (selectedWeekDays[i] == "Sunday") { selectedWeekDaysInt[i] = 0; }
                     }
 
                     TimeSpan time = TimeSpan.ParseExact(currentTrigger.Parameters[1], "hh\\:mm\\:ss", CultureInfo.InvariantCulture);
@@ -158,12 +158,12 @@ namespace tasker
                     // catch returns the error date.
                     double minTime = 99999999;
                     //loop through selected week days and calculate remaining time and apply to minTime if it's smaller than previous minTime
-                    for (int i = 0; i < remainingWeekDays.Length; i++)
+                    for (int i = 0; i < selectedWeekDays.Length; i++)
                     {
-                        if (remainingWeekDaysInt[i] != -1)
+                        if (selectedWeekDaysInt[i] != -1)
                         {
                             double remainingTime = 0;
-                            int remainingDays = remainingWeekDaysInt[i] - dayOfWeek;
+                            int remainingDays = selectedWeekDaysInt[i] - dayOfWeek;
                             if (remainingDays >= 0)
                             {
                                 remainingTime = currentTime.Date.AddDays(remainingDays).Add(time).ToOADate(); //convert datetime difference to Double for easier comparison
@@ -331,20 +331,20 @@ namespace tasker
                     }
 
                     //save integers of each selected week day to a temporary string
-                    string[] remainingWeekDays = currentTrigger.Parameters[2].Split(',');
-                    int[] remainingWeekDaysInt = new int[] { -1, -1, -1, -1, -1, -1, -1 };
+                    string[] selectedWeekDays = currentTrigger.Parameters[2].Split(',');
+                    int[] selectedWeekDaysInt = new int[] { -1, -1, -1, -1, -1, -1, -1 };
                     // Unlike Weekly, matches are packed to the front so that all set slots come
                     // before the -1 padding.
                     int j = 0; //use j to only include non null week day integers
-                    for (int i = 0; i < remainingWeekDays.Length; i++)
+                    for (int i = 0; i < selectedWeekDays.Length; i++)
                     {
-                        if (remainingWeekDays[i] == "Monday") { remainingWeekDaysInt[j] = 1; j++; }
-                        if (remainingWeekDays[i] == "Tuesday") { remainingWeekDaysInt[j] = 2; j++; }
-                        if (remainingWeekDays[i] == "Wednesday") { remainingWeekDaysInt[j] = 3; j++; }
-                        if (remainingWeekDays[i] == "Thursday") { remainingWeekDaysInt[j] = 4; j++; }
-                        if (remainingWeekDays[i] == "Friday") { remainingWeekDaysInt[j] = 5; j++; }
-                        if (remainingWeekDays[i] == "Saturday") { remainingWeekDaysInt[j] = 6; j++; }
-                        if (remainingWeekDays[i] == "Sunday") { remainingWeekDaysInt[j] = 0; j++; }
+                        if (selectedWeekDays[i] == "Monday") { selectedWeekDaysInt[j] = 1; j++; }
+                        if (selectedWeekDays[i] == "Tuesday") { selectedWeekDaysInt[j] = 2; j++; }
+                        if (selectedWeekDays[i] == "Wednesday") { selectedWeekDaysInt[j] = 3; j++; }
+                        if (selectedWeekDays[i] == "Thursday") { selectedWeekDaysInt[j] = 4; j++; }
+                        if (selectedWeekDays[i] == "Friday") { selectedWeekDaysInt[j] = 5; j++; }
+                        if (selectedWeekDays[i] == "Saturday") { selectedWeekDaysInt[j] = 6; j++; }
+                        if (selectedWeekDays[i] == "Sunday") { selectedWeekDaysInt[j] = 0; j++; }
                     }
 
 
@@ -355,12 +355,12 @@ namespace tasker
                     double minRemainingTime = 9999999;
                     DateTime result = DateTime.Today;
                     //loop through selected week days and calculate remaining time and apply to minTime if it's smaller than previous minTime
-                    for (int i = 0; i < remainingWeekDaysInt.Length; i++)
+                    for (int i = 0; i < selectedWeekDaysInt.Length; i++)
                     {
-                        if (remainingWeekDaysInt[i] != -1)
+                        if (selectedWeekDaysInt[i] != -1)
                         {
                             double remainingTime = 0;
-                            int remainingDays = remainingWeekDaysInt[i] - dayOfWeek;
+                            int remainingDays = selectedWeekDaysInt[i] - dayOfWeek;
                             if (remainingDays > 0)
                             {
                                 remainingTime = currentTime.Date.AddDays(remainingDays).AddHours(hourStart).ToOADate(); //convert datetime to double for easier comparison
