@@ -257,11 +257,11 @@ namespace tasker
                 {
                     // Find returns null if no task has this ID (the task was deleted); then no
                     // task is selected.
-                    string toDoTask = MainWindow.userTasks.Find(i => i.ID == int.Parse(newTaskTrigger.Parameters[0]))?.Name;
+                    string taskName = MainWindow.userTasks.Find(i => i.ID == int.Parse(newTaskTrigger.Parameters[0]))?.Name;
                     currentTask = -1;
                     for (int i = 0; i < tasks.Count; i++)
                     {
-                        if (tasks[i] == toDoTask)
+                        if (tasks[i] == taskName)
                         {
                             currentTask = i;
                         }
@@ -340,19 +340,19 @@ namespace tasker
             // The button Tag has the form "Param<n>", so dropping the first five characters gives
             // the parameter index. For example, "Param0" gives 0.
             int paramIndex = int.Parse(openFileButton.Tag.ToString().Substring(5));
-            OpenFileDialog openFileData = new OpenFileDialog();
+            OpenFileDialog openFileDialog = new OpenFileDialog();
             if (openFileButton.Name == "openFileButtonTriggerFile" || openFileButton.Name == "openFileButtonMethodFile2" || openFileButton.Name == "openFileButtonMethodFile3")
             {
-                openFileData.Filter = "All files (*.*)|*.*";
+                openFileDialog.Filter = "All files (*.*)|*.*";
             }
             else if (openFileButton.Name == "openFileButtonMethodOffice")
             {
-                openFileData.Filter = "Excel/Access files|*.xls*;*.accdb;*.mdb|All files (*.*)|*.*";
+                openFileDialog.Filter = "Excel/Access files|*.xls*;*.accdb;*.mdb|All files (*.*)|*.*";
             }
             // If the dialog is cancelled, the parameter keeps its old value.
-            if (openFileData.ShowDialog() == true)
+            if (openFileDialog.ShowDialog() == true)
             {
-                newTaskTrigger.Parameters[paramIndex] = openFileData.FileName;
+                newTaskTrigger.Parameters[paramIndex] = openFileDialog.FileName;
             }
         }
 
@@ -507,7 +507,7 @@ namespace tasker
             // This stays true only when a leaf trigger was matched. Group headers are StackPanels
             // built by getTreeView, so their Header.ToString() never equals a trigger name, and
             // selecting a group expands it instead.
-            bool shouldBreak = true;
+            bool triggerFound = true;
 
             //On time selected
             if (selectedTrigger == "On time")
@@ -582,11 +582,11 @@ namespace tasker
             }
             else
             {
-                shouldBreak = false;
+                triggerFound = false;
             }
 
             //Update class
-            if (shouldBreak)
+            if (triggerFound)
             {
                 // addTrigger reads the trigger type back from this label, so the label must hold
                 // the exact element text.
