@@ -361,7 +361,7 @@ namespace tasker
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void previewMethodSearchTextAdd(object sender, TextChangedEventArgs e)
+        private void previewTriggerSearchTextAdd(object sender, TextChangedEventArgs e)
         {
             // Get filtering text
             string filter = triggerFilter.Text.ToLower();
