@@ -230,20 +230,20 @@ namespace tasker
         /// </summary>
         private void addEmailAccount(object sender, EventArgs e)
         {
-            ManageEmailAccounts ManageEmailAccounts = new ManageEmailAccounts();
-            ManageEmailAccounts.ShowDialog();
+            ManageEmailAccounts manageEmailAccounts = new ManageEmailAccounts();
+            manageEmailAccounts.ShowDialog();
         }
 
         private void addFTPAccount(object sender, EventArgs e)
         {
-            ManageFTPConnections ManageFTPConnections = new ManageFTPConnections();
-            ManageFTPConnections.ShowDialog();
+            ManageFTPConnections manageFTPConnections = new ManageFTPConnections();
+            manageFTPConnections.ShowDialog();
         }
 
         private void addODBCAccount(object sender, EventArgs e)
         {
-            ManageODBCConnections ManageODBCConnections = new ManageODBCConnections();
-            ManageODBCConnections.ShowDialog();
+            ManageODBCConnections manageODBCConnections = new ManageODBCConnections();
+            manageODBCConnections.ShowDialog();
         }
 
         /// <summary>
@@ -251,9 +251,9 @@ namespace tasker
         /// </summary>
         private void addEmailAttachment(object sender, EventArgs e)
         {
-            AddAttachment AddAttachmentInstance = new AddAttachment();
-            AddAttachmentInstance.ShowDialog();
-            var result = AddAttachmentInstance.windowOut;
+            AddAttachment addAttachmentWindow = new AddAttachment();
+            addAttachmentWindow.ShowDialog();
+            var result = addAttachmentWindow.windowOut;
             if (result != "")
             {
                 // Attachments live in Parameters[6] as entries joined by '§'. When the slot is
@@ -332,38 +332,38 @@ namespace tasker
                         }
                     }
 
-                    AddAttachment AddAttachmentInstance = new AddAttachment();
+                    AddAttachment addAttachmentWindow = new AddAttachment();
 
                     // If no entry matched, attachmentInputs stays { "" }, none of these branches
                     // runs, and the dialog opens blank.
                     if (attachmentInputs[0] == "File")
                     {
-                        AddAttachmentInstance.rbFile.IsChecked = true;
-                        AddAttachmentInstance.filePathFile.Text = attachmentInputs[1];
+                        addAttachmentWindow.rbFile.IsChecked = true;
+                        addAttachmentWindow.filePathFile.Text = attachmentInputs[1];
                     }
                     else if (attachmentInputs[0] == "Image")
                     {
-                        AddAttachmentInstance.rbImage.IsChecked = true;
-                        AddAttachmentInstance.filePathImage.Text = attachmentInputs[1];
-                        AddAttachmentInstance.imageTag.Text = attachmentInputs[2];
+                        addAttachmentWindow.rbImage.IsChecked = true;
+                        addAttachmentWindow.filePathImage.Text = attachmentInputs[1];
+                        addAttachmentWindow.imageTag.Text = attachmentInputs[2];
                     }
                     else if (attachmentInputs[0] == "Database data")
                     {
-                        AddAttachmentInstance.rbDatabase.IsChecked = true;
+                        addAttachmentWindow.rbDatabase.IsChecked = true;
                         // The last connection whose name matches wins the selection.
-                        for (int j = 0; j < AddAttachmentInstance.dataSourceODBC.Items.Count; j++)
+                        for (int j = 0; j < addAttachmentWindow.dataSourceODBC.Items.Count; j++)
                         {
-                            if ((AddAttachmentInstance.dataSourceODBC.Items[j] as ODBCConnection).Name == attachmentInputs[1])
+                            if ((addAttachmentWindow.dataSourceODBC.Items[j] as ODBCConnection).Name == attachmentInputs[1])
                             {
-                                AddAttachmentInstance.dataSourceODBC.SelectedIndex = j;
+                                addAttachmentWindow.dataSourceODBC.SelectedIndex = j;
                             }
                         }
-                        AddAttachmentInstance.dataSourceODBCSQL.Text = attachmentInputs[2];
-                        AddAttachmentInstance.tableTag.Text = attachmentInputs[3];
+                        addAttachmentWindow.dataSourceODBCSQL.Text = attachmentInputs[2];
+                        addAttachmentWindow.tableTag.Text = attachmentInputs[3];
                     }
 
-                    AddAttachmentInstance.ShowDialog();
-                    var result = AddAttachmentInstance.windowOut;
+                    addAttachmentWindow.ShowDialog();
+                    var result = addAttachmentWindow.windowOut;
                     // An empty result from the attachment dialog leaves the stored list unchanged.
                     if (result != "")
                     {
