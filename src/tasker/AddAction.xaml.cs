@@ -277,22 +277,22 @@ namespace tasker
                     string selected = (string)(reference as DataGridRow).Item;
                     // The list is rebuilt without every entry whose description equals the clicked
                     // row. Two attachments with the same description are therefore both removed.
-                    string[] newInputs = newTaskMethod.Parameters[6].Split('§');
+                    string[] attachmentEntries = newTaskMethod.Parameters[6].Split('§');
                     string parameter6 = "";
-                    for (int j = 0; j < newInputs.Length; j++)
+                    for (int j = 0; j < attachmentEntries.Length; j++)
                     {
-                        if (utils.getAttachmentDescription(newInputs[j]) != selected)
+                        if (utils.getAttachmentDescription(attachmentEntries[j]) != selected)
                         {
                             if (parameter6 == "")
                             {
                                 // The first kept entry is added without a separator, so the
                                 // rebuilt string never starts with '§'. If nothing is kept, the
                                 // slot becomes "".
-                                parameter6 += newInputs[j];
+                                parameter6 += attachmentEntries[j];
                             }
                             else
                             {
-                                parameter6 = parameter6 + "§" + newInputs[j];
+                                parameter6 = parameter6 + "§" + attachmentEntries[j];
                             }
                         }
                     }
@@ -315,19 +315,19 @@ namespace tasker
                 if (reference is DataGridRow)
                 {
                     string selected = (string)(reference as DataGridRow).Item;
-                    string[] newInputs = newTaskMethod.Parameters[6].Split('§');
+                    string[] attachmentEntries = newTaskMethod.Parameters[6].Split('§');
                     string[] attachmentInputs = new string[] { "" };
                     string currentAttachmentString = "";
-                    for (int j = 0; j < newInputs.Length; j++)
+                    for (int j = 0; j < attachmentEntries.Length; j++)
                     {
-                        if (utils.getAttachmentDescription(newInputs[j]) == selected)
+                        if (utils.getAttachmentDescription(attachmentEntries[j]) == selected)
                         {
                             // Each entry's fields are separated by '¢', with the kind first. For
                             // "File", [1] is the path. For "Image", [1] is the path and [2] is the
                             // tag. For "Database data", [1] is the connection name, [2] is the SQL
                             // and [3] is the table tag.
-                            attachmentInputs = newInputs[j].Split('¢');
-                            currentAttachmentString = newInputs[j];
+                            attachmentInputs = attachmentEntries[j].Split('¢');
+                            currentAttachmentString = attachmentEntries[j];
                             break;
                         }
                     }
@@ -407,23 +407,23 @@ namespace tasker
         private void fillFTPAccounts(object sender, EventArgs e)
         {
             ComboBox cb = (ComboBox)sender;
-            List<FTPConnection> sftpConnections = new List<FTPConnection>();
+            List<FTPConnection> ftpConnections = new List<FTPConnection>();
             for (int j = 0; j < MainWindow.userFTPAccounts.Count; j++)
             {
                 // The combo's Tag names a connection type, and only connections of that type are
                 // offered. The stored value in Parameters[0] is matched on Host, not on Name.
                 if (MainWindow.userFTPAccounts[j].Type == cb.Tag.ToString())
                 {
-                    sftpConnections.Add(MainWindow.userFTPAccounts[j]);
+                    ftpConnections.Add(MainWindow.userFTPAccounts[j]);
                 }
             }
-            cb.ItemsSource = sftpConnections;
+            cb.ItemsSource = ftpConnections;
             cb.Items.Refresh();
             if (newTaskMethod.Parameters[0] != "")
             {
-                for (int j = 0; j < sftpConnections.Count; j++)
+                for (int j = 0; j < ftpConnections.Count; j++)
                 {
-                    if (sftpConnections[j].Host == newTaskMethod.Parameters[0])
+                    if (ftpConnections[j].Host == newTaskMethod.Parameters[0])
                     {
                         cb.SelectedIndex = j;
                         return;
@@ -699,7 +699,7 @@ namespace tasker
             for (int j = 0; j < methodGroups.Count; j++)
             {
                 TreeViewItem item = getTreeView(methodGroups[j].Name);
-                bool someElements = false;
+                bool itemAdded = false;
 
                 if (_typeFilter != "")
                 {
@@ -717,10 +717,10 @@ namespace tasker
                     {
                         TreeViewItem subItem = new TreeViewItem { Header = methodGroups[j].Elements[k] };
                         item.Items.Add(subItem);
-                        someElements = true;
+                        itemAdded = true;
                     }
                 }
-                if (someElements)
+                if (itemAdded)
                 {
                     taskTreeView.Items.Add(item);
                 }
