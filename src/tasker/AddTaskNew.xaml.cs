@@ -77,8 +77,6 @@ namespace tasker
             this.Left = Application.Current.MainWindow.Left + 40;
             this.Top = Application.Current.MainWindow.Top + 80;
 
-            var methodItems = new List<MethodTriggerGroup>();
-
         }
 
         /// <summary>
