@@ -315,9 +315,9 @@ namespace tasker
                             if (newTaskConfig.Triggers[i].Type == "No trigger")
                             {
 
-                                Button d = new Button();
-                                d.Tag = "T" + i;
-                                removeCard(d, null);
+                                Button placeholderButton = new Button();
+                                placeholderButton.Tag = "T" + i;
+                                removeCard(placeholderButton, null);
 
                             }
                         }
