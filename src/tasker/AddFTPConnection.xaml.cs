@@ -91,15 +91,15 @@ namespace tasker
                     // A real connect test. A non-numeric port makes Parse throw, and that is
                     // reported as the failure message.
                     // The using block disposes the client also when Connect throws.
-                    using (var connectionInfo = new SftpClient(newFTPAccount.Host, Int32.Parse(newFTPAccount.Port), newFTPAccount.Username, utils.Unprotect(newFTPAccount.Pwd)))
+                    using (var sftpClient = new SftpClient(newFTPAccount.Host, Int32.Parse(newFTPAccount.Port), newFTPAccount.Username, utils.Unprotect(newFTPAccount.Pwd)))
                     {
-                        connectionInfo.Connect();
+                        sftpClient.Connect();
 
-                        if (connectionInfo.IsConnected == false)
+                        if (sftpClient.IsConnected == false)
                         {
                             ftpConFailed = true;
                         }
-                        connectionInfo.Disconnect();
+                        sftpClient.Disconnect();
                     }
                 }
                 catch (Exception exception)
