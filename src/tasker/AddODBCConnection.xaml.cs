@@ -54,7 +54,7 @@ namespace tasker
             // In Access mode the name is the file name, e.g. "C:\data\shop.accdb" gives
             // "shop.accdb", and the ACE OLE DB provider string is built from the path. Access
             // entries are always stored unencrypted.
-            if (rb1.IsChecked == true)
+            if (rbAccess.IsChecked == true)
             {
                 newODBCConnection.Name = System.IO.Path.GetFileName(dbPathOut);
                 newODBCConnection.ConnectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + dbPathOut;
@@ -109,14 +109,14 @@ namespace tasker
             }
             else
             {
-                string bitCount = "64bit (x64)";
+                string otherBitness = "64bit (x64)";
                 if(Environment.Is64BitProcess == true)
                 {
-                    bitCount = "32bit (x86)";
+                    otherBitness = "32bit (x86)";
                 }
 
                 // On failure the dialog stays open and shows the provider's error message.
-                await DialogHost.Show(new DialogContent { Header = "Connection could not be established", Subheader = testResponse + Environment.NewLine + "(You may need to use the " + bitCount + " version of CalvaRex)" }, "addODBCWindowHost");
+                await DialogHost.Show(new DialogContent { Header = "Connection could not be established", Subheader = testResponse + Environment.NewLine + "(You may need to use the " + otherBitness + " version of CalvaRex)" }, "addODBCWindowHost");
 
             }
 
@@ -133,14 +133,14 @@ namespace tasker
 
             if (inputODBCConnection.Name.Contains("accdb") || inputODBCConnection.Name.Contains("mdb"))
             {
-                rb1.IsChecked = true;
-                rb2.IsChecked = false;
+                rbAccess.IsChecked = true;
+                rbConnectionString.IsChecked = false;
                 accessDBPath.Text = inputODBCConnection.ConnectionString.Replace("Provider=Microsoft.ACE.OLEDB.12.0;Data Source=", "");
             }
             else
             {
-                rb1.IsChecked = false;
-                rb2.IsChecked = true;
+                rbAccess.IsChecked = false;
+                rbConnectionString.IsChecked = true;
                 connectionName.Text = inputODBCConnection.Name;
                 if (inputODBCConnection.Encryption == "True")
                 {
