@@ -63,7 +63,6 @@ namespace tasker
             if (row != null)
             {
                 FTPConnection selectedConnection = (FTPConnection)row.Item;
-                ItemCollection rowCell = FTPAccountList.Items;
                 AddFTPConnection editFTPWindow = new AddFTPConnection();
 
                 editFTPWindow.editAccount(selectedConnection);
@@ -95,7 +94,6 @@ namespace tasker
             if (row != null)
             {
                 FTPConnection selectedConnection = (FTPConnection)row.Item;
-                ItemCollection rowCell = FTPAccountList.Items;
 
                 for (int i = 0; i < MainWindow.userFTPAccounts.Count; i++)
                 {

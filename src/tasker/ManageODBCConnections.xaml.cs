@@ -65,7 +65,6 @@ namespace tasker
             if (row != null)
             {
                 ODBCConnection selectedConnection = (ODBCConnection)row.Item;
-                ItemCollection rowCell = ODBCAccountList.Items;
                 AddODBCConnection editODBCWindow = new AddODBCConnection();
 
                 editODBCWindow.editAccount(selectedConnection);
@@ -98,7 +97,6 @@ namespace tasker
             {
                 ODBCConnection selectedConnection = (ODBCConnection)row.Item;
                 string name = selectedConnection.Name;
-                ItemCollection rowCell = ODBCAccountList.Items;
 
                 for (int i = 0; i < MainWindow.userODBCAccounts.Count; i++)
                 {
