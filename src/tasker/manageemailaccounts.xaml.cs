@@ -48,8 +48,8 @@ namespace tasker
             AddEmailAccount addEmailAccount = new AddEmailAccount();
             addEmailAccount.ShowDialog();
             // Clearing ItemsSource first makes the grid rebuild its rows; reassigning the same
-            // list instance alone would not show items added by the dialog, since the shown code
-            // gives no sign the list raises change notifications.
+            // list instance alone would not show items added by the dialog, since the List
+            // raises no change notifications.
             this.EmailAccountList.ItemsSource = null;
             this.EmailAccountList.ItemsSource = MainWindow.userEmailAccounts;
         }
