@@ -61,7 +61,6 @@ namespace tasker
         {
             try
             {
-                var cont = new DialogContent();
                 UtilLibrary utils = new UtilLibrary();
 
                 using RegistryKey key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
