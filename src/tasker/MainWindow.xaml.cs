@@ -264,19 +264,19 @@ namespace tasker
                         {
                             if (userTasks[i].Methods[x].Parameters[0].Substring(0, 6) == "ftp://")
                             {
-                                string host = userTasks[i].Methods[x].Parameters[0].Substring(6, userTasks[i].Methods[x].Parameters[0].Length - 6);
-                                string url = host.Substring(0, host.IndexOf('/'));
-                                string path = host.Substring(host.IndexOf('/'));
+                                string address = userTasks[i].Methods[x].Parameters[0].Substring(6, userTasks[i].Methods[x].Parameters[0].Length - 6);
+                                string host = address.Substring(0, address.IndexOf('/'));
+                                string path = address.Substring(address.IndexOf('/'));
                                 string localPath = userTasks[i].Methods[x].Parameters[3];
                                 string ftpUsername = userTasks[i].Methods[x].Parameters[1];
                                 string ftpPwd = userTasks[i].Methods[x].Parameters[2];
                                 string ftpIsSSHEncrypted = userTasks[i].Methods[x].Parameters[4];
                                 string ftpUseSSL = userTasks[i].Methods[x].Parameters[5];
-                                if (utils.getFTPConnection("FTP", url, userFTPAccounts).Host == null)
+                                if (utils.getFTPConnection("FTP", host, userFTPAccounts).Host == null)
                                 {
                                     FTPConnection newFTPConn = new FTPConnection();
                                     newFTPConn.Type = "FTP";
-                                    newFTPConn.Host = url;
+                                    newFTPConn.Host = host;
                                     newFTPConn.Username = ftpUsername;
                                     if (ftpPwd != "")
                                     {
@@ -285,7 +285,7 @@ namespace tasker
                                     newFTPConn.SSL = ftpUseSSL;
                                     userFTPAccounts.Add(newFTPConn);
                                 }
-                                userTasks[i].Methods[x].Parameters[0] = url;
+                                userTasks[i].Methods[x].Parameters[0] = host;
                                 userTasks[i].Methods[x].Parameters[1] = path;
                                 userTasks[i].Methods[x].Parameters[2] = localPath;
                                 userTasks[i].Methods[x].Parameters[3] = ftpIsSSHEncrypted;
@@ -300,19 +300,19 @@ namespace tasker
                         {
                             if (userTasks[i].Methods[x].Parameters[1].Substring(0, 6) == "ftp://")
                             {
-                                string host = userTasks[i].Methods[x].Parameters[1].Substring(6, userTasks[i].Methods[x].Parameters[1].Length - 6);
-                                string url = host.Substring(0, host.IndexOf('/'));
-                                string path = host.Substring(host.IndexOf('/'));
+                                string address = userTasks[i].Methods[x].Parameters[1].Substring(6, userTasks[i].Methods[x].Parameters[1].Length - 6);
+                                string host = address.Substring(0, address.IndexOf('/'));
+                                string path = address.Substring(address.IndexOf('/'));
                                 string filepath = userTasks[i].Methods[x].Parameters[0];
                                 string ftpUsername = userTasks[i].Methods[x].Parameters[2];
                                 string ftpPwd = userTasks[i].Methods[x].Parameters[3];
                                 string ftpIsSSHEncrypted = userTasks[i].Methods[x].Parameters[4];
                                 string ftpUseSSL = userTasks[i].Methods[x].Parameters[5];
-                                if (utils.getFTPConnection("FTP", url, userFTPAccounts).Host == null)
+                                if (utils.getFTPConnection("FTP", host, userFTPAccounts).Host == null)
                                 {
                                     FTPConnection newFTPConn = new FTPConnection();
                                     newFTPConn.Type = "FTP";
-                                    newFTPConn.Host = url;
+                                    newFTPConn.Host = host;
                                     newFTPConn.Username = ftpUsername;
                                     if (ftpPwd != "")
                                     {
@@ -321,7 +321,7 @@ namespace tasker
                                     newFTPConn.SSL = ftpUseSSL;
                                     userFTPAccounts.Add(newFTPConn);
                                 }
-                                userTasks[i].Methods[x].Parameters[0] = url;
+                                userTasks[i].Methods[x].Parameters[0] = host;
                                 userTasks[i].Methods[x].Parameters[1] = filepath;
                                 userTasks[i].Methods[x].Parameters[2] = path;
                                 userTasks[i].Methods[x].Parameters[3] = ftpIsSSHEncrypted;
@@ -336,17 +336,17 @@ namespace tasker
                         {
                             if (userTasks[i].Methods[x].Parameters[0].Substring(0, 6) == "ftp://")
                             {
-                                string host = userTasks[i].Methods[x].Parameters[0].Substring(6, userTasks[i].Methods[x].Parameters[0].Length - 6);
-                                string url = host.Substring(0, host.IndexOf('/'));
-                                string path = host.Substring(host.IndexOf('/'));
+                                string address = userTasks[i].Methods[x].Parameters[0].Substring(6, userTasks[i].Methods[x].Parameters[0].Length - 6);
+                                string host = address.Substring(0, address.IndexOf('/'));
+                                string path = address.Substring(address.IndexOf('/'));
                                 string ftpUsername = userTasks[i].Methods[x].Parameters[1];
                                 string ftpPwd = userTasks[i].Methods[x].Parameters[2];
                                 string ftpUseSSL = userTasks[i].Methods[x].Parameters[5];
-                                if (utils.getFTPConnection("FTP", url, userFTPAccounts).Host == null)
+                                if (utils.getFTPConnection("FTP", host, userFTPAccounts).Host == null)
                                 {
                                     FTPConnection newFTPConn = new FTPConnection();
                                     newFTPConn.Type = "FTP";
-                                    newFTPConn.Host = url;
+                                    newFTPConn.Host = host;
                                     newFTPConn.Username = ftpUsername;
                                     if (ftpPwd != "")
                                     {
@@ -355,7 +355,7 @@ namespace tasker
                                     newFTPConn.SSL = ftpUseSSL;
                                     userFTPAccounts.Add(newFTPConn);
                                 }
-                                userTasks[i].Methods[x].Parameters[0] = url;
+                                userTasks[i].Methods[x].Parameters[0] = host;
                                 userTasks[i].Methods[x].Parameters[1] = path;
                                 userTasks[i].Methods[x].Parameters[2] = "";
                                 userTasks[i].Methods[x].Parameters[3] = "";
