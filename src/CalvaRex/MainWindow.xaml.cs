@@ -268,19 +268,19 @@ namespace CalvaRex
                         if(((userTasks[i].Methods[j].Parameters[4].ToLower() == "true") || (userTasks[i].Methods[j].Parameters[4].ToLower() == "false"))) {
                             if(userTasks[i].Methods[j].Parameters[0].Substring(0,6) == "ftp://")
                             {
-                                string hst = userTasks[i].Methods[j].Parameters[0].Substring(6, userTasks[i].Methods[j].Parameters[0].Length - 6);
-                                string fullAddress = hst.Substring(0, hst.IndexOf('/'));
-                                string src = hst.Substring(hst.IndexOf('/'));
+                                string address = userTasks[i].Methods[j].Parameters[0].Substring(6, userTasks[i].Methods[j].Parameters[0].Length - 6);
+                                string host = address.Substring(0, address.IndexOf('/'));
+                                string src = address.Substring(address.IndexOf('/'));
                                 string dst = userTasks[i].Methods[j].Parameters[3];
                                 string userName = userTasks[i].Methods[j].Parameters[1];
                                 string pwd = userTasks[i].Methods[j].Parameters[2];
                                 string ssl = userTasks[i].Methods[j].Parameters[4];
                                 string pgpPath = userTasks[i].Methods[j].Parameters[5];
-                                if(utils.getFTPConnection("FTP", fullAddress, userFTPAccounts).Host == null)
+                                if(utils.getFTPConnection("FTP", host, userFTPAccounts).Host == null)
                                 {
                                     var newAcc = new FTPConnection();
                                     newAcc.Type = "FTP";
-                                    newAcc.Host = fullAddress;
+                                    newAcc.Host = host;
                                     newAcc.Username = userName;
                                     if(pwd != "")
                                     {
@@ -289,7 +289,7 @@ namespace CalvaRex
                                     newAcc.SSL = ssl;
                                     userFTPAccounts.Add(newAcc);
                                 }
-                                userTasks[i].Methods[j].Parameters[0] = fullAddress;
+                                userTasks[i].Methods[j].Parameters[0] = host;
                                 userTasks[i].Methods[j].Parameters[1] = src;
                                 userTasks[i].Methods[j].Parameters[2] = dst;
                                 userTasks[i].Methods[j].Parameters[3] = pgpPath;
@@ -303,20 +303,20 @@ namespace CalvaRex
                         if (((userTasks[i].Methods[j].Parameters[5].ToLower() == "true") || (userTasks[i].Methods[j].Parameters[5].ToLower() == "false"))) {
                             if(userTasks[i].Methods[j].Parameters[1].Substring(0,6) == "ftp://")
                             {
-                                string hst = userTasks[i].Methods[j].Parameters[1].Substring(6, userTasks[i].Methods[j].Parameters[1].Length - 6);
-                                string fullAddress = hst.Substring(0, hst.IndexOf('/'));
-                                string dst = hst.Substring(hst.IndexOf('/'));
+                                string address = userTasks[i].Methods[j].Parameters[1].Substring(6, userTasks[i].Methods[j].Parameters[1].Length - 6);
+                                string host = address.Substring(0, address.IndexOf('/'));
+                                string dst = address.Substring(address.IndexOf('/'));
                                 string src = userTasks[i].Methods[j].Parameters[0];
                                 string userName = userTasks[i].Methods[j].Parameters[2];
                                 string pwd = userTasks[i].Methods[j].Parameters[3];
                                 string pgpPath = userTasks[i].Methods[j].Parameters[4];
                                 string ssl = userTasks[i].Methods[j].Parameters[5];
                                 
-                                if(utils.getFTPConnection("FTP", fullAddress, userFTPAccounts).Host == null)
+                                if(utils.getFTPConnection("FTP", host, userFTPAccounts).Host == null)
                                 {
                                     var newAcc = new FTPConnection();
                                     newAcc.Type = "FTP";
-                                    newAcc.Host = fullAddress;
+                                    newAcc.Host = host;
                                     newAcc.Username = userName;
                                     if(pwd != "")
                                     {
@@ -325,7 +325,7 @@ namespace CalvaRex
                                     newAcc.SSL = ssl;
                                     userFTPAccounts.Add(newAcc);
                                 }
-                                userTasks[i].Methods[j].Parameters[0] = fullAddress;
+                                userTasks[i].Methods[j].Parameters[0] = host;
                                 userTasks[i].Methods[j].Parameters[1] = src;
                                 userTasks[i].Methods[j].Parameters[2] = dst;
                                 userTasks[i].Methods[j].Parameters[3] = pgpPath;
@@ -339,18 +339,18 @@ namespace CalvaRex
                         if (((userTasks[i].Methods[j].Parameters[5].ToLower() == "true") || (userTasks[i].Methods[j].Parameters[5].ToLower() == "false"))) {
                             if(userTasks[i].Methods[j].Parameters[0].Substring(0,6) == "ftp://")
                             {
-                                string hst = userTasks[i].Methods[j].Parameters[0].Substring(6, userTasks[i].Methods[j].Parameters[0].Length - 6);
-                                string fullAddress = hst.Substring(0, hst.IndexOf('/'));
-                                string originalPath = hst.Substring(hst.IndexOf('/'));
+                                string address = userTasks[i].Methods[j].Parameters[0].Substring(6, userTasks[i].Methods[j].Parameters[0].Length - 6);
+                                string host = address.Substring(0, address.IndexOf('/'));
+                                string originalPath = address.Substring(address.IndexOf('/'));
                                 string userName = userTasks[i].Methods[j].Parameters[1];
                                 string pwd = userTasks[i].Methods[j].Parameters[2];
                                 string ssl = userTasks[i].Methods[j].Parameters[5];
                                 
-                                if(utils.getFTPConnection("FTP", fullAddress, userFTPAccounts).Host == null)
+                                if(utils.getFTPConnection("FTP", host, userFTPAccounts).Host == null)
                                 {
                                     var newAcc = new FTPConnection();
                                     newAcc.Type = "FTP";
-                                    newAcc.Host = fullAddress;
+                                    newAcc.Host = host;
                                     newAcc.Username = userName;
                                     if(pwd != "")
                                     {
@@ -359,7 +359,7 @@ namespace CalvaRex
                                     newAcc.SSL = ssl;
                                     userFTPAccounts.Add(newAcc);
                                 }
-                                userTasks[i].Methods[j].Parameters[0] = fullAddress;
+                                userTasks[i].Methods[j].Parameters[0] = host;
                                 userTasks[i].Methods[j].Parameters[1] = originalPath;
                                 userTasks[i].Methods[j].Parameters[2] = "";
                                 userTasks[i].Methods[j].Parameters[3] = "";
