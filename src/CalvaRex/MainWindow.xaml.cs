@@ -1069,7 +1069,7 @@ namespace CalvaRex
                 // do nothing
             }
         }
-        public void refreshUI(int taskID = 0)
+        public void refreshUI(int orderID = 0)
         {
             this.Dispatcher.BeginInvoke((Action)(() =>
             {
@@ -1082,11 +1082,11 @@ namespace CalvaRex
                 {
                     // do nothing
                 }
-                if(taskID != 0)
+                if(orderID != 0)
                 {
                     for (int i = 0; i < TaskList.Items.Count; i += 1)
                     {
-                        if(((TaskConfig)TaskList.Items[i]).OrderID == taskID)
+                        if(((TaskConfig)TaskList.Items[i]).OrderID == orderID)
                         {
                             var toSel = TaskList.Items[i];
                             TaskList.SelectedIndex = i;
