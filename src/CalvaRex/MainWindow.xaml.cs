@@ -1315,16 +1315,16 @@ namespace CalvaRex
                 {
                     if(utils.checkIfServiceInstalled())
                     {
-                        var installSuccess = true;
+                        var serviceStarted = true;
                         if(utils.isServiceRunning() == false)
                         {
-                            installSuccess = utils.startService(exePath + "\\config\\", scheduler);
+                            serviceStarted = utils.startService(exePath + "\\config\\", scheduler);
                         }
                         else
                         {
-                            installSuccess = true;
+                            serviceStarted = true;
                         }
-                        if(installSuccess)
+                        if(serviceStarted)
                         {
                             startConfigMonitor();
                             scheduler.schedulerRunning = true;
