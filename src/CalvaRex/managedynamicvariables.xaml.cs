@@ -58,9 +58,9 @@ namespace CalvaRex
             {
                 if (visual is DataGridRow)
                 {
-                    DynamicVariable root = (DynamicVariable)(visual as DataGridRow).Item;
+                    DynamicVariable variable = (DynamicVariable)(visual as DataGridRow).Item;
                     AddDynamicVariable addVariable = new AddDynamicVariable();
-                    addVariable.editVariable(root);
+                    addVariable.editVariable(variable);
                     addVariable.addVariableButton.Content = "Update variable";
                     addVariable.ShowDialog();
                     // This write runs after the dialog closes, whether the user confirmed or
@@ -76,17 +76,17 @@ namespace CalvaRex
 
         private void removeVariable(object sender, RoutedEventArgs e)
         {
-            Visual clickedEl = sender as Visual;
-            while (clickedEl != null)
+            Visual visual = sender as Visual;
+            while (visual != null)
             {
-                if (clickedEl is DataGridRow)
+                if (visual is DataGridRow)
                 {
                     // Only the first entry whose Name matches is removed. If two variables share a
                     // name, the clicked row may not be the one that goes.
-                    string elName = ((DynamicVariable)(clickedEl as DataGridRow).Item).Name;
+                    string variableName = ((DynamicVariable)(visual as DataGridRow).Item).Name;
                     for (int i = 0; i < MainWindow.userDynamicVariables.Count; i++)
                     {
-                        if (MainWindow.userDynamicVariables[i].Name == elName)
+                        if (MainWindow.userDynamicVariables[i].Name == variableName)
                         {
                             MainWindow.userDynamicVariables.RemoveAt(i);
                             break;
@@ -96,7 +96,7 @@ namespace CalvaRex
                     utils.writeDynamicVariableConfigs(MainWindow.userDynamicVariables, MainWindow.appSettings);
                     break;
                 }
-                clickedEl = VisualTreeHelper.GetParent(clickedEl as DependencyObject) as Visual;
+                visual = VisualTreeHelper.GetParent(visual as DependencyObject) as Visual;
             }
             VariablesList.ItemsSource = null;
             VariablesList.ItemsSource = MainWindow.userDynamicVariables;

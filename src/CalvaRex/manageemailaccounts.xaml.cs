@@ -55,9 +55,9 @@ namespace CalvaRex
             {
                 if (visual is DataGridRow)
                 {
-                    EmailAccount root = (EmailAccount)(visual as DataGridRow).Item;
+                    EmailAccount account = (EmailAccount)(visual as DataGridRow).Item;
                     AddEmailAccount addEmail = new AddEmailAccount();
-                    addEmail.editAccount(root);
+                    addEmail.editAccount(account);
                     addEmail.addAccountButton.Content = "Update account";
                     addEmail.ShowDialog();
                     // The settings are saved after the dialog closes, even if the user cancelled
@@ -73,17 +73,17 @@ namespace CalvaRex
 
         private void removeAccount(object sender, RoutedEventArgs e)
         {
-            Visual clickedEl = sender as Visual;
-            while (clickedEl != null)
+            Visual visual = sender as Visual;
+            while (visual != null)
             {
-                if (clickedEl is DataGridRow)
+                if (visual is DataGridRow)
                 {
                     // Accounts are matched by Username, and only the first match is removed, so
                     // duplicate usernames are not told apart.
-                    string elUsrname = ((EmailAccount)(clickedEl as DataGridRow).Item).Username;
+                    string username = ((EmailAccount)(visual as DataGridRow).Item).Username;
                     for (int i = 0; i < MainWindow.userEmailAccounts.Count; i++)
                     {
-                        if (MainWindow.userEmailAccounts[i].Username == elUsrname)
+                        if (MainWindow.userEmailAccounts[i].Username == username)
                         {
                             MainWindow.userEmailAccounts.RemoveAt(i);
                             break;
@@ -93,7 +93,7 @@ namespace CalvaRex
                     utils.writeEmailConfigs(MainWindow.userEmailAccounts, MainWindow.appSettings);
                     break;
                 }
-                clickedEl = VisualTreeHelper.GetParent(clickedEl as DependencyObject) as Visual;
+                visual = VisualTreeHelper.GetParent(visual as DependencyObject) as Visual;
             }
             EmailAccountList.ItemsSource = null;
             EmailAccountList.ItemsSource = MainWindow.userEmailAccounts;
