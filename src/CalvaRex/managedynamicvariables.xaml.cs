@@ -68,7 +68,7 @@ namespace CalvaRex
                     utils.writeDynamicVariableConfigs(MainWindow.userDynamicVariables, MainWindow.appSettings);
                     break;
                 }
-                visual = VisualTreeHelper.GetParent(visual as DependencyObject) as Visual;
+                visual = VisualTreeHelper.GetParent(visual) as Visual;
             }
             VariablesList.ItemsSource = null;
             VariablesList.ItemsSource = MainWindow.userDynamicVariables;
@@ -96,7 +96,7 @@ namespace CalvaRex
                     utils.writeDynamicVariableConfigs(MainWindow.userDynamicVariables, MainWindow.appSettings);
                     break;
                 }
-                visual = VisualTreeHelper.GetParent(visual as DependencyObject) as Visual;
+                visual = VisualTreeHelper.GetParent(visual) as Visual;
             }
             VariablesList.ItemsSource = null;
             VariablesList.ItemsSource = MainWindow.userDynamicVariables;

@@ -65,7 +65,7 @@ namespace CalvaRex
                     utils.writeEmailConfigs(MainWindow.userEmailAccounts, MainWindow.appSettings);
                     break;
                 }
-                visual = VisualTreeHelper.GetParent(visual as DependencyObject) as Visual;
+                visual = VisualTreeHelper.GetParent(visual) as Visual;
             }
             EmailAccountList.ItemsSource = null;
             EmailAccountList.ItemsSource = MainWindow.userEmailAccounts;
@@ -93,7 +93,7 @@ namespace CalvaRex
                     utils.writeEmailConfigs(MainWindow.userEmailAccounts, MainWindow.appSettings);
                     break;
                 }
-                visual = VisualTreeHelper.GetParent(visual as DependencyObject) as Visual;
+                visual = VisualTreeHelper.GetParent(visual) as Visual;
             }
             EmailAccountList.ItemsSource = null;
             EmailAccountList.ItemsSource = MainWindow.userEmailAccounts;
