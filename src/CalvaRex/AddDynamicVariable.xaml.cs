@@ -48,8 +48,8 @@ namespace CalvaRex {
         }
 
         private void addODBCAccount(object sender, EventArgs e) {
-            ManageODBCConnections newODBCConnection = new ManageODBCConnections();
-            newODBCConnection.ShowDialog();
+            ManageODBCConnections manageODBCConnections = new ManageODBCConnections();
+            manageODBCConnections.ShowDialog();
         }
 
         /// <summary>
