@@ -21,9 +21,7 @@ namespace CalvaRex
 
             UtilLibrary utilLibrary = new UtilLibrary();
             // Descriptions are requested in "en-EN", unlike the method list's "en-US".
-            string triggerDesc = utilLibrary.getTriggerDescription(trigger, "en-EN");
-
-            return triggerDesc;
+            return utilLibrary.getTriggerDescription(trigger, "en-EN");
         }
 
         /// <summary>
