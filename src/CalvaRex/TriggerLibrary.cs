@@ -74,7 +74,7 @@ namespace CalvaRex
 
         public DateTime triggerTime(Trigger currentTrigger, DateTime currentTime)
         {
-            DateTime maximumDateTime = DateTime.ParseExact("99991231", "yyyyMMdd", CultureInfo.InvariantCulture);
+            DateTime nextTriggerDate = DateTime.ParseExact("99991231", "yyyyMMdd", CultureInfo.InvariantCulture);
             try
             {
                 if (currentTrigger.Parameters[0] == "Daily")
@@ -86,7 +86,7 @@ namespace CalvaRex
                     // A start date still in the future is the first run, whatever the frequency.
                     if (from > DateTime.Today)
                     {
-                        maximumDateTime = from.Add(spanTime);
+                        nextTriggerDate = from.Add(spanTime);
                     }
                     else
                     {
@@ -101,12 +101,12 @@ namespace CalvaRex
                             remainDay = 0;
                         }
 
-                        maximumDateTime = currentTime.Date.AddDays(remainDay).Add(spanTime);
+                        nextTriggerDate = currentTime.Date.AddDays(remainDay).Add(spanTime);
                         // When today's run time has already passed, the next run is one whole
                         // frequency later, not the following day.
-                        if (maximumDateTime < currentTime)
+                        if (nextTriggerDate < currentTime)
                         {
-                            maximumDateTime = maximumDateTime.AddDays(dayFrequency);
+                            nextTriggerDate = nextTriggerDate.AddDays(dayFrequency);
                         }
                     }
                 }
@@ -249,7 +249,7 @@ namespace CalvaRex
 
                     // With no recognised day the sentinel stays and is turned into a far-future
                     // date.
-                    maximumDateTime = DateTime.FromOADate(earliestTrigger);
+                    nextTriggerDate = DateTime.FromOADate(earliestTrigger);
                 }
                 else if (currentTrigger.Parameters[0] == "Monthly")
                 {
@@ -300,7 +300,7 @@ namespace CalvaRex
                         // otherwise the same count is repeated for the next month.
                         if (finalRunDate > currentTime)
                         {
-                            maximumDateTime = finalRunDate;
+                            nextTriggerDate = finalRunDate;
                         }
                         else
                         {
@@ -327,7 +327,7 @@ namespace CalvaRex
 
                             finalRunDate = finalRunDate.AddDays(-1);
                             finalRunDate = finalRunDate.Add(spanTime);
-                            maximumDateTime = finalRunDate;
+                            nextTriggerDate = finalRunDate;
                         }
                     }
                     else
@@ -342,10 +342,10 @@ namespace CalvaRex
                         DateTime month = new DateTime(currentTime.Year, currentTime.Month, 1);
                         do
                         {
-                            maximumDateTime = month.AddDays(Math.Min(dayOrderOfMonth, DateTime.DaysInMonth(month.Year, month.Month)) - 1).Add(spanTime);
+                            nextTriggerDate = month.AddDays(Math.Min(dayOrderOfMonth, DateTime.DaysInMonth(month.Year, month.Month)) - 1).Add(spanTime);
                             month = month.AddMonths(1);
                         }
-                        while (maximumDateTime <= currentTime);
+                        while (nextTriggerDate <= currentTime);
                     }
                 }
                 else if (currentTrigger.Parameters[0] == "Once")
@@ -358,11 +358,11 @@ namespace CalvaRex
                     // for no run.
                     if (DateTime.Now < specDate)
                     {
-                        maximumDateTime = specDate;
+                        nextTriggerDate = specDate;
                     }
                     else
                     {
-                        maximumDateTime = new DateTime(9997, 12, 31);
+                        nextTriggerDate = new DateTime(9997, 12, 31);
                     }
                 }
                 else if (currentTrigger.Parameters[0] == "High frequency")
@@ -498,15 +498,15 @@ namespace CalvaRex
                         // interval; e.g. start 08:00, triggerTime 09:10 and a 30-minute interval
                         // give 70 + (30 - 10) = 90 minutes, so 09:30. An exact multiple is the run
                         // time itself.
-                        maximumDateTime = start.AddHours((triggerTime - start).TotalHours + (frequencyValue - (triggerTime - start).TotalHours % frequencyValue) % frequencyValue);
+                        nextTriggerDate = start.AddHours((triggerTime - start).TotalHours + (frequencyValue - (triggerTime - start).TotalHours % frequencyValue) % frequencyValue);
                     }
                     else if (frequencyUnit == "minute")
                     {
-                        maximumDateTime = start.AddMinutes((triggerTime - start).TotalMinutes + (frequencyValue - (triggerTime - start).TotalMinutes % frequencyValue) % frequencyValue);
+                        nextTriggerDate = start.AddMinutes((triggerTime - start).TotalMinutes + (frequencyValue - (triggerTime - start).TotalMinutes % frequencyValue) % frequencyValue);
                     }
                     else if (frequencyUnit == "second")
                     {
-                        maximumDateTime = start.AddSeconds((triggerTime - start).TotalSeconds + (frequencyValue - (triggerTime - start).TotalSeconds % frequencyValue) % frequencyValue);
+                        nextTriggerDate = start.AddSeconds((triggerTime - start).TotalSeconds + (frequencyValue - (triggerTime - start).TotalSeconds % frequencyValue) % frequencyValue);
                     }
                 }
 
@@ -518,16 +518,16 @@ namespace CalvaRex
             {
                 // Any parse or date failure gives year 9998 so it can be told apart from the 9999
                 // no-run result, with the message kept in Status.
-                maximumDateTime = new DateTime(9998, 12, 31);
+                nextTriggerDate = new DateTime(9998, 12, 31);
                 currentTrigger.Status = e.Message;
             }
 
-            return maximumDateTime;
+            return nextTriggerDate;
         }
 
         public DateTime triggerFile(Trigger currentTrigger, DateTime taskerStart)
         {
-            DateTime maximumDateTime = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             try
             {
                 DateTime lastRun = new DateTime(1900, 1, 1);
@@ -543,7 +543,7 @@ namespace CalvaRex
                 // Before the activation date nothing fires.
                 if (DateTime.Today < activeDate)
                 {
-                    return maximumDateTime;
+                    return nextTriggerDate;
                 }
 
                 string parameter1 = utils.parseFormula(currentTrigger.Parameters[0]);
@@ -572,7 +572,7 @@ namespace CalvaRex
                                 // whatever the listing order.
                                 if (file.CreationTime.AddTicks(-(file.CreationTime.Ticks % TimeSpan.TicksPerSecond)) > lastRun)
                                 {
-                                    maximumDateTime = DateTime.Now;
+                                    nextTriggerDate = DateTime.Now;
                                     currentTrigger.LastRun = file.CreationTime.ToString();
                                     lastRun = file.CreationTime;
                                 }
@@ -588,7 +588,7 @@ namespace CalvaRex
                             // when it is gone, so one creation fires only once.
                             if (File.GetCreationTime(parameter1) > taskerStart && currentTrigger.LastRun == null)
                             {
-                                maximumDateTime = DateTime.Now;
+                                nextTriggerDate = DateTime.Now;
                             }
 
                             // One second ahead keeps the stored value past the file time after it
@@ -617,7 +617,7 @@ namespace CalvaRex
                             {
                                 if (file.LastWriteTime.AddTicks(-(file.LastWriteTime.Ticks % TimeSpan.TicksPerSecond)) > lastRun)
                                 {
-                                    maximumDateTime = DateTime.Now;
+                                    nextTriggerDate = DateTime.Now;
                                     currentTrigger.LastRun = file.LastWriteTime.ToString();
                                     lastRun = file.LastWriteTime;
                                 }
@@ -630,7 +630,7 @@ namespace CalvaRex
                         // the last firing.
                         if (File.GetLastWriteTime(parameter1) > taskerStart && File.GetLastWriteTime(parameter1) > lastRun)
                         {
-                            maximumDateTime = DateTime.Now;
+                            nextTriggerDate = DateTime.Now;
                             currentTrigger.LastRun = DateTime.Now.AddSeconds(1).ToString();
                         }
                     }
@@ -656,7 +656,7 @@ namespace CalvaRex
                         // same interval goes unseen.
                         if (currentCount < totalSecond)
                         {
-                            maximumDateTime = DateTime.Now;
+                            nextTriggerDate = DateTime.Now;
                         }
 
                         currentTrigger.LastRun = new DateTime(1900, 1, 1).AddSeconds(currentCount).ToString();
@@ -669,7 +669,7 @@ namespace CalvaRex
                         {
                             if (currentTrigger.LastRun == null)
                             {
-                                maximumDateTime = DateTime.Now;
+                                nextTriggerDate = DateTime.Now;
                             }
 
                             currentTrigger.LastRun = DateTime.Now.AddSeconds(1).ToString();
@@ -684,22 +684,22 @@ namespace CalvaRex
             }
             catch (Exception e)
             {
-                maximumDateTime = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
                 currentTrigger.Status = e.Message;
             }
 
-            return maximumDateTime;
+            return nextTriggerDate;
         }
 
         public DateTime triggerTask(Trigger currentTrigger, DateTime taskerStart, List<TaskConfig> userTasks)
         {
-            DateTime maximumDateTime = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             try
             {
                 DateTime activeDate = DateTime.Parse(currentTrigger.Parameters[1]);
                 if (DateTime.Today < activeDate)
                 {
-                    return maximumDateTime;
+                    return nextTriggerDate;
                 }
 
                 int parameter1 = int.Parse(currentTrigger.Parameters[0]);
@@ -733,7 +733,7 @@ namespace CalvaRex
                                 {
                                     if (userTasks[i].Status == "Active")
                                     {
-                                        maximumDateTime = DateTime.Now;
+                                        nextTriggerDate = DateTime.Now;
                                         currentTrigger.LastRun = DateTime.Now.ToString();
                                     }
                                 }
@@ -747,7 +747,7 @@ namespace CalvaRex
                                 {
                                     if (userTasks[i].Status == "Error")
                                     {
-                                        maximumDateTime = DateTime.Now;
+                                        nextTriggerDate = DateTime.Now;
                                         currentTrigger.LastRun = DateTime.Now.ToString();
                                     }
                                 }
@@ -758,15 +758,15 @@ namespace CalvaRex
             }
             catch (Exception e)
             {
-                maximumDateTime = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
             }
 
-            return maximumDateTime;
+            return nextTriggerDate;
         }
 
         public DateTime triggerODBCQuery(Trigger currentTrigger, List<ODBCConnection> userODBCAccounts)
         {
-            DateTime maximumDateTime = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             int adoOpened = 0;
             ADODB.Connection adoDatabase = null;
             try
@@ -790,7 +790,7 @@ namespace CalvaRex
                 // Queries run no more often than the frequency, in seconds since the last check.
                 if (spanTime.TotalSeconds < frequency)
                 {
-                    return maximumDateTime;
+                    return nextTriggerDate;
                 }
 
                 ODBCConnection odbc = userODBCAccounts.Find(x => x.Name == dbName);
@@ -845,7 +845,7 @@ namespace CalvaRex
                     // the digit 1 stops it from firing again.
                     if (retrieveMode == "0")
                     {
-                        maximumDateTime = DateTime.Now;
+                        nextTriggerDate = DateTime.Now;
                     }
 
                     currentTrigger.LastRun = DateTime.Now.ToString() + "1";
@@ -861,7 +861,7 @@ namespace CalvaRex
             }
             catch (Exception e)
             {
-                maximumDateTime = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
                 currentTrigger.Status = e.Message;
                 // Close is called only if Open succeeded, since closing an unopened connection
                 // throws.
@@ -871,7 +871,7 @@ namespace CalvaRex
                 }
             }
 
-            return maximumDateTime;
+            return nextTriggerDate;
         }
 
         /// <summary>
@@ -883,13 +883,13 @@ namespace CalvaRex
         /// </summary>
         public DateTime triggerEmail(Trigger currentTrigger, DateTime schedulerStart, List<EmailAccount> userEmailAccounts)
         {
-            DateTime maximumDateTime = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             try
             {
                 DateTime activeDate = DateTime.Parse(currentTrigger.Parameters[1]);
                 if (DateTime.Today < activeDate)
                 {
-                    return maximumDateTime;
+                    return nextTriggerDate;
                 }
 
                 string account = currentTrigger.Parameters[0];
@@ -903,7 +903,7 @@ namespace CalvaRex
                     DateTime lastCheckTime = DateTime.Parse(currentTrigger.LastRun);
                     if ((DateTime.Now - lastCheckTime).TotalMinutes < frequency)
                     {
-                        return maximumDateTime;
+                        return nextTriggerDate;
                     }
                     if (lastCheckTime > since)
                     {
@@ -947,18 +947,18 @@ namespace CalvaRex
 
                 if (found)
                 {
-                    maximumDateTime = DateTime.Now;
+                    nextTriggerDate = DateTime.Now;
                 }
                 currentTrigger.LastRun = checkTime.ToString();
                 currentTrigger.Status = "";
             }
             catch (Exception e)
             {
-                maximumDateTime = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", CultureInfo.InvariantCulture);
                 currentTrigger.Status = e.Message;
             }
 
-            return maximumDateTime;
+            return nextTriggerDate;
         }
 
         private void outlookSearch(Outlook.Search SearchObject)
