@@ -369,8 +369,8 @@ namespace CalvaRex
                 {
                     DateTime start = DateTime.Parse(currentTrigger.Parameters[9]);
                     TimeSpan spanTime = TimeSpan.ParseExact(currentTrigger.Parameters[1], "hh\\:mm\\:ss", CultureInfo.InvariantCulture);
-                    int frequencyHour = int.Parse(currentTrigger.Parameters[3]);
-                    int frequencyMinute = int.Parse(currentTrigger.Parameters[4]);
+                    int hourStart = int.Parse(currentTrigger.Parameters[3]);
+                    int hourEnd = int.Parse(currentTrigger.Parameters[4]);
 
                     start = start.Add(spanTime);
                     // Until the start date and time arrive, that first moment is the answer and
@@ -434,9 +434,9 @@ namespace CalvaRex
                     }
 
                     int dayNow = (int)currentTime.DayOfWeek;  // Sunday = 0, Monday = 1 to Saturday = 6
-                    double frequencyTime = 1d;
+                    double earliestTriggerDate = 1d;
                     // Sentinel gap in days from now; the first valid candidate always replaces it.
-                    double earliestTrigger = 9.999999E+6d;
+                    double earliestGap = 9.999999E+6d;
                     DateTime triggerTime = DateTime.Today;
                     for (int i = 0; i < intTriggerDays.Length; i++)
                     {
@@ -447,18 +447,18 @@ namespace CalvaRex
                             if (remainingDaysInCurrentWeek > 0)
                             {
                                 // For example trigger day is Friday and today is Wednesday
-                                triggerDate = currentTime.Date.AddDays(remainingDaysInCurrentWeek).AddHours(frequencyHour).ToOADate();
+                                triggerDate = currentTime.Date.AddDays(remainingDaysInCurrentWeek).AddHours(hourStart).ToOADate();
                             }
                             else if (remainingDaysInCurrentWeek == 0)
                             {
                                 // For example trigger day is Thursday and today is Thursday, but time now is beyond the trigger time
-                                if (currentTime.Hour > frequencyMinute)
+                                if (currentTime.Hour > hourEnd)
                                 {
-                                    triggerDate = currentTime.Date.AddDays(7).AddHours(frequencyHour).ToOADate();
+                                    triggerDate = currentTime.Date.AddDays(7).AddHours(hourStart).ToOADate();
                                 }
-                                else if (currentTime.Hour < frequencyHour)
+                                else if (currentTime.Hour < hourStart)
                                 {
-                                    triggerDate = currentTime.Date.AddHours(frequencyHour).ToOADate();
+                                    triggerDate = currentTime.Date.AddHours(hourStart).ToOADate();
                                 }
                                 else
                                 {
@@ -468,19 +468,19 @@ namespace CalvaRex
                             else
                             {
                                 // For example trigger day is Monday and today is Wednesday
-                                triggerDate = currentTime.Date.AddDays(7 + remainingDaysInCurrentWeek).AddHours(frequencyHour).ToOADate();
+                                triggerDate = currentTime.Date.AddDays(7 + remainingDaysInCurrentWeek).AddHours(hourStart).ToOADate();
                             }
 
                             // The kept candidate is the one nearest to now in OA days.
-                            if (triggerDate - DateTime.Now.ToOADate() < earliestTrigger)
+                            if (triggerDate - DateTime.Now.ToOADate() < earliestGap)
                             {
-                                frequencyTime = triggerDate;
-                                earliestTrigger = triggerDate - DateTime.Now.ToOADate();
+                                earliestTriggerDate = triggerDate;
+                                earliestGap = triggerDate - DateTime.Now.ToOADate();
                             }
                         }
                     }
 
-                    triggerTime = DateTime.FromOADate(frequencyTime);
+                    triggerTime = DateTime.FromOADate(earliestTriggerDate);
 
                     string frequencyUnit = currentTrigger.Parameters[7];
                     if (frequencyUnit == "second")
