@@ -116,7 +116,7 @@ namespace CalvaRex
                     CultureInfo ci = CultureInfo.CurrentCulture;
 
                     DateTime from = DateTime.Parse(currentTrigger.Parameters[9]);
-                    int dayFrequency = int.Parse(currentTrigger.Parameters[10]);
+                    int weekFrequency = int.Parse(currentTrigger.Parameters[10]);
 
                     // A week begins on the culture's first day of week; weeks are counted from
                     // 1 Jan 0001 to that day, so the count runs on across year ends.
@@ -137,15 +137,15 @@ namespace CalvaRex
                     int weekNow = weekNumber(currentTime);
 
                     // Get frequency of weeks will repeat job
-                    int remainDay = dayFrequency - Math.Abs(weekNow - fromWeek) % dayFrequency;
-                    if (remainDay == dayFrequency)
+                    int remainWeek = weekFrequency - Math.Abs(weekNow - fromWeek) % weekFrequency;
+                    if (remainWeek == weekFrequency)
                     {
-                        remainDay = 0;
+                        remainWeek = 0;
                     }
 
-                    currentTime = currentTime.AddDays(remainDay * 7);
+                    currentTime = currentTime.AddDays(remainWeek * 7);
 
-                    if (remainDay > 0)
+                    if (remainWeek > 0)
                     {
                         // On a later run week the search begins just before that week's first
                         // day, so that every chosen day and time in that week is still ahead.
@@ -231,13 +231,13 @@ namespace CalvaRex
                             // Each candidate is pushed forward whole weeks until it lands in a
                             // week that fits the frequency counted from the start week.
                             int triggerDateWeek = weekNumber(DateTime.FromOADate(triggerDate));
-                            remainDay = dayFrequency - Math.Abs(triggerDateWeek - fromWeek) % dayFrequency;
-                            if (remainDay == dayFrequency)
+                            remainWeek = weekFrequency - Math.Abs(triggerDateWeek - fromWeek) % weekFrequency;
+                            if (remainWeek == weekFrequency)
                             {
-                                remainDay = 0;
+                                remainWeek = 0;
                             }
 
-                            triggerDate = DateTime.FromOADate(triggerDate).AddDays(remainDay * 7).ToOADate();
+                            triggerDate = DateTime.FromOADate(triggerDate).AddDays(remainWeek * 7).ToOADate();
                             // Candidates are compared as OA dates (days as a double); the smallest
                             // gap from now wins.
                             if (triggerDate - currentTime.ToOADate() < earliestTrigger - currentTime.ToOADate())
