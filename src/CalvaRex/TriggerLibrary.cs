@@ -546,11 +546,11 @@ namespace CalvaRex
                     return nextTriggerDate;
                 }
 
-                string parameter1 = utils.parseFormula(currentTrigger.Parameters[0]);
+                string filePath = utils.parseFormula(currentTrigger.Parameters[0]);
 
                 if (currentTrigger.Type == "File created")
                 {
-                    if (parameter1.Contains("*"))
+                    if (filePath.Contains("*"))
                     {
                         // For wildcards a null LastRun is set to now, so files that were already
                         // there when watching began do not fire.
@@ -560,8 +560,8 @@ namespace CalvaRex
                             lastRun = DateTime.Now;
                         }
 
-                        DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(parameter1));
-                        foreach (FileInfo file in di.GetFiles(Path.GetFileName(parameter1)))
+                        DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(filePath));
+                        foreach (FileInfo file in di.GetFiles(Path.GetFileName(filePath)))
                         {
                             if (file.CreationTime > taskerStart)
                             {
@@ -581,12 +581,12 @@ namespace CalvaRex
                     }
                     else
                     {
-                        if (File.Exists(parameter1))
+                        if (File.Exists(filePath))
                         {
                             // For a single file, a null LastRun marks that the file was absent at
                             // the last check; LastRun is set while the file exists and cleared
                             // when it is gone, so one creation fires only once.
-                            if (File.GetCreationTime(parameter1) > taskerStart && currentTrigger.LastRun == null)
+                            if (File.GetCreationTime(filePath) > taskerStart && currentTrigger.LastRun == null)
                             {
                                 nextTriggerDate = DateTime.Now;
                             }
@@ -602,7 +602,7 @@ namespace CalvaRex
                 }
                 else if (currentTrigger.Type == "File modified")
                 {
-                    if (parameter1.Contains("*"))
+                    if (filePath.Contains("*"))
                     {
                         if (currentTrigger.LastRun == null)
                         {
@@ -610,8 +610,8 @@ namespace CalvaRex
                             lastRun = DateTime.Now;
                         }
 
-                        DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(parameter1));
-                        foreach (FileInfo file in di.GetFiles(Path.GetFileName(parameter1)))
+                        DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(filePath));
+                        foreach (FileInfo file in di.GetFiles(Path.GetFileName(filePath)))
                         {
                             if (file.LastWriteTime > taskerStart)
                             {
@@ -628,7 +628,7 @@ namespace CalvaRex
                     {
                         // Fires when the file was written both after the program started and after
                         // the last firing.
-                        if (File.GetLastWriteTime(parameter1) > taskerStart && File.GetLastWriteTime(parameter1) > lastRun)
+                        if (File.GetLastWriteTime(filePath) > taskerStart && File.GetLastWriteTime(filePath) > lastRun)
                         {
                             nextTriggerDate = DateTime.Now;
                             currentTrigger.LastRun = DateTime.Now.AddSeconds(1).ToString();
@@ -637,24 +637,24 @@ namespace CalvaRex
                 }
                 else if (currentTrigger.Type == "File deleted")
                 {
-                    if (parameter1.Contains("*"))
+                    if (filePath.Contains("*"))
                     {
-                        DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(parameter1));
+                        DirectoryInfo di = new DirectoryInfo(Path.GetDirectoryName(filePath));
                         if (currentTrigger.LastRun == null)
                         {
                             // For wildcards LastRun does not hold a time; it holds the number of
                             // matching files, stored as seconds after 1 Jan 1900. E.g. 5 files are
                             // stored as 00:00:05.
-                            currentTrigger.LastRun = new DateTime(1900, 1, 1).AddSeconds(di.GetFiles(Path.GetFileName(parameter1)).Length).ToString();
-                            lastRun = new DateTime(1900, 1, 1).AddSeconds(di.GetFiles(Path.GetFileName(parameter1)).Length);
+                            currentTrigger.LastRun = new DateTime(1900, 1, 1).AddSeconds(di.GetFiles(Path.GetFileName(filePath)).Length).ToString();
+                            lastRun = new DateTime(1900, 1, 1).AddSeconds(di.GetFiles(Path.GetFileName(filePath)).Length);
                         }
 
-                        double totalSecond = (lastRun - new DateTime(1900, 1, 1)).TotalSeconds;
-                        double currentCount = di.GetFiles(Path.GetFileName(parameter1)).Length;
+                        double previousCount = (lastRun - new DateTime(1900, 1, 1)).TotalSeconds;
+                        double currentCount = di.GetFiles(Path.GetFileName(filePath)).Length;
 
                         // Any drop in the count fires, but a deletion hidden by a creation in the
                         // same interval goes unseen.
-                        if (currentCount < totalSecond)
+                        if (currentCount < previousCount)
                         {
                             nextTriggerDate = DateTime.Now;
                         }
@@ -665,7 +665,7 @@ namespace CalvaRex
                     {
                         // A null LastRun means the file was present at the last check, so only the
                         // change from present to missing fires, once.
-                        if (!File.Exists(parameter1))
+                        if (!File.Exists(filePath))
                         {
                             if (currentTrigger.LastRun == null)
                             {
@@ -702,24 +702,24 @@ namespace CalvaRex
                     return nextTriggerDate;
                 }
 
-                int parameter1 = int.Parse(currentTrigger.Parameters[0]);
+                int taskId = int.Parse(currentTrigger.Parameters[0]);
                 for (int i = 0; i < userTasks.Count; i++)
                 {
-                    if (userTasks[i].ID == parameter1)
+                    if (userTasks[i].ID == taskId)
                     {
                         // Get start time of task
-                        DateTime allTaskStartTime = DateTime.MinValue;
+                        DateTime taskLastRun = DateTime.MinValue;
                         // A task with no run time is treated as the earliest date, so it never
                         // counts as having run after this trigger or the start.
                         if (userTasks[i].LastRun != null && userTasks[i].LastRun != "-")
                         {
-                            allTaskStartTime = DateTime.Parse(userTasks[i].LastRun);
+                            taskLastRun = DateTime.Parse(userTasks[i].LastRun);
                         }
 
-                        DateTime triggerTaskStartTime = new DateTime(2000, 1, 1);
+                        DateTime triggerLastRun = new DateTime(2000, 1, 1);
                         if (currentTrigger.LastRun != null && currentTrigger.LastRun != "-")
                         {
-                            triggerTaskStartTime = DateTime.Parse(currentTrigger.LastRun);
+                            triggerLastRun = DateTime.Parse(currentTrigger.LastRun);
                         }
 
                         if (currentTrigger.Type == "Another task done")
@@ -727,9 +727,9 @@ namespace CalvaRex
                             // Fires only when the watched task started after this trigger last
                             // fired and after the program started, and its status is Active (done)
                             // or Error (failed).
-                            if (triggerTaskStartTime < allTaskStartTime)
+                            if (triggerLastRun < taskLastRun)
                             {
-                                if (allTaskStartTime > taskerStart)
+                                if (taskLastRun > taskerStart)
                                 {
                                     if (userTasks[i].Status == "Active")
                                     {
@@ -741,9 +741,9 @@ namespace CalvaRex
                         }
                         else
                         {
-                            if (triggerTaskStartTime < allTaskStartTime)
+                            if (triggerLastRun < taskLastRun)
                             {
-                                if (allTaskStartTime > taskerStart)
+                                if (taskLastRun > taskerStart)
                                 {
                                     if (userTasks[i].Status == "Error")
                                     {
@@ -777,13 +777,13 @@ namespace CalvaRex
 
                 DateTime lastCheckTime = new DateTime(2000, 1, 1);
                 lastCheckTime = lastCheckTime.AddMilliseconds(1);
-                string retrieveMode = "0";
+                string lastOutcome = "0";
                 if (currentTrigger.LastRun != null)
                 {
                     // LastRun has the form of a time string plus one digit: the digit records
                     // whether the last query returned rows.
                     lastCheckTime = DateTime.Parse(currentTrigger.LastRun.Substring(0, currentTrigger.LastRun.Length - 1));
-                    retrieveMode = currentTrigger.LastRun.Substring(currentTrigger.LastRun.Length - 1, 1);
+                    lastOutcome = currentTrigger.LastRun.Substring(currentTrigger.LastRun.Length - 1, 1);
                 }
 
                 TimeSpan spanTime = DateTime.Now - lastCheckTime;
@@ -843,7 +843,7 @@ namespace CalvaRex
                 {
                     // Fires only on the change from no rows to rows; while rows keep coming back,
                     // the digit 1 stops it from firing again.
-                    if (retrieveMode == "0")
+                    if (lastOutcome == "0")
                     {
                         nextTriggerDate = DateTime.Now;
                     }
