@@ -281,7 +281,7 @@ namespace CalvaRex
                         // finalRunDate on the 6th, and it becomes the 5th.
                         for (DateTime x = firstDayOfMonth; x <= lastDayOfMonth; x = x.AddDays(1))
                         {
-                            if (x.DayOfWeek != DayOfWeek.Saturday && (int)x.DayOfWeek != 0)
+                            if (x.DayOfWeek != DayOfWeek.Saturday && x.DayOfWeek != DayOfWeek.Sunday)
                             {
                                 workingDayCount++;
                             }
@@ -313,7 +313,7 @@ namespace CalvaRex
                             finalRunDate = firstDayOfMonth;
                             for (DateTime x = firstDayOfMonth; x <= lastDayOfMonth; x = x.AddDays(1))
                             {
-                                if (x.DayOfWeek != DayOfWeek.Saturday && (int)x.DayOfWeek != 0)
+                                if (x.DayOfWeek != DayOfWeek.Saturday && x.DayOfWeek != DayOfWeek.Sunday)
                                 {
                                     workingDayCount++;
                                 }
