@@ -47,7 +47,6 @@ namespace CalvaRex
 
     using Excel = Microsoft.Office.Interop.Excel;
     using Word = Microsoft.Office.Interop.Word;
-    using System.Security.Cryptography.X509Certificates;
 
     using System.Windows.Media.Effects;
 
