@@ -165,12 +165,12 @@ namespace CalvaRex
             {
                 // Text that does not parse as an integer, such as "5s", leaves the delay at 0 and
                 // gives the user no message.
-                int numTest = 0;
+                int delaySeconds = 0;
                 try {
-                    numTest = int.Parse(taskActionDelay.Text);
+                    delaySeconds = int.Parse(taskActionDelay.Text);
                 }
                 catch (Exception) { }
-                newTaskConfig.DelayActionsAfterTriggerFire = numTest;
+                newTaskConfig.DelayActionsAfterTriggerFire = delaySeconds;
             } else {
                 newTaskConfig.DelayActionsAfterTriggerFire = 0;
             }
@@ -610,9 +610,9 @@ namespace CalvaRex
                 if (newTaskConfig.Methods.Count > 1 && uiTagID > 0)
                 {
                     // Swap backend data
-                    Method backgrounMethodSwap = utils.cloneMethod(newTaskConfig.Methods[uiTagID - 1]);
+                    Method methodSwap = utils.cloneMethod(newTaskConfig.Methods[uiTagID - 1]);
                     newTaskConfig.Methods[uiTagID - 1] = actionMethodEdit;
-                    newTaskConfig.Methods[uiTagID] = backgrounMethodSwap;
+                    newTaskConfig.Methods[uiTagID] = methodSwap;
 
                     // Rebuild card
                     CardElement newElement = new CardElement();
@@ -633,12 +633,12 @@ namespace CalvaRex
 
                     newElement = new CardElement();
                     newElement.cardNumberTitle = " " + (uiTagID + 1).ToString();
-                    newElement.cardHeaderElement = utils.getSimplifiedMethodType(backgrounMethodSwap);
-                    newElement.cardSubheaderElement = utils.getMethodDescription(backgrounMethodSwap, "subheading");
-                    newElement.cardIconElement = utils.getIconMethods(backgrounMethodSwap.Type);
+                    newElement.cardHeaderElement = utils.getSimplifiedMethodType(methodSwap);
+                    newElement.cardSubheaderElement = utils.getMethodDescription(methodSwap, "subheading");
+                    newElement.cardIconElement = utils.getIconMethods(methodSwap.Type);
                     newElement.cardID = "M" + (uiTagID).ToString();
 
-                    if (backgrounMethodSwap.Status == "Inactive") { newElement.cardStatus = "Disabled"; ; } else { newElement.cardStatus = "Enabled"; }
+                    if (methodSwap.Status == "Inactive") { newElement.cardStatus = "Disabled"; ; } else { newElement.cardStatus = "Enabled"; }
 
                     // Update UI with data from backend
                     ((ContentPresenter)uiGrid.Children[uiTagID + 1]).Content = newElement;
@@ -748,10 +748,10 @@ namespace CalvaRex
                 int uiTagID = Int32.Parse(uiTag.Substring(1));
 
                 Grid uiGrid;
-                string taskType = uiTag.Substring(0, 1);
+                string cardType = uiTag.Substring(0, 1);
 
                 // Trigger
-                if (taskType == "T")
+                if (cardType == "T")
                 {
                     uiGrid = triggerCardGrid;
                 }
@@ -769,7 +769,7 @@ namespace CalvaRex
             
 
                 // Trigger
-                if (taskType == "T")
+                if (cardType == "T")
                 {
                     newTaskConfig.Triggers.RemoveAt(uiTagID);
                     if (newTaskConfig.Triggers.Count == 0) { demoCardTriggers.Visibility = Visibility.Visible; }
@@ -782,14 +782,14 @@ namespace CalvaRex
                     if (newTaskConfig.Methods.Count == 0) { demoCardMethods.Visibility = Visibility.Visible; }
                 }
 
-                if (taskType == "M")
+                if (cardType == "M")
                 {
                     for (int i = 0; i < newTaskConfig.Methods.Count; i++)
                     {
                         CardElement newElement = new CardElement();
 
                         // Add action numbers on front of it if we have multiple launchers
-                        if (newTaskConfig.Methods.Count > 1 && taskType == "M")
+                        if (newTaskConfig.Methods.Count > 1 && cardType == "M")
                         {
                             newElement.cardNumberTitle = " " + (i + 1).ToString();
                         }
@@ -801,12 +801,12 @@ namespace CalvaRex
                         newElement.cardHeaderElement = utils.getSimplifiedMethodType(newTaskConfig.Methods[i]);
                         newElement.cardSubheaderElement = utils.getMethodDescription(newTaskConfig.Methods[i], "");
                         newElement.cardIconElement = utils.getIconMethods(newTaskConfig.Methods[i].Type);
-                        newElement.cardID = taskType + i.ToString();
+                        newElement.cardID = cardType + i.ToString();
                         if (newTaskConfig.Methods[i].Status == "Inactive") { newElement.cardStatus = "Disabled"; ; }
 
                         ((ContentPresenter)uiGrid.Children[i + 1]).Content = null;
                         ((ContentPresenter)uiGrid.Children[i + 1]).Content = newElement;
-                        // Each remaining card moves up to row i and gets ID taskType + i, so later
+                        // Each remaining card moves up to row i and gets ID cardType + i, so later
                         // button clicks resolve to the right list index.
                         Grid.SetRow(uiGrid.Children[i + 1], i);
                     }
@@ -820,7 +820,7 @@ namespace CalvaRex
                         newElement.cardHeaderElement = newTaskConfig.Triggers[i].Type;
                         newElement.cardSubheaderElement = utils.getTriggerDescription(newTaskConfig.Triggers[i], "subheading");
                         newElement.cardIconElement = utils.getIconTriggers(newTaskConfig.Triggers[i].Type);
-                        newElement.cardID = taskType + i.ToString();
+                        newElement.cardID = cardType + i.ToString();
 
                         // Any exception while rebinding a trigger card is swallowed, and the loop
                         // goes on to the next trigger.
