@@ -245,13 +245,13 @@ namespace CalvaRex
                 {
                     for (int i = 0; i < methodGroups.Count; i++)
                     {
-                        TreeViewItem rowItem1 = getTreeView(methodGroups[i].Name);
-                        this.taskTreeView.Items.Add(rowItem1);
+                        TreeViewItem groupItem = getTreeView(methodGroups[i].Name);
+                        this.taskTreeView.Items.Add(groupItem);
 
                         for (int j = 0; j < methodGroups[i].Elements.Count; j++)
                         {
-                            TreeViewItem rowItem2 = new TreeViewItem { Header = methodGroups[i].Elements[j] };
-                            rowItem1.Items.Add(rowItem2);
+                            TreeViewItem actionItem = new TreeViewItem { Header = methodGroups[i].Elements[j] };
+                            groupItem.Items.Add(actionItem);
                         }
                     }
                 }
@@ -400,8 +400,8 @@ namespace CalvaRex
                         window.rbDatabase.IsChecked = true;
                         for (int j = 0; j < window.dataSourceODBC.Items.Count; j++)
                         {
-                            ODBCConnection temp = (ODBCConnection)window.dataSourceODBC.Items[j];
-                            if (temp.Name == selectedAttachmentParameters[1])
+                            ODBCConnection connection = (ODBCConnection)window.dataSourceODBC.Items[j];
+                            if (connection.Name == selectedAttachmentParameters[1])
                             {
                                 window.dataSourceODBC.SelectedIndex = j;
                             }
@@ -410,9 +410,9 @@ namespace CalvaRex
                         window.tableTag.Text = selectedAttachmentParameters[3];
                     }
                     window.ShowDialog();
-                    string newAttachmentStringTemp = window.windowOut;
+                    string editedAttachment = window.windowOut;
 
-                    if (newAttachmentStringTemp == "")
+                    if (editedAttachment == "")
                     {
                         break;
                     }
@@ -420,7 +420,7 @@ namespace CalvaRex
                     {
                         // Replace swaps every occurrence of the old entry text for the edited one.
                         // A cancelled edit returns "" and leaves the string as it is.
-                        this.newTaskMethod.Parameters[6] = this.newTaskMethod.Parameters[6].Replace(selectedAttachmentWhole, newAttachmentStringTemp);
+                        this.newTaskMethod.Parameters[6] = this.newTaskMethod.Parameters[6].Replace(selectedAttachmentWhole, editedAttachment);
                         break;
                     }
                 }
@@ -492,9 +492,9 @@ namespace CalvaRex
         /// </summary>
         private void fillPrinters(object sender, EventArgs e)
         {
-            Label lblTemp = (Label)sender;
+            Label printerLabel = (Label)sender;
             PrinterSettings pt = new PrinterSettings();
-            lblTemp.Content = pt.PrinterName + " (system default)";
+            printerLabel.Content = pt.PrinterName + " (system default)";
         }
         /// <summary>
         /// The Tag is the numeric Parameters index that holds the saved item text. An empty value
@@ -503,12 +503,12 @@ namespace CalvaRex
         private void fillExcelSheet(object sender, EventArgs e)
         {
             ComboBox cmbBx = (ComboBox)sender;
-            int textBoxNum = Int32.Parse(cmbBx.Tag.ToString());
-            if (this.newTaskMethod.Parameters[textBoxNum] != "")
+            int parametersIndex = Int32.Parse(cmbBx.Tag.ToString());
+            if (this.newTaskMethod.Parameters[parametersIndex] != "")
             {
                 for (int i = 0; i < cmbBx.Items.Count; i++)
                 {
-                    if (cmbBx.Items[i].ToString() == this.newTaskMethod.Parameters[textBoxNum])
+                    if (cmbBx.Items[i].ToString() == this.newTaskMethod.Parameters[parametersIndex])
                     {
                         cmbBx.SelectedIndex = i;
                         break;
@@ -837,28 +837,28 @@ namespace CalvaRex
             this.taskTreeView.Items.Clear();
             for (int i = 0; i < methodGroups.Count; i++)
             {
-                TreeViewItem rowItem1 = getTreeView(methodGroups[i].Name);
+                TreeViewItem groupItem = getTreeView(methodGroups[i].Name);
                 bool filterFound = false;
                 if (_typeFilter != "")
                 {
-                    rowItem1.IsExpanded = true;
+                    groupItem.IsExpanded = true;
                 }
                 else
                 {
-                    rowItem1.IsExpanded = false;
+                    groupItem.IsExpanded = false;
                 }
                 for (int j = 0; j < methodGroups[i].Elements.Count; j++)
                 {
                     if (methodGroups[i].Elements[j].ToLower().Contains(_typeFilter))
                     {
-                        TreeViewItem rowItem2 = new TreeViewItem { Header = methodGroups[i].Elements[j] };
-                        rowItem1.Items.Add(rowItem2);
+                        TreeViewItem actionItem = new TreeViewItem { Header = methodGroups[i].Elements[j] };
+                        groupItem.Items.Add(actionItem);
                         filterFound = true;
                     }
                 }
                 if (filterFound)
                 {
-                    this.taskTreeView.Items.Add(rowItem1);
+                    this.taskTreeView.Items.Add(groupItem);
                 }
             }
             if (_typeFilter != "")
@@ -953,12 +953,12 @@ namespace CalvaRex
                         stopCount++;
                         if (stopCount == 1)
                         {
-                            string temptag = "";
+                            string keptEvents = "";
                             for (int j = 0; j < i; j++)
                             {
-                                temptag = temptag + splitMacro[j] + "÷";
+                                keptEvents = keptEvents + splitMacro[j] + "÷";
                             }
-                            recordedEvents = temptag;
+                            recordedEvents = keptEvents;
                             break;
                         }
                     }
