@@ -330,8 +330,7 @@ namespace CalvaRex
             {
                 if (parent is DataGridRow)
                 {
-                    object item = (object)((DataGridRow)parent).Item;
-                    string itemString = (string)item;
+                    string itemString = (string)((DataGridRow)parent).Item;
                     string[] words = this.newTaskMethod.Parameters[6].Split('§');
                     string newParameters6 = "";
                     for (int i = 0; i < words.Length; i++)
@@ -365,9 +364,7 @@ namespace CalvaRex
             {
                 if (parent is DataGridRow)
                 {
-                    object item = (object)((DataGridRow)parent).Item;
-
-                    string itemString = (string)item;
+                    string itemString = (string)((DataGridRow)parent).Item;
                     string[] words = this.newTaskMethod.Parameters[6].Split('§');
                     // If no entry matches, index 0 stays empty and no kind is prefilled.
                     string[] selectedAttachmentParameters = { "" };
@@ -982,8 +979,7 @@ namespace CalvaRex
             string selected = "";
             if (this.taskTreeView.SelectedItem != null)
             {
-                var raw = ((TreeViewItem)this.taskTreeView.SelectedItem).Header;
-                selected = raw.ToString();
+                selected = ((TreeViewItem)this.taskTreeView.SelectedItem).Header.ToString();
             }
             else
             {
