@@ -502,7 +502,7 @@ namespace CalvaRex
                 {
                     var row = (DataGridRow)visual;
                     TaskConfig selectedTask = (TaskConfig)row.Item;
-                    int id = int.Parse(((TaskConfig)row.Item).ID.ToString());
+                    int id = ((TaskConfig)row.Item).ID;
                     for (int i = 0; i < userTasks.Count; i += 1)
                     {
                         if (userTasks[i].ID == id)
@@ -826,7 +826,7 @@ namespace CalvaRex
                 if (visual is DataGridRow)
                 {
                     var row = (DataGridRow)visual;
-                    int currentOrderId = int.Parse(((TaskConfig)row.Item).OrderID.ToString());
+                    int currentOrderId = ((TaskConfig)row.Item).OrderID;
                     if (currentOrderId >= userTasks.Count)
                     {
                         break;
@@ -869,7 +869,7 @@ namespace CalvaRex
                 if (visual is DataGridRow)
                 {
                     var row = (DataGridRow)visual;
-                    int currentOrderId = int.Parse(((TaskConfig)row.Item).OrderID.ToString());
+                    int currentOrderId = ((TaskConfig)row.Item).OrderID;
                     if (currentOrderId <= 1)
                     {
                         break;
@@ -912,7 +912,7 @@ namespace CalvaRex
                 if (visual is DataGridRow)
                 {
                     var row = (DataGridRow)visual;
-                    int id = int.Parse(((TaskConfig)row.Item).ID.ToString());
+                    int id = ((TaskConfig)row.Item).ID;
                     for (int i = 0; i < userTasks.Count; i += 1)
                     {
                         if (userTasks[i].ID == id)
@@ -1002,8 +1002,8 @@ namespace CalvaRex
                         uiResponse = false;
                     }
                     var row = (DataGridRow)vis;
-                    int id = int.Parse(((TaskConfig)row.Item).ID.ToString());
-                    int orderID = int.Parse(((TaskConfig)row.Item).OrderID.ToString());
+                    int id = ((TaskConfig)row.Item).ID;
+                    int orderID = ((TaskConfig)row.Item).OrderID;
                     for (int i = 0; i < userTasks.Count; i += 1)
                     {
                         if(userTasks[i].OrderID > orderID)

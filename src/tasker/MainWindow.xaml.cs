@@ -528,7 +528,7 @@ namespace tasker
 
             if (dep is DataGridRow)
             {
-                int selectedTaskID = int.Parse(((TaskConfig)(((DataGridRow)dep).Item)).ID.ToString());
+                int selectedTaskID = ((TaskConfig)(((DataGridRow)dep).Item)).ID;
                 TaskConfig newTaskConfig = (TaskConfig)((DataGridRow)dep).Item;
                 for (int i = 0; i < userTasks.Count; i++)
                 {
@@ -911,7 +911,7 @@ namespace tasker
             if (dep is DataGridRow)
             {
                 TaskConfig selectedTask = ((TaskConfig)((DataGridRow)dep).Item);
-                int selectedTaskOrder = int.Parse(selectedTask.OrderID.ToString());
+                int selectedTaskOrder = selectedTask.OrderID;
 
                 if (selectedTaskOrder >= userTasks.Count)
                     return;
@@ -964,7 +964,7 @@ namespace tasker
             if (dep is DataGridRow)
             {
                 TaskConfig selectedTask = ((TaskConfig)((DataGridRow)dep).Item);
-                int selectedTaskOrder = int.Parse(selectedTask.OrderID.ToString());
+                int selectedTaskOrder = selectedTask.OrderID;
 
                 if (selectedTaskOrder <= 1)
                     return;
@@ -1015,7 +1015,7 @@ namespace tasker
 
             if (dep is DataGridRow)
             {
-                int selectedTaskID = int.Parse(((TaskConfig)(((DataGridRow)dep).Item)).ID.ToString());
+                int selectedTaskID = ((TaskConfig)(((DataGridRow)dep).Item)).ID;
                 for (int i = 0; i < userTasks.Count; i++)
                 {
                     if (userTasks[i].ID == selectedTaskID)
@@ -1085,8 +1085,8 @@ namespace tasker
                     uiResponse = false;
 
                     DataGridRow dataGridRow = (DataGridRow)vis;
-                    int selectedTaskID = int.Parse(((TaskConfig)(dataGridRow.Item)).ID.ToString());
-                    int selectedTaskOrderID = int.Parse(((TaskConfig)(dataGridRow.Item)).OrderID.ToString());
+                    int selectedTaskID = ((TaskConfig)(dataGridRow.Item)).ID;
+                    int selectedTaskOrderID = ((TaskConfig)(dataGridRow.Item)).OrderID;
                     for (int i = 0; i < userTasks.Count; i++)
                     {
                         if (userTasks[i].OrderID > selectedTaskOrderID)
@@ -1173,18 +1173,18 @@ namespace tasker
             }
         }
 
-        public void refreshUI(int taskID = 0)
+        public void refreshUI(int orderID = 0)
         {
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 TaskList.ItemsSource = userTasks;
                 try { TaskList.Items.SortDescriptions.Add(new SortDescription("OrderID", ListSortDirection.Ascending)); }
                 catch (Exception ex) { }
-                if (taskID != 0)
+                if (orderID != 0)
                 {
                     for (int i = 0; i < TaskList.Items.Count; i++)
                     {
-                        if (((tasker.TaskConfig)(TaskList.Items[i])).OrderID == taskID)
+                        if (((tasker.TaskConfig)(TaskList.Items[i])).OrderID == orderID)
                         {
                             object item = TaskList.Items[i];
                             TaskList.SelectedIndex = i;
