@@ -1,8 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using _Excel = Microsoft.Office.Interop.Excel;
-using _Access = Microsoft.Office.Interop.Access;
+using Excel = Microsoft.Office.Interop.Excel;
+using Access = Microsoft.Office.Interop.Access;
 using Microsoft.Office.Interop.Access.Dao;
 
 namespace tasker
@@ -26,14 +26,14 @@ namespace tasker
 			{
 				string target = utils.parseFormula(currentTaskMethod.Parameters[0]);
 				string query = currentTaskMethod.Parameters[1];
-				_Access.Application accessApp = new _Access.Application();
+				Access.Application accessApp = new Access.Application();
 				// The Access process id is taken from its window handle before anything can fail,
 				// so a failed open can still be cleaned up.
 				GetWindowThreadProcessId(new IntPtr(accessApp.hWndAccessApp()), out accessProcessId);
 				accessApp.OpenCurrentDatabase(target);
 				Microsoft.Office.Interop.Access.Dao.Database cdb = accessApp.CurrentDb();
 				accessApp.Visible = true;
-				accessApp.DoCmd.RunCommand(_Access.AcCommand.acCmdAppMinimize);
+				accessApp.DoCmd.RunCommand(Access.AcCommand.acCmdAppMinimize);
 				if (currentTaskMethod.Type == "Run Access query / SQL")
 				{
 					try
@@ -79,11 +79,11 @@ namespace tasker
 							{
 								outputRangeStarting = "A1";
 							}
-							_Excel.Application oXL = new _Excel.Application();
+							Excel.Application oXL = new Excel.Application();
 							oXL.Visible = true;
-							oXL.WindowState = _Excel.XlWindowState.xlMinimized;
+							oXL.WindowState = Excel.XlWindowState.xlMinimized;
 							GetWindowThreadProcessId(new IntPtr(oXL.Hwnd), out excelProcessId);
-							_Excel.Workbook theWorkbook;
+							Excel.Workbook theWorkbook;
 							if (System.IO.File.Exists(outputTarget))
 							{
 								if (utils.isFileinUse(outputTarget))
@@ -98,9 +98,9 @@ namespace tasker
 							else
 							{
 								theWorkbook = oXL.Workbooks.Add();
-								theWorkbook.SaveAs(outputTarget, AccessMode: _Excel.XlSaveAsAccessMode.xlNoChange);
+								theWorkbook.SaveAs(outputTarget, AccessMode: Excel.XlSaveAsAccessMode.xlNoChange);
 							}
-							oXL.WindowState = _Excel.XlWindowState.xlMinimized;
+							oXL.WindowState = Excel.XlWindowState.xlMinimized;
 							bool workSheetExists = false;
 							for (int i = 0; i < theWorkbook.Worksheets.Count; i++)
 							{
@@ -112,7 +112,7 @@ namespace tasker
 							}
 							if (!workSheetExists)
 							{
-								_Excel.Worksheet newSheet = theWorkbook.Worksheets.Add(After: theWorkbook.Sheets[theWorkbook.Sheets.Count]);
+								Excel.Worksheet newSheet = theWorkbook.Worksheets.Add(After: theWorkbook.Sheets[theWorkbook.Sheets.Count]);
 								if (sheetName != "")
 								{
 									newSheet.Name = sheetName;
@@ -122,7 +122,7 @@ namespace tasker
 									sheetName = newSheet.Name;
 								}
 							}
-							_Excel.Worksheet targetSheet = theWorkbook.Worksheets[sheetName];
+							Excel.Worksheet targetSheet = theWorkbook.Worksheets[sheetName];
 							// Normalises the start to the absolute address of its top-left cell,
 							// so a multi-cell range such as "B2:D9" becomes "$B$2".
 							outputRangeStarting = targetSheet.Range[outputRangeStarting].Cells[1, 1].Address;
@@ -135,7 +135,7 @@ namespace tasker
 							// leave cells empty.
 							for (int j = 0; j < rs.Fields.Count; j++)
 							{
-								_Excel.Range columnRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
+								Excel.Range columnRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[0, j], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, j]];
 								if (oXL.WorksheetFunction.CountA(columnRange) > maxFilledCells)
 								{
 									maxFilledCells = oXL.WorksheetFunction.CountA(columnRange);
@@ -145,7 +145,7 @@ namespace tasker
 							// cell by cell; values that cannot be assigned become empty strings.
 							if (maxFilledCells != rs.RecordCount)
 							{
-								_Excel.Range clearContentRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]];
+								Excel.Range clearContentRange = targetSheet.Range[targetSheet.Range[outputRangeStarting].Cells[1, 1], targetSheet.Range[outputRangeStarting].Cells[1, 1].Offset[rs.RecordCount - 1, rs.Fields.Count - 1]];
 								clearContentRange.ClearContents();
 								clearContentRange.Select();
 								rs.MoveFirst();
@@ -248,7 +248,7 @@ namespace tasker
 				accessApp.CloseCurrentDatabase();
 				// Access is quit with save-all and then killed by process id, mirroring the Excel
 				// shutdown.
-				accessApp.Quit(_Access.AcQuitOption.acQuitSaveAll);
+				accessApp.Quit(Access.AcQuitOption.acQuitSaveAll);
 				killProcess(accessProcessId);
 				if (mr.Status != "Error")
 				{

@@ -33,7 +33,6 @@ using Range = Microsoft.Office.Interop.Excel.Range;
 using System.Windows;
 using System.Security;
 using System.Windows.Interop;
-using Excel_2 = Microsoft.Office.Interop.Excel;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 using Screen = System.Windows.Forms.Screen;
 using Method = tasker.Method;
