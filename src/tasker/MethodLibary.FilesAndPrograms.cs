@@ -201,14 +201,14 @@ namespace tasker
                 // neither exists, the configured source is kept.
                 if (currentTaskMethod.Type == "Backup task configs")
                 {
-                    if (!Directory.Exists(Environment.CurrentDirectory.ToString()+ @"\config")) {
+                    if (!Directory.Exists(Environment.CurrentDirectory+ @"\config")) {
                         if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\CalvaRex\\config\\"))
                         {
                             source = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\CalvaRex\\" + @"\config";
                         }
                     }
                     else {
-                        source = Environment.CurrentDirectory.ToString() + @"\config";
+                        source = Environment.CurrentDirectory + @"\config";
                     }
                 }
                 

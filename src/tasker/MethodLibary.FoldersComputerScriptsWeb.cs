@@ -245,7 +245,7 @@ namespace tasker
                 // The config folder is found as the backup finds it: the one under the current
                 // directory wins, then the one under the user's Documents folder. If neither
                 // exists, the configured folder (parameter 1) is used.
-                if (!Directory.Exists(Environment.CurrentDirectory.ToString() + @"\config"))
+                if (!Directory.Exists(Environment.CurrentDirectory + @"\config"))
                 {
                     if (Directory.Exists(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\CalvaRex\\config\\"))
                     {
@@ -254,7 +254,7 @@ namespace tasker
                 }
                 else
                 {
-                    target = Environment.CurrentDirectory.ToString() + @"\config";
+                    target = Environment.CurrentDirectory + @"\config";
                 }
 
                 if (!Directory.Exists(backupFolder))

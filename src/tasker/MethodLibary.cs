@@ -196,7 +196,7 @@ namespace tasker
                 Word.Application word = new Word.Application();
 
                 //Getting the PID promises to be very complicated, get the newest winword process
-                double newestProcess = 0;
+                double newestStartTime = 0;
                 // Word gives no window handle for the PID here. The WinWord process with the
                 // latest start time is taken to be the one just created.
                 Process[] processes = Process.GetProcessesByName("WinWord");
@@ -205,10 +205,10 @@ namespace tasker
                 {
                     // Start times are compared as OLE Automation doubles. A larger value means a
                     // later start.
-                    if (processes[i].StartTime.ToOADate() > newestProcess)
+                    if (processes[i].StartTime.ToOADate() > newestStartTime)
                     {
                         processId = processes[i].Id;
-                        newestProcess = processes[i].StartTime.ToOADate();
+                        newestStartTime = processes[i].StartTime.ToOADate();
                     }
                 }
 
@@ -288,14 +288,14 @@ namespace tasker
                 if (!runningOutlook)
                 {
                     //Getting the PID promises to be very complicated, get the newest Outlook process
-                    double newestProcess = 0;
+                    double newestStartTime = 0;
                     processes = Process.GetProcessesByName("OUTLOOK");
                     for (int i = 0; i < processes.Length; i++)
                     {
-                        if (processes[i].StartTime.ToOADate() > newestProcess)
+                        if (processes[i].StartTime.ToOADate() > newestStartTime)
                         {
                             processId = processes[i].Id;
-                            newestProcess = processes[i].StartTime.ToOADate();
+                            newestStartTime = processes[i].StartTime.ToOADate();
                         }
                     }
                 }
@@ -445,14 +445,14 @@ namespace tasker
                     if (!runningOutlook)
                     {
                         //Getting the PID promises to be very complicated, get the newest outlook process
-                        double newestProcess = 0;
+                        double newestStartTime = 0;
                         processes = Process.GetProcessesByName("OUTLOOK");
                         for (int i = 0; i < processes.Length; i++)
                         {
-                            if (processes[i].StartTime.ToOADate() > newestProcess)
+                            if (processes[i].StartTime.ToOADate() > newestStartTime)
                             {
                                 processId = processes[i].Id;
-                                newestProcess = processes[i].StartTime.ToOADate();
+                                newestStartTime = processes[i].StartTime.ToOADate();
                             }
                         }
                     }
