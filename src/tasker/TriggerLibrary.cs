@@ -58,7 +58,7 @@ namespace tasker
 
         public DateTime triggerTime(Trigger currentTrigger, DateTime currentTime)
         {
-            DateTime NextTriggerDate = DateTime.ParseExact("99991231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+            DateTime nextTriggerDate = DateTime.ParseExact("99991231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
             try
             {
                 if (currentTrigger.Parameters[0] == "Daily")
@@ -71,7 +71,7 @@ namespace tasker
                     // cycle arithmetic is needed.
                     if (taskStart > DateTime.Today)
                     {
-                        NextTriggerDate = taskStart.Add(time);
+                        nextTriggerDate = taskStart.Add(time);
                     }
                     else
                     {
@@ -87,12 +87,12 @@ namespace tasker
                         }
                         DateTime today = currentTime.Date;
                         today = today.AddDays(remainingDaysToNextTrigger);
-                        NextTriggerDate = today.Add(time);
+                        nextTriggerDate = today.Add(time);
                         // When today's slot has already passed, the next occurrence is one full
                         // cycle later, not the next day.
-                        if (NextTriggerDate < currentTime)
+                        if (nextTriggerDate < currentTime)
                         {
-                            NextTriggerDate = NextTriggerDate.AddDays(dayFrequency);
+                            nextTriggerDate = nextTriggerDate.AddDays(dayFrequency);
                         }
                     }
                 }
@@ -133,22 +133,22 @@ namespace tasker
                     }
 
                     //save integers of each selected week day to a temporary string
-                    string[] selectedWeekDays = currentTrigger.Parameters[2].Split(',');
+                    string[] triggerDays = currentTrigger.Parameters[2].Split(',');
                     // Seven slots, one for each possible selected day; -1 marks an unused slot.
                     // Indexes follow the split list, so more than seven entries would overflow the
                     // array.
-                    int[] selectedWeekDaysInt = new int[] { -1, -1, -1, -1, -1, -1, -1 };
-                    for (int i = 0; i < selectedWeekDays.Length; i++)
+                    int[] intTriggerDays = new int[] { -1, -1, -1, -1, -1, -1, -1 };
+                    for (int i = 0; i < triggerDays.Length; i++)
                     {
-                        if (selectedWeekDays[i] == "Monday") { selectedWeekDaysInt[i] = 1; }
-                        if (selectedWeekDays[i] == "Tuesday") { selectedWeekDaysInt[i] = 2; }
-                        if (selectedWeekDays[i] == "Wednesday") { selectedWeekDaysInt[i] = 3; }
-                        if (selectedWeekDays[i] == "Thursday") { selectedWeekDaysInt[i] = 4; }
-                        if (selectedWeekDays[i] == "Friday") { selectedWeekDaysInt[i] = 5; }
-                        if (selectedWeekDays[i] == "Saturday") { selectedWeekDaysInt[i] = 6; }
+                        if (triggerDays[i] == "Monday") { intTriggerDays[i] = 1; }
+                        if (triggerDays[i] == "Tuesday") { intTriggerDays[i] = 2; }
+                        if (triggerDays[i] == "Wednesday") { intTriggerDays[i] = 3; }
+                        if (triggerDays[i] == "Thursday") { intTriggerDays[i] = 4; }
+                        if (triggerDays[i] == "Friday") { intTriggerDays[i] = 5; }
+                        if (triggerDays[i] == "Saturday") { intTriggerDays[i] = 6; }
                         // Sunday maps to 0 to match System.DayOfWeek, so it compares directly with
                         // dayOfWeek below.
-                        if (selectedWeekDays[i] == "Sunday") { selectedWeekDaysInt[i] = 0; }
+                        if (triggerDays[i] == "Sunday") { intTriggerDays[i] = 0; }
                     }
 
                     TimeSpan time = TimeSpan.ParseExact(currentTrigger.Parameters[1], "hh\\:mm\\:ss", CultureInfo.InvariantCulture);
@@ -158,12 +158,12 @@ namespace tasker
                     // catch returns the error date.
                     double minTime = 99999999;
                     //loop through selected week days and calculate remaining time and apply to minTime if it's smaller than previous minTime
-                    for (int i = 0; i < selectedWeekDays.Length; i++)
+                    for (int i = 0; i < triggerDays.Length; i++)
                     {
-                        if (selectedWeekDaysInt[i] != -1)
+                        if (intTriggerDays[i] != -1)
                         {
                             double remainingTime = 0;
-                            int remainingDays = selectedWeekDaysInt[i] - dayOfWeek;
+                            int remainingDays = intTriggerDays[i] - dayOfWeek;
                             if (remainingDays >= 0)
                             {
                                 remainingTime = currentTime.Date.AddDays(remainingDays).Add(time).ToOADate(); //convert datetime difference to Double for easier comparison
@@ -198,7 +198,7 @@ namespace tasker
                         }
 
                     }
-                    NextTriggerDate = DateTime.FromOADate(minTime);
+                    nextTriggerDate = DateTime.FromOADate(minTime);
 
                 }
                 else if (currentTrigger.Parameters[0] == "Monthly")
@@ -247,7 +247,7 @@ namespace tasker
                         // time moves to next month.
                         if (result > currentTime)
                         {
-                            NextTriggerDate = result; ;
+                            nextTriggerDate = result; ;
                         }
                         else
                         {
@@ -271,7 +271,7 @@ namespace tasker
                                 }
                             }
                             result = result.AddDays(-1).Add(time); //move back one day because result was advanced once more than counted
-                            NextTriggerDate = result;
+                            nextTriggerDate = result;
                         }
 
                     }
@@ -285,10 +285,10 @@ namespace tasker
                         DateTime month = new DateTime(currentTime.Year, currentTime.Month, 1);
                         do
                         {
-                            NextTriggerDate = month.AddDays(Math.Min(dayInMonth, DateTime.DaysInMonth(month.Year, month.Month)) - 1).Add(time);
+                            nextTriggerDate = month.AddDays(Math.Min(dayInMonth, DateTime.DaysInMonth(month.Year, month.Month)) - 1).Add(time);
                             month = month.AddMonths(1);
                         }
-                        while (NextTriggerDate <= currentTime);
+                        while (nextTriggerDate <= currentTime);
                     }
 
                 }
@@ -300,13 +300,13 @@ namespace tasker
                     date = date.Add(time);
                     if (DateTime.Now < date)
                     {
-                        NextTriggerDate = date;
+                        nextTriggerDate = date;
                     }
                     else
                     {
                         // 9997-12-31 marks a one-off trigger that has already passed. It stays
                         // separate from 9998 (error) and 9999 (no trigger).
-                        NextTriggerDate = new DateTime(9997, 12, 31);
+                        nextTriggerDate = new DateTime(9997, 12, 31);
                     }
                 }
 
@@ -326,25 +326,25 @@ namespace tasker
                     // or hour-window checks.
                     if (taskStart.Date.Add(time) > DateTime.Now)
                     {
-                        NextTriggerDate = taskStart.Date.Add(time);
-                        return NextTriggerDate;
+                        nextTriggerDate = taskStart.Date.Add(time);
+                        return nextTriggerDate;
                     }
 
                     //save integers of each selected week day to a temporary string
-                    string[] selectedWeekDays = currentTrigger.Parameters[2].Split(',');
-                    int[] selectedWeekDaysInt = new int[] { -1, -1, -1, -1, -1, -1, -1 };
+                    string[] triggerDays = currentTrigger.Parameters[2].Split(',');
+                    int[] intTriggerDays = new int[] { -1, -1, -1, -1, -1, -1, -1 };
                     // Unlike Weekly, matches are packed to the front so that all set slots come
                     // before the -1 padding.
                     int j = 0; //use j to only include non null week day integers
-                    for (int i = 0; i < selectedWeekDays.Length; i++)
+                    for (int i = 0; i < triggerDays.Length; i++)
                     {
-                        if (selectedWeekDays[i] == "Monday") { selectedWeekDaysInt[j] = 1; j++; }
-                        if (selectedWeekDays[i] == "Tuesday") { selectedWeekDaysInt[j] = 2; j++; }
-                        if (selectedWeekDays[i] == "Wednesday") { selectedWeekDaysInt[j] = 3; j++; }
-                        if (selectedWeekDays[i] == "Thursday") { selectedWeekDaysInt[j] = 4; j++; }
-                        if (selectedWeekDays[i] == "Friday") { selectedWeekDaysInt[j] = 5; j++; }
-                        if (selectedWeekDays[i] == "Saturday") { selectedWeekDaysInt[j] = 6; j++; }
-                        if (selectedWeekDays[i] == "Sunday") { selectedWeekDaysInt[j] = 0; j++; }
+                        if (triggerDays[i] == "Monday") { intTriggerDays[j] = 1; j++; }
+                        if (triggerDays[i] == "Tuesday") { intTriggerDays[j] = 2; j++; }
+                        if (triggerDays[i] == "Wednesday") { intTriggerDays[j] = 3; j++; }
+                        if (triggerDays[i] == "Thursday") { intTriggerDays[j] = 4; j++; }
+                        if (triggerDays[i] == "Friday") { intTriggerDays[j] = 5; j++; }
+                        if (triggerDays[i] == "Saturday") { intTriggerDays[j] = 6; j++; }
+                        if (triggerDays[i] == "Sunday") { intTriggerDays[j] = 0; j++; }
                     }
 
 
@@ -355,12 +355,12 @@ namespace tasker
                     double minRemainingTime = 9999999;
                     DateTime result = DateTime.Today;
                     //loop through selected week days and calculate remaining time and apply to minTime if it's smaller than previous minTime
-                    for (int i = 0; i < selectedWeekDaysInt.Length; i++)
+                    for (int i = 0; i < intTriggerDays.Length; i++)
                     {
-                        if (selectedWeekDaysInt[i] != -1)
+                        if (intTriggerDays[i] != -1)
                         {
                             double remainingTime = 0;
-                            int remainingDays = selectedWeekDaysInt[i] - dayOfWeek;
+                            int remainingDays = intTriggerDays[i] - dayOfWeek;
                             if (remainingDays > 0)
                             {
                                 remainingTime = currentTime.Date.AddDays(remainingDays).AddHours(hourStart).ToOADate(); //convert datetime to double for easier comparison
@@ -414,20 +414,20 @@ namespace tasker
                         // result exactly on the grid still moves a whole step forward.
                         double startAtFreq = (result - taskStart).TotalHours + frequency;
                         double roundOffFreq = startAtFreq - (result - taskStart).TotalHours % frequency;
-                        NextTriggerDate = taskStart.AddHours(roundOffFreq);
+                        nextTriggerDate = taskStart.AddHours(roundOffFreq);
                     }
                     else if (frequencyUnit == "minute")
                     {
                         double startAtFreq = (result - taskStart).TotalMinutes + frequency;
                         double roundOffFreq = startAtFreq - (result - taskStart).TotalMinutes % frequency;
-                        NextTriggerDate = taskStart.AddMinutes(roundOffFreq);
+                        nextTriggerDate = taskStart.AddMinutes(roundOffFreq);
                     }
                     else if (frequencyUnit == "second")
                     {
                         double startAtFreq = (result - taskStart).TotalSeconds + frequency;
 
                         double roundOffFreq = startAtFreq - (result - taskStart).TotalSeconds % frequency;
-                        NextTriggerDate = taskStart.AddSeconds(roundOffFreq);
+                        nextTriggerDate = taskStart.AddSeconds(roundOffFreq);
                     }
                 }
 
@@ -439,15 +439,15 @@ namespace tasker
             {
                 // 9998-12-31 marks a parse or calculation error, so callers can tell it apart from
                 // the 9999 "no trigger" default.
-                NextTriggerDate = new DateTime(9998, 12, 31);
+                nextTriggerDate = new DateTime(9998, 12, 31);
                 currentTrigger.Status = ex.Message;
             }
-            return NextTriggerDate;
+            return nextTriggerDate;
         }
 
         public DateTime triggerFile(Trigger currentTrigger, DateTime taskerStart)
         {
-            DateTime NextTriggerDate = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             try
             {
                 DateTime lastExecution = new DateTime(1900, 1, 1);
@@ -486,7 +486,7 @@ namespace tasker
                                     // own saved time and fire again.
                                     if (file.CreationTime.AddTicks(-(file.CreationTime.Ticks % TimeSpan.TicksPerSecond)) > lastExecution)
                                     {
-                                        NextTriggerDate = DateTime.Now;
+                                        nextTriggerDate = DateTime.Now;
                                         // lastExecution follows the newest matching file, so
                                         // LastRun ends on it whatever the enumeration order.
                                         currentTrigger.LastRun = file.CreationTime.ToString();
@@ -505,7 +505,7 @@ namespace tasker
                                 // appearance.
                                 if (File.GetCreationTime(filePath) > taskerStart && currentTrigger.LastRun == null)
                                 {
-                                    NextTriggerDate = DateTime.Now;
+                                    nextTriggerDate = DateTime.Now;
                                 }
                                 currentTrigger.LastRun = DateTime.Now.AddSeconds(1).ToString();
                             }
@@ -534,7 +534,7 @@ namespace tasker
                                 {
                                     if (file.LastWriteTime.AddTicks(-(file.LastWriteTime.Ticks % TimeSpan.TicksPerSecond)) > lastExecution)
                                     {
-                                        NextTriggerDate = DateTime.Now;
+                                        nextTriggerDate = DateTime.Now;
                                         currentTrigger.LastRun = file.LastWriteTime.ToString();
                                         lastExecution = file.LastWriteTime;
                                     }
@@ -546,7 +546,7 @@ namespace tasker
                         {
                             if (File.GetLastWriteTime(filePath) > taskerStart && File.GetLastWriteTime(filePath) > lastExecution)
                             {
-                                NextTriggerDate = DateTime.Now;
+                                nextTriggerDate = DateTime.Now;
                                 // LastRun is set one second ahead so that the next comparison,
                                 // after the fraction lost in ToString, does not match the same
                                 // write again.
@@ -574,7 +574,7 @@ namespace tasker
                             // two checks cancel out and go unseen.
                             if (fileCount < lastFileCount)
                             {
-                                NextTriggerDate = DateTime.Now;
+                                nextTriggerDate = DateTime.Now;
                             }
                             currentTrigger.LastRun = (new DateTime(1900, 1, 1)).AddSeconds(fileCount).ToString();
                         }
@@ -586,7 +586,7 @@ namespace tasker
                                 // fires once for each disappearance.
                                 if (currentTrigger.LastRun == null)
                                 {
-                                    NextTriggerDate = DateTime.Now;
+                                    nextTriggerDate = DateTime.Now;
                                 }
                                 currentTrigger.LastRun = DateTime.Now.AddSeconds(1).ToString();
                             }
@@ -598,19 +598,19 @@ namespace tasker
                     }
                     currentTrigger.Status = "";
                 }
-                else return NextTriggerDate;
+                else return nextTriggerDate;
             }
             catch (Exception ex)
             {
-                NextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                 currentTrigger.Status = ex.Message;
             }
-            return NextTriggerDate;
+            return nextTriggerDate;
         }
 
         public DateTime triggerTask(Trigger currentTrigger, DateTime taskerStart, List<TaskConfig> userTasks)
         {
-            DateTime NextTriggerDate = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             try
             {
                 DateTime activeDate = DateTime.Parse(currentTrigger.Parameters[1]);
@@ -644,7 +644,7 @@ namespace tasker
                                 // being "Active" after a run.
                                 if (lastExecution < lastTaskExecution && lastTaskExecution > taskerStart && userTasks[i].Status == "Active")
                                 {
-                                    NextTriggerDate = DateTime.Now;
+                                    nextTriggerDate = DateTime.Now;
                                     currentTrigger.LastRun = DateTime.Now.ToString();
                                 }
                             }
@@ -652,26 +652,26 @@ namespace tasker
                             {   //if the latest task execution is later than current trigger last run and is later than tasker start and the task status is Error
                                 if (lastExecution < lastTaskExecution && lastTaskExecution > taskerStart && userTasks[i].Status == "Error")
                                 {
-                                    NextTriggerDate = DateTime.Now;
+                                    nextTriggerDate = DateTime.Now;
                                     currentTrigger.LastRun = DateTime.Now.ToString();
                                 }
                             }
                         }
                     }
                 }
-                else return NextTriggerDate;
+                else return nextTriggerDate;
 
             }
             catch (Exception)
             {
-                NextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
             }
-            return NextTriggerDate;
+            return nextTriggerDate;
         }
 
         public DateTime triggerODBCQuery(Trigger currentTrigger, List<ODBCConnection> userODBCAccounts)
         {
-            DateTime NextTriggerDate = new DateTime(9999, 12, 31);
+            DateTime nextTriggerDate = new DateTime(9999, 12, 31);
             int opened = 0;
             ADODB.Connection cn = null;
             try
@@ -700,7 +700,7 @@ namespace tasker
                 // returns the 9999 default without a query.
                 if ((DateTime.Now - lastRun).TotalSeconds < frequency)
                 {//move to next if frequency is not due
-                    return NextTriggerDate;
+                    return nextTriggerDate;
                 }
 
                 ODBCConnection connectionDetail = userODBCAccounts.Find(x => x.Name == dbName);
@@ -756,7 +756,7 @@ namespace tasker
                     // rows.
                     if (lastOutcome == "0")
                     {
-                        NextTriggerDate = DateTime.Now;
+                        nextTriggerDate = DateTime.Now;
                     }
                     currentTrigger.LastRun = DateTime.Now.ToString() + "1";
                 }
@@ -774,14 +774,14 @@ namespace tasker
                 // Any failure, including an unknown connection name, leaves LastRun as it was, so
                 // the query is retried on the next call, and returns the 9998 error date with the
                 // message in Status.
-                NextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
+                nextTriggerDate = DateTime.ParseExact("99981231", "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
                 currentTrigger.Status = ex.Message;
                 if (opened != 0)
                 {
                     cn.Close();
                 }
             }
-            return NextTriggerDate;
+            return nextTriggerDate;
         }
 
         private void outlookSearch(Microsoft.Office.Interop.Outlook.Search SearchObject)
